@@ -1,0 +1,8 @@
+namespace DroneTurretInteractionOverhaul
+{
+    public enum DTIOLootDefaultBehavior : byte
+    {
+        Reject,
+        Accept
+    }
+}

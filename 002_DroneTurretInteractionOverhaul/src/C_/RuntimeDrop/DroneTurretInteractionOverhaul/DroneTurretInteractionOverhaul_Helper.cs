@@ -1,0 +1,10 @@
+namespace DroneTurretInteractionOverhaul
+{
+    public enum DTIOVirtualStoreCommitStatus
+    {
+        Committed = 0,
+        RevisionConflict,
+        NotServerAuthority,
+        InvalidTransaction
+    }
+}

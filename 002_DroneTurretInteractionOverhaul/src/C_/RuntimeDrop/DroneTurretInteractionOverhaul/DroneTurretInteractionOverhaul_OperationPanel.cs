@@ -1,0 +1,8 @@
+namespace DroneTurretInteractionOverhaul
+{
+    public interface IDTIOOperationPanelIntentPayload
+    {
+        DTIOOperationPanelCommandType CommandType { get; }
+        bool IsValid { get; }
+    }
+}

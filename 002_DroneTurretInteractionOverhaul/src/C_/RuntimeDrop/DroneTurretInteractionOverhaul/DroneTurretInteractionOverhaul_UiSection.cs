@@ -1,0 +1,8 @@
+namespace DroneTurretInteractionOverhaul
+{
+    internal enum DTIODroneRenameMessageType : byte
+    {
+        RequestRename,
+        BroadcastRename
+    }
+}

@@ -1,0 +1,12 @@
+namespace DroneTurretInteractionOverhaul
+{
+    public enum DTIODroneVisualState
+    {
+        Loaded,
+        Scavenging,
+        Attacking,
+        NoPower,
+        Critical,
+        Unloaded
+    }
+}
