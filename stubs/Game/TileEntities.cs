@@ -1,0 +1,115 @@
+// Stand-in for 7 Days to Die: tile entities and the composite storage feature.
+using System.Collections.Generic;
+
+public class TileEntity
+{
+    protected Chunk chunk;
+    public Vector3i localChunkPos;
+    public BlockValue blockValue;
+    public bool modified;
+
+    public TileEntity(Chunk _chunk)
+    {
+        chunk = _chunk;
+    }
+
+    public Chunk GetChunk()
+    {
+        return chunk;
+    }
+
+    public Vector3i ToWorldPos()
+    {
+        return chunk == null ? localChunkPos : chunk.ToWorldPos(localChunkPos);
+    }
+
+    public void SetModified()
+    {
+        modified = true;
+    }
+
+    public virtual void UpdateTick(World _world)
+    {
+    }
+
+    public virtual void OnDestroy()
+    {
+    }
+}
+
+public abstract class TEFeatureAbs
+{
+    public TileEntityComposite Parent;
+
+    protected TEFeatureAbs(TileEntityComposite _parent)
+    {
+        Parent = _parent;
+    }
+
+    public virtual void UpdateTick(World _world)
+    {
+    }
+}
+
+public class TileEntityComposite : TileEntity
+{
+    private readonly List<TEFeatureAbs> features = new List<TEFeatureAbs>();
+
+    public TileEntityComposite(Chunk _chunk, Vector3i _worldPos, BlockValue _blockValue) : base(_chunk)
+    {
+        localChunkPos = World.toBlock(_worldPos);
+        blockValue = _blockValue;
+    }
+
+    public void AddFeature(TEFeatureAbs _feature)
+    {
+        features.Add(_feature);
+    }
+
+    public T GetFeature<T>() where T : class
+    {
+        foreach (TEFeatureAbs f in features)
+        {
+            if (f is T t)
+            {
+                return t;
+            }
+        }
+        return null;
+    }
+
+    public override void UpdateTick(World _world)
+    {
+        foreach (TEFeatureAbs f in features)
+        {
+            f.UpdateTick(_world);
+        }
+    }
+}
+
+public class TEFeatureStorage : TEFeatureAbs
+{
+    public ItemStack[] items;
+
+    public TEFeatureStorage(TileEntityComposite _parent, DynamicProperties _props) : base(_parent)
+    {
+        int slots = int.TryParse(_props?.GetString("Slots"), out int n) ? n : 24;
+        items = ItemStack.CreateArray(slots);
+    }
+
+    public bool IsEmpty()
+    {
+        foreach (ItemStack s in items)
+        {
+            if (s != null && !s.IsEmpty())
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    public override void UpdateTick(World _world)
+    {
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Unity engine: log message kinds.
+namespace UnityEngine
+{
+    public enum LogType
+    {
+        Error,
+        Assert,
+        Warning,
+        Log,
+        Exception
+    }
+}
