@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 
-public class DynamicProperties
+public partial class DynamicProperties
 {
     public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
     public readonly Dictionary<string, DynamicProperties> Classes = new Dictionary<string, DynamicProperties>();
@@ -13,13 +13,13 @@ public class DynamicProperties
     }
 }
 
-public class SItemNameCount
+public partial class SItemNameCount
 {
     public string ItemName;
     public int Count;
 }
 
-public class BlockShape
+public partial class BlockShape
 {
     public bool isTerrain;
 
@@ -29,7 +29,7 @@ public class BlockShape
     }
 }
 
-public struct BlockActivationCommand
+public partial struct BlockActivationCommand
 {
     public string text;
     public string icon;
@@ -43,7 +43,7 @@ public struct BlockActivationCommand
     }
 }
 
-public struct BlockValue
+public partial struct BlockValue
 {
     public static readonly BlockValue Air = new BlockValue(0);
 
@@ -62,7 +62,7 @@ public struct BlockValue
 }
 
 // The position of a block as the damage call sees it.
-public struct BlockValueRef
+public partial struct BlockValueRef
 {
     public Vector3i pos;
 
@@ -70,7 +70,7 @@ public struct BlockValueRef
     public static explicit operator Vector3i(BlockValueRef _ref) => _ref.pos;
 }
 
-public class Block
+public partial class Block
 {
     public static readonly List<Block> list = new List<Block>();
     public static readonly Dictionary<string, Block> nameToBlock = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
@@ -150,7 +150,7 @@ public class Block
     }
 }
 
-public class BlockCompositeTileEntity : Block
+public partial class BlockCompositeTileEntity : Block
 {
     private static readonly BlockActivationCommand[] cmds =
     {

@@ -4,19 +4,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-public struct CommandSenderInfo
+public partial struct CommandSenderInfo
 {
     public bool IsLocalGame;
     public ClientInfo RemoteClientInfo;
 }
 
-public class ClientInfo
+public partial class ClientInfo
 {
     public int entityId = -1;
     public string playerName;
 }
 
-public abstract class ConsoleCmdAbstract
+public abstract partial class ConsoleCmdAbstract
 {
     public abstract string[] getCommands();
 
@@ -37,7 +37,7 @@ public abstract class ConsoleCmdAbstract
     }
 }
 
-public class SdtdConsole
+public partial class SdtdConsole
 {
     public static readonly SdtdConsole Instance = new SdtdConsole();
 
@@ -116,7 +116,7 @@ public class SdtdConsole
     }
 }
 
-public class ConsoleCmdHelp : ConsoleCmdAbstract
+public partial class ConsoleCmdHelp : ConsoleCmdAbstract
 {
     public override string[] getCommands()
     {

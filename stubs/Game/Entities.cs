@@ -1,20 +1,20 @@
 // Stand-in for 7 Days to Die: entities, the local player, and the player's inventory UI.
 using System.Collections.Generic;
 
-public class Entity : UnityEngine.MonoBehaviour
+public partial class Entity : UnityEngine.MonoBehaviour
 {
     public int entityId;
 }
 
-public class EntityAlive : Entity
+public partial class EntityAlive : Entity
 {
 }
 
-public class EntityPlayer : EntityAlive
+public partial class EntityPlayer : EntityAlive
 {
 }
 
-public class EntityPlayerLocal : EntityPlayer
+public partial class EntityPlayerLocal : EntityPlayer
 {
     public readonly LocalPlayerUI PlayerUI;
 
@@ -24,7 +24,7 @@ public class EntityPlayerLocal : EntityPlayer
     }
 }
 
-public class LocalPlayerUI
+public partial class LocalPlayerUI
 {
     public readonly XUi xui = new XUi();
     public readonly EntityPlayerLocal entityPlayer;
@@ -40,12 +40,12 @@ public class LocalPlayerUI
     }
 }
 
-public class XUi
+public partial class XUi
 {
     public readonly XUiM_PlayerInventory PlayerInventory = new XUiM_PlayerInventory();
 }
 
-public class XUiM_PlayerInventory
+public partial class XUiM_PlayerInventory
 {
     public readonly ItemStack[] Backpack = ItemStack.CreateArray(45);
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
-public static class GameConfig
+public static partial class GameConfig
 {
     public static void LoadGameConfig()
     {

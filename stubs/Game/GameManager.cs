@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class GameManager : MonoBehaviour
+public partial class GameManager : MonoBehaviour
 {
     private static GameManager instance;
 
@@ -51,19 +51,19 @@ public class GameManager : MonoBehaviour
     }
 }
 
-public class SingletonMonoBehaviour<T> : MonoBehaviour where T : class, new()
+public partial class SingletonMonoBehaviour<T> : MonoBehaviour where T : class, new()
 {
     private static T instance;
 
     public static T Instance => instance ?? (instance = new T());
 }
 
-public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
+public partial class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
 {
     public bool IsServer = true;
 }
 
-public static class SkyManager
+public static partial class SkyManager
 {
     public static bool bloodMoonVisible;
 

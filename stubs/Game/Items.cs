@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 
-public class ItemClass
+public partial class ItemClass
 {
     public static readonly List<ItemClass> list = new List<ItemClass> { null };
     private static readonly Dictionary<string, ItemClass> nameToItem = new Dictionary<string, ItemClass>(StringComparer.OrdinalIgnoreCase);
@@ -47,7 +47,7 @@ public class ItemClass
     }
 }
 
-public class ItemValue
+public partial class ItemValue
 {
     public static readonly ItemValue None = new ItemValue(0);
 
@@ -75,7 +75,7 @@ public class ItemValue
     }
 }
 
-public class ItemStack
+public partial class ItemStack
 {
     public static readonly ItemStack Empty = new ItemStack(ItemValue.None, 0);
 
@@ -109,7 +109,7 @@ public class ItemStack
     }
 }
 
-public static class Localization
+public static partial class Localization
 {
     public static readonly Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class LandClaimBoundsHelper
+public static partial class LandClaimBoundsHelper
 {
     private static readonly Dictionary<Vector3, Transform> helpers = new Dictionary<Vector3, Transform>();
 
@@ -29,7 +29,7 @@ public static class LandClaimBoundsHelper
     }
 }
 
-public class RenderDisplacedCube
+public partial class RenderDisplacedCube
 {
     private BlockValue focusTransformBlockValue;
     private GameObject cachedLandClaimBoundary;
@@ -48,7 +48,7 @@ public class RenderDisplacedCube
     public GameObject Boundary => cachedLandClaimBoundary;
 }
 
-public class LockManager
+public partial class LockManager
 {
     private readonly Dictionary<Vector3i, int> locks = new Dictionary<Vector3i, int>();
 

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public static class Log
+public static partial class Log
 {
     public static event Action<string, string, LogType> LogCallbacks;
 
@@ -50,7 +50,7 @@ public static class Log
     }
 }
 
-public class GUIWindowConsole
+public partial class GUIWindowConsole
 {
     public static readonly GUIWindowConsole Instance = new GUIWindowConsole();
 

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public struct Vector3i : IEquatable<Vector3i>
+public partial struct Vector3i : IEquatable<Vector3i>
 {
     public int x;
     public int y;
@@ -38,7 +38,7 @@ public struct Vector3i : IEquatable<Vector3i>
     public override string ToString() => x + ", " + y + ", " + z;
 }
 
-public static class Utils
+public static partial class Utils
 {
     public static int FastMax(int _a, int _b)
     {

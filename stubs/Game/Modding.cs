@@ -10,14 +10,14 @@ public interface IModApi
     void InitMod(Mod _modInstance);
 }
 
-public class Mod
+public partial class Mod
 {
     public string Name;
     public string Path;
     public Assembly MainAssembly;
 }
 
-public static class ModManager
+public static partial class ModManager
 {
     public static readonly List<Mod> LoadedMods = new List<Mod>();
 
@@ -65,21 +65,21 @@ public static class ModManager
     }
 }
 
-public static class ModEvents
+public static partial class ModEvents
 {
-    public struct SGameStartDoneData
+    public partial struct SGameStartDoneData
     {
     }
 
-    public struct SGameUpdateData
+    public partial struct SGameUpdateData
     {
     }
 
-    public struct SWorldShuttingDownData
+    public partial struct SWorldShuttingDownData
     {
     }
 
-    public struct SGameShutdownData
+    public partial struct SGameShutdownData
     {
     }
 
@@ -89,7 +89,7 @@ public static class ModEvents
     public static readonly ModEvent<SGameShutdownData> GameShutdown = new ModEvent<SGameShutdownData>();
 }
 
-public class ModEvent<TData>
+public partial class ModEvent<TData>
 {
     public delegate void Handler(ref TData _data);
 

@@ -1,7 +1,7 @@
 // Stand-in for 7 Days to Die: tile entities and the composite storage feature.
 using System.Collections.Generic;
 
-public class TileEntity
+public partial class TileEntity
 {
     protected Chunk chunk;
     public Vector3i localChunkPos;
@@ -37,7 +37,7 @@ public class TileEntity
     }
 }
 
-public abstract class TEFeatureAbs
+public abstract partial class TEFeatureAbs
 {
     public TileEntityComposite Parent;
 
@@ -51,7 +51,7 @@ public abstract class TEFeatureAbs
     }
 }
 
-public class TileEntityComposite : TileEntity
+public partial class TileEntityComposite : TileEntity
 {
     private readonly List<TEFeatureAbs> features = new List<TEFeatureAbs>();
 
@@ -87,7 +87,7 @@ public class TileEntityComposite : TileEntity
     }
 }
 
-public class TEFeatureStorage : TEFeatureAbs
+public partial class TEFeatureStorage : TEFeatureAbs
 {
     public ItemStack[] items;
 

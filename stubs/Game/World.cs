@@ -6,7 +6,7 @@ public interface IChunk
 {
 }
 
-public class Chunk : IChunk
+public partial class Chunk : IChunk
 {
     public const int Size = 16;
 
@@ -68,7 +68,7 @@ public class Chunk : IChunk
     public IEnumerable<TileEntity> TileEntities => tileEntities.Values;
 }
 
-public abstract class WorldBase
+public abstract partial class WorldBase
 {
     public abstract BlockValue GetBlock(Vector3i _pos);
 
@@ -79,7 +79,7 @@ public abstract class WorldBase
     public abstract IChunk GetChunkFromWorldPos(Vector3i _pos);
 }
 
-public class World : WorldBase
+public partial class World : WorldBase
 {
     private readonly Dictionary<(int, int), Chunk> chunks = new Dictionary<(int, int), Chunk>();
     private EntityPlayerLocal primaryPlayer;

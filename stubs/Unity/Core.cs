@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public struct Vector3
+    public partial struct Vector3
     {
         public float x;
         public float y;
@@ -31,39 +31,39 @@ namespace UnityEngine
         public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time;
         public static float deltaTime = 0.05f;
     }
 
-    public class Object
+    public partial class Object
     {
         public string name;
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         public GameObject gameObject;
         public Transform transform => gameObject.transform;
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         public bool enabled = true;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
     }
 
-    public class Transform : Component
+    public partial class Transform : Component
     {
         public Vector3 position;
         public Vector3 localScale = Vector3.one;
     }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         public readonly Transform transform;
         private bool active = true;
