@@ -656,10 +656,10 @@ namespace DroneTurretInteractionOverhaul
                 if (!equal)
                 {
                     regions |= index == 0
-                        ? DTIOTacticalPanelRenderRegion.Slot0
+                        ? DTIOTacticalPanelRenderRegion.DroneCard0
                         : index == 1
-                            ? DTIOTacticalPanelRenderRegion.Slot1
-                            : DTIOTacticalPanelRenderRegion.Slot2;
+                            ? DTIOTacticalPanelRenderRegion.DroneCard1
+                            : DTIOTacticalPanelRenderRegion.DroneCard2;
                     changed++;
                 }
             }

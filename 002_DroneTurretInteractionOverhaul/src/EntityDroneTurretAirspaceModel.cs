@@ -145,7 +145,7 @@ namespace DroneTurretInteractionOverhaul
                         }
 
                         DTIOAirspaceCell cell = cells[index];
-                        bool permits = profileKind == DTIOAirspaceMovementProfileKind.PlayerFeet
+                        bool permits = profileKind == DTIOAirspaceMovementProfileKind.Player
                             ? cell.IsOpenForPlayer
                             : cell.IsOpenForDrone;
                         if (!permits)
@@ -153,7 +153,7 @@ namespace DroneTurretInteractionOverhaul
                             continue;
                         }
 
-                        Vector3 representative = profileKind == DTIOAirspaceMovementProfileKind.PlayerFeet
+                        Vector3 representative = profileKind == DTIOAirspaceMovementProfileKind.Player
                             ? cell.PlayerWorldFeet
                             : cell.DroneWorldCenter;
                         float distanceSq = (representative - worldPoint).sqrMagnitude;

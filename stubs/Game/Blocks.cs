@@ -49,6 +49,10 @@ public partial struct BlockValue
 
     public int type;
     public int damage;
+    public byte meta;
+
+    // Offset from a child cell of a multi-block to its parent cell; zero for the parent and for single blocks.
+    public Vector3i parent;
 
     public BlockValue(int _type)
     {

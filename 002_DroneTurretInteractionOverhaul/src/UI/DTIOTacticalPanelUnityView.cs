@@ -6,7 +6,7 @@ namespace DroneTurretInteractionOverhaul
 {
     public static partial class DTIOTacticalPanelUnityView
     {
-        private sealed class StartupPowerView
+        private sealed partial class StartupPowerView
         {
             private readonly GameObject root;
             private readonly CanvasGroup group;

@@ -36,7 +36,7 @@ namespace DroneTurretInteractionOverhaul
             DTIOPlayerReachabilityFieldRuntime.Register();
             DTIOPlayerReachabilityDebugVisualRuntime.Register();
             DTIOAirspaceRuntime.Register();
-            DTIOAirspaceDebugVisualRuntime.Register();
+            DTIOAirspaceUltrasoundDebugVisualRuntime.Register();
             DTIODroneWeakEntryRadarVisualRuntime.Register();
             DTIODroneTacticalContextRuntime.Register();
             DTIODroneCombatPresentationSyncRuntime.Register();

@@ -217,7 +217,7 @@ namespace DroneTurretInteractionOverhaul
                 selected.IsSleeping &&
                 drone.IsAggressive)
             {
-                if (policy.TerminalSleepingAction == DTIOTerminalSleepingAction.None)
+                if (policy.TerminalSleepingAction == DTIOTerminalSleepingAction.PendingCombat)
                 {
                     result.ActionVacuumCount++;
                 }
@@ -240,7 +240,7 @@ namespace DroneTurretInteractionOverhaul
             bool passiveTerminalYield = route.IsTerminal &&
                 selected.PriorityTier >= policy.PassiveTerminalYieldPriorityTier;
             bool terminalSleepingAction = selected.IsSleeper && selected.IsSleeping &&
-                drone.IsAggressive && policy.TerminalSleepingAction == DTIOTerminalSleepingAction.None;
+                drone.IsAggressive && policy.TerminalSleepingAction == DTIOTerminalSleepingAction.PendingCombat;
             if (passiveTerminalYield && !terminalSleepingAction)
                 return Background(drone, "combat-route-yield:" + route.State +
                     ":target=" + selected.TargetEntityId.ToString(CultureInfo.InvariantCulture));

@@ -189,6 +189,9 @@ namespace DroneTurretInteractionOverhaul
             return true;
         }
 
+        internal Vector3 DroneWorldCenter => Position.ToVector3() + Vector3.one * 0.5f + DroneCenterOffset;
+        internal Vector3 PlayerWorldFeet => Position.ToVector3() + new Vector3(0.5f, 0f, 0.5f) + PlayerFeetOffset;
+
         internal bool IsOpenForDrone
         {
             get

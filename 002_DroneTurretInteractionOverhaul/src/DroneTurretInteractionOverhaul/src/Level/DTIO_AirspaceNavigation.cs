@@ -39,6 +39,8 @@ namespace DroneTurretInteractionOverhaul
         Unknown,
         OutsideRadius,
         OutsideBudget,
+        InvalidData,
+        Portal,
     }
 
     [System.Flags]

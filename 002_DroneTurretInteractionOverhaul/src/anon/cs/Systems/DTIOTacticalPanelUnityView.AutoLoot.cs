@@ -298,16 +298,6 @@ namespace DroneTurretInteractionOverhaul
 
         private sealed partial class StartupPowerView
         {
-            private readonly GameObject root;
-            private readonly CanvasGroup group;
-            private readonly RectTransform panelRect;
-            private readonly Text droneName;
-            private readonly Text emptyBattery;
-            private readonly Text feedback;
-            private readonly Button installButton;
-            private bool visibleTarget;
-            private float progress;
-
             internal int TargetEntityId
             {
                 get { return entityId; }
