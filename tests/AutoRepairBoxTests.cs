@@ -189,7 +189,8 @@ public class AutoRepairBoxTests
         TestReflection.Run();
         string[] lines = File.ReadAllLines("refl_out.txt");
         File.Delete("refl_out.txt");
-        Assert.Equal(2, lines.Length);
-        Assert.All(lines, l => Assert.Contains("LockRequestLocal", l));
+        string[] overloads = typeof(LockManager).GetMethods().Where(m => m.Name == "LockRequestLocal").Select(m => m.ToString()).ToArray();
+        Assert.NotEmpty(overloads);
+        Assert.Equal(overloads, lines);
     }
 }

@@ -76,7 +76,7 @@ public partial struct BlockValueRef
 
 public partial class Block
 {
-    public static readonly List<Block> list = new List<Block>();
+    public static readonly BlockList list = new BlockList();
     public static readonly Dictionary<string, Block> nameToBlock = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
 
     public int blockID;

@@ -31,7 +31,7 @@ public abstract partial class ConsoleCmdAbstract
     {
     }
 
-    protected void Output(string _line)
+    protected static void Output(string _line)
     {
         SdtdConsole.Instance.Output(_line);
     }

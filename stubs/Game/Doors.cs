@@ -7,7 +7,12 @@ using UnityEngine;
 public enum BlockTags
 {
     DoorTag = 1 << 0,
-    WindowDoor = 1 << 1
+    WindowDoor = 1 << 1,
+    Door = 1 << 2,
+    DoorRotated = 1 << 3,
+    Door_Locked = 1 << 4,
+    Container = 1 << 5,
+    Field = 1 << 6
 }
 
 // Bit 0 of a door block's meta says whether it is open.

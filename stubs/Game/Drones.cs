@@ -5,7 +5,7 @@ public partial class EntityDrone : EntityAlive
     public ItemValue OriginalItemValue;
 }
 
-public partial class DroneWeapons
+namespace DroneWeapons
 {
     public partial class Weapon
     {

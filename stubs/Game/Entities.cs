@@ -32,6 +32,7 @@ public partial class LocalPlayerUI
     public LocalPlayerUI(EntityPlayerLocal _player)
     {
         entityPlayer = _player;
+        xui.playerUI = this;
     }
 
     public static LocalPlayerUI GetUIForPlayer(EntityPlayerLocal _player)

@@ -32,11 +32,13 @@ public partial class GameManager : MonoBehaviour
         Log.Out("[Tooltip] " + _text);
     }
 
-    // One tick: time moves on, every tile entity ticks, then GameUpdate fires.
+    // One tick: time moves on, every entity and tile entity ticks, then GameUpdate fires.
     public void Update()
     {
         Time.time += Time.deltaTime;
+        World.TickEntities();
         World.TickTileEntities();
+        MonoBehaviour.RunFrame();
         var data = new ModEvents.SGameUpdateData();
         ModEvents.GameUpdate.Invoke(ref data);
     }

@@ -16,7 +16,7 @@ public partial class ItemClass
     {
         if (!nameToItem.TryGetValue(_name, out ItemClass ic))
         {
-            ic = new ItemClass { Id = list.Count, Name = _name };
+            ic = NewItemClass(_props, list.Count, _name);
             list.Add(ic);
             nameToItem[_name] = ic;
         }
@@ -71,7 +71,9 @@ public partial class ItemValue
 
     public ItemValue Clone()
     {
-        return (ItemValue)MemberwiseClone();
+        var clone = (ItemValue)MemberwiseClone();
+        clone.CloneParts();
+        return clone;
     }
 }
 

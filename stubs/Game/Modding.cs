@@ -56,7 +56,15 @@ public static partial class ModManager
             {
                 if (typeof(IModApi).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface)
                 {
-                    ((IModApi)Activator.CreateInstance(type, true)).InitMod(mod);
+                    try
+                    {
+                        ((IModApi)Activator.CreateInstance(type, true)).InitMod(mod);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("[MODS] Failed initializing ModAPI instance on mod '" + mod.Name + "'");
+                        Log.Exception(e);
+                    }
                 }
             }
         }

@@ -87,6 +87,7 @@ public partial class World : WorldBase
     public void AddLocalPlayer(EntityPlayerLocal _player)
     {
         primaryPlayer = _player;
+        SpawnEntityInWorld(_player);
     }
 
     public EntityPlayerLocal GetPrimaryPlayer()

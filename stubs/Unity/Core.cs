@@ -59,7 +59,6 @@ namespace UnityEngine
 
     public partial class Transform : Component
     {
-        public Vector3 position;
         public Vector3 localScale = Vector3.one;
     }
 

@@ -10,6 +10,7 @@ namespace UnityEngine
         // A destroyed game object goes inactive; a destroyed component leaves its game object.
         public static void Destroy(Object _obj)
         {
+            _obj?.MarkDestroyed();
             if (_obj is GameObject go)
             {
                 go.SetActive(false);
@@ -30,8 +31,8 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component, new()
         {
-            var component = new T { gameObject = this, name = name };
-            components.Add(component);
+            var component = new T();
+            Attach(component);
             return component;
         }
     }
@@ -64,11 +65,11 @@ namespace UnityEngine
 
     public partial class Transform
     {
-        public Transform parent { get; private set; }
+        public Transform parent { get => parentTransform; set => Reparent(value, true); }
 
         public void SetParent(Transform _parent, bool _worldPositionStays)
         {
-            parent = _parent;
+            Reparent(_parent, _worldPositionStays);
         }
     }
 

@@ -6,7 +6,8 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        DontSave = 52
+        DontSave = 52,
+        HideAndDontSave = 61
     }
 
     public enum TextureFormat

@@ -31,7 +31,8 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple = 0
+            Simple = 0,
+            Sliced = 1
         }
 
         public Sprite sprite;

@@ -271,7 +271,7 @@ namespace DroneTurretInteractionOverhaul
 
         private static DTIODroneTacticalDirective EmptyDirective(EntityDrone drone)
         {
-            return new DTIODroneTacticalDirective(new DTIOFleetDirective(drone.Owner != null ? drone.Owner.entityId : 0, drone.entityId, DTIOFleetTaskFamily.Companion, -1, DTIOFleetCombatReadiness.BindingInvalid, Vector3.zero, Vector3.zero, Vector3.zero, 0L, 0L, (DTIOAirspaceRouteProof)null, "unbound-before-fleet-frame"));
+            return new DTIODroneTacticalDirective(new DTIOFleetDirective(drone.Owner != null ? drone.Owner.entityId : 0, drone.entityId, DTIOFleetTaskFamily.Companion, -1, DTIOFleetCombatReadiness.None, Vector3.zero, Vector3.zero, Vector3.zero, 0L, 0L, (DTIOAirspaceRouteProof)null, "unbound-before-fleet-frame"));
         }
 
         private static void LogBlocked(EntityDrone drone, DTIODroneTacticalDirective directive, DTIOFleetTaskFamily family, DTIOTacticalResource resources, string task, string reason)

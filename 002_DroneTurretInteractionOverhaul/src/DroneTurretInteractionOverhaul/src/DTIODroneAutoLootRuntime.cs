@@ -232,7 +232,7 @@ namespace DroneTurretInteractionOverhaul {
             }
             EnsureNetPackageRegistered();
             NetPackageDTIODroneAutoLoot package = NetPackageManager.GetPackage<NetPackageDTIODroneAutoLoot>()
-                .SetupState(DTIODroneAutoLootMessageType.RequestInteractionState, player.entityId, drone.entityId, paused, source ?? string.Empty);
+                .SetupState(DTIODroneAutoLootMessageType.RequestInteraction, player.entityId, drone.entityId, paused, source ?? string.Empty);
             connectionManager.SendToServer(package);
         }
 
@@ -570,7 +570,7 @@ namespace DroneTurretInteractionOverhaul {
             ConnectionManager connectionManager = SingletonMonoBehaviour<ConnectionManager>.Instance;
             if (connectionManager != null && connectionManager.IsServer) {
                 connectionManager.SendPackage(NetPackageManager.GetPackage<NetPackageDTIODroneAutoLoot>()
-                    .SetupState(DTIODroneAutoLootMessageType.BroadcastInteractionState, playerEntityId, droneEntityId, paused, source ?? string.Empty));
+                    .SetupState(DTIODroneAutoLootMessageType.BroadcastInteraction, playerEntityId, droneEntityId, paused, source ?? string.Empty));
             }
         }
 

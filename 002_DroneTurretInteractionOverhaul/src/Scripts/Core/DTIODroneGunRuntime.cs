@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace DroneTurretInteractionOverhaul
 {
-    public static class DTIODroneGunRegistration
+    public static partial class DTIODroneGunRuntime
     {
         private static bool registered;
 
@@ -15,6 +15,9 @@ namespace DroneTurretInteractionOverhaul
             }
 
             registered = true;
+            ModEvents.GameUpdate.RegisterHandler(OnGameUpdate);
+            ModEvents.WorldShuttingDown.RegisterHandler(OnWorldShuttingDown);
+            ModEvents.GameShutdown.RegisterHandler(OnGameShutdown);
             DTIOLog.DebugLog("Drone gun runtime registered");
         }
     }

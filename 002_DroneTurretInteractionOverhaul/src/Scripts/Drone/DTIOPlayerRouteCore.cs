@@ -445,7 +445,7 @@ namespace DroneTurretInteractionOverhaul
     {
         internal static DTIOPlayerContactRouteDisposition Classify(DTIOAirspaceRouteState state)
         {
-            if (state == DTIOAirspaceRouteState.Valid)
+            if (state == DTIOAirspaceRouteState.Approved)
             {
                 return DTIOPlayerContactRouteDisposition.Approve;
             }

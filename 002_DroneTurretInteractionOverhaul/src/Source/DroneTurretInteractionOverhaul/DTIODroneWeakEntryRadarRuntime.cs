@@ -104,7 +104,7 @@ namespace DroneTurretInteractionOverhaul
                 plan = new WeakEntryPlan(target.entityId, cvc, drone.position); return true;
             }
             BlockValue block = world.GetBlock(shared.BlockPosition); if (!TryResolveCandidateBlock(world, shared.BlockPosition, block, out Vector3i exact, out BlockValue exactBlock) || exact != shared.BlockPosition || exactBlock.type != shared.BlockType) { rejection = "shared-exact-block-identity-rejected"; return false; }
-            var roleProvider = new DTIOPlayerNavigationTraversalProvider(world, owner.position - Origin.position, Origin.position, 20f, DTIOPlayerNavigationCore.ResolveOwnerUserId(owner, world));
+            var roleProvider = new DTIOPlayerNavigationTraversalProvider(world, owner.position - Origin.position, Origin.position, 20f, DTIOPlayerNavigationCore.ResolveOwnerUserId(owner, world), null);
             bool openable;
             int remainingHealth;
             if (shared.CandidateKind == WeakEntryCandidateKind.OpenableDoor && DTIODoorTraversalAuthority.IsDoorOpen(world, exact, exactBlock))

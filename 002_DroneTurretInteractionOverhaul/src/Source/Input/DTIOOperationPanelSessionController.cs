@@ -719,7 +719,7 @@ namespace DroneTurretInteractionOverhaul
         internal static void SetTacticalAutoLootMode(DTIODroneAutoLootMode mode)
         {
             if (!isOpen || activeSurface != PanelSurface.Tactical || lastTacticalSnapshot == null
-                || (mode != DTIODroneAutoLootMode.OwnOnly && mode != DTIODroneAutoLootMode.Invasive && mode != DTIODroneAutoLootMode.Spoils))
+                || (mode != DTIODroneAutoLootMode.Conservative && mode != DTIODroneAutoLootMode.Invasive && mode != DTIODroneAutoLootMode.Spoils))
             {
                 return;
             }

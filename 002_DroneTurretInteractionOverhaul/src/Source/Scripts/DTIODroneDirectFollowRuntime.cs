@@ -668,7 +668,7 @@ namespace DroneTurretInteractionOverhaul
             string trace = DTIOAirspaceDiagnostics.BuildTrace(
                 owner.entityId,
                 drone.entityId,
-                owner.entityId);
+                owner.entityId, 0L, 0L, 0L, 0L);
             string message = "mode=direct-ghost-only"
                 + " family=" + session.ExecutionFamily
                 + " task=" + session.ExecutionTask

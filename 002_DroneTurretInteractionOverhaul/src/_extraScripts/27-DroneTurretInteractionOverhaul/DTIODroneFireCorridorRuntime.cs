@@ -89,7 +89,7 @@ namespace DroneTurretInteractionOverhaul
             out DTIODroneFireCorridorResult result)
         {
             result = new DTIODroneFireCorridorResult(
-                DTIODroneFireCorridorState.Unknown,
+                DTIODroneFireCorridorState.Invalid,
                 Vector3.zero,
                 targetPoint,
                 Vector3i.zero,
@@ -125,7 +125,7 @@ namespace DroneTurretInteractionOverhaul
             out DTIODroneFireCorridorResult result)
         {
             result = new DTIODroneFireCorridorResult(
-                DTIODroneFireCorridorState.Unknown,
+                DTIODroneFireCorridorState.Invalid,
                 fireOrigin,
                 targetPoint,
                 Vector3i.zero,
@@ -292,7 +292,7 @@ namespace DroneTurretInteractionOverhaul
                     if (friendlySkipCount >= MaxEntityCorridorSkips)
                     {
                         result = new DTIODroneFireCorridorResult(
-                            DTIODroneFireCorridorState.Blocked,
+                            DTIODroneFireCorridorState.SolidBlocked,
                             fireOrigin,
                             targetPoint,
                             Vector3i.zero,
@@ -305,7 +305,7 @@ namespace DroneTurretInteractionOverhaul
                     if ((continuedOrigin - fireOrigin).sqrMagnitude <= 0.0001f)
                     {
                         result = new DTIODroneFireCorridorResult(
-                            DTIODroneFireCorridorState.Blocked,
+                            DTIODroneFireCorridorState.SolidBlocked,
                             fireOrigin,
                             targetPoint,
                             Vector3i.zero,
@@ -325,7 +325,7 @@ namespace DroneTurretInteractionOverhaul
                 }
 
                 result = new DTIODroneFireCorridorResult(
-                    DTIODroneFireCorridorState.Blocked,
+                    DTIODroneFireCorridorState.SolidBlocked,
                     fireOrigin,
                     targetPoint,
                     Vector3i.zero,
@@ -336,7 +336,7 @@ namespace DroneTurretInteractionOverhaul
                 rayIdentity.Kind == DTIOCombatRayHitKind.Invalid)
             {
                 result = new DTIODroneFireCorridorResult(
-                    DTIODroneFireCorridorState.Blocked,
+                    DTIODroneFireCorridorState.SolidBlocked,
                     fireOrigin,
                     targetPoint,
                     Vector3i.zero,
@@ -460,7 +460,7 @@ namespace DroneTurretInteractionOverhaul
             }
 
             result = new DTIODroneFireCorridorResult(
-                DTIODroneFireCorridorState.Blocked,
+                DTIODroneFireCorridorState.SolidBlocked,
                 fireOrigin,
                 targetPoint,
                 blockPosition,

@@ -83,7 +83,7 @@ namespace DroneTurretInteractionOverhaul
                     // This tick does not fall back to direct pursuit.
                     return true;
                 }
-                if (state != DTIOAirspaceRouteState.Success || proof == null)
+                if (state != DTIOAirspaceRouteState.Approved || proof == null)
                 {
                     Plans.Remove(drone.entityId);
                     DTIODronePursuitExecutor.ReleaseFollow(drone, "follow-plan-" + state);

@@ -39,7 +39,8 @@ namespace DroneTurretInteractionOverhaul
         StaleRevision,
         NoStart,
         NoGoal,
-        NoRoute
+        NoRoute,
+        NotCommitted
     }
 
     internal enum DTIOAirspaceRouteTaskKind : byte

@@ -5,6 +5,7 @@ namespace DroneTurretInteractionOverhaul
         Combat = 0,
         FixedContainerLoot = 1,
         SleeperRaid = 2,
-        FollowOwner = 3
+        FollowOwner = 3,
+        RoadRaid = 4
     }
 }

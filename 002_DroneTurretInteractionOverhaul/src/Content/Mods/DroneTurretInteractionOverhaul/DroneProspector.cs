@@ -194,7 +194,7 @@ namespace DroneTurretInteractionOverhaul
                         NetPackageManager
                             .GetPackage<NetPackageDTIODroneAutoLoot>()
                             .SetupState(
-                                DTIODroneAutoLootMessageType.ProspectorCoinPackage,
+                                DTIODroneAutoLootMessageType.ProspectorCoins,
                                 player.entityId,
                                 -1,
                                 false,

@@ -835,7 +835,7 @@ namespace DroneTurretInteractionOverhaul
                     TargetEntityId >= 0 &&
                     OwnerEntityId >= 0 &&
                     ExpectedAuthorityRevision >= 0L &&
-                    CommandType != DTIOOperationPanelCommandType.Unknown &&
+                    CommandType != DTIOOperationPanelCommandType.None &&
                     Payload != null &&
                     Payload.CommandType == CommandType &&
                     Payload.IsValid;

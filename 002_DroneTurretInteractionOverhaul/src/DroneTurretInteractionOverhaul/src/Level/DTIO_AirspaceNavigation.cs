@@ -56,5 +56,7 @@ namespace DroneTurretInteractionOverhaul
         UnityObstacle = 1 << 6,
         Unknown = 1 << 7,
         PlayerPortalTransit = 1 << 8,
+        Portal = 1 << 9,
+        TruncatedBySafetyBudget = 1 << 10,
     }
 }

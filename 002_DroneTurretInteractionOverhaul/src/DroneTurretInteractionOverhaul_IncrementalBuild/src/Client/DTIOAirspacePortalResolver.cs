@@ -5,6 +5,7 @@ namespace DroneTurretInteractionOverhaul
 {
     internal sealed class DTIOAirspacePortalResolver : IDTIOPortalCapabilityResolver
     {
+        private const float OwnerAccessRadius = 20f;
         private static readonly List<Bounds> BoundsBuffer = new List<Bounds>(8);
 
         public bool TryDescribePortal(World world, Vector3i traversalCell, BlockValue blockValue, out DTIOAirspacePortalBuildDescriptor descriptor)
@@ -44,6 +45,61 @@ namespace DroneTurretInteractionOverhaul
             bool open = DTIODoorTraversalAuthority.IsDoorOpen(world, doorCell, doorBlock);
             descriptor = new DTIOAirspacePortalBuildDescriptor(true, doorCell, traversalCell, firstSide, secondSide, bounds.center, doorBlock.Block.GetBlockName(), doorBlock.Block is BlockPoweredDoor, stable, open);
             return true;
+        }
+
+        public DTIOAirspacePortalState ResolveOwnerAccess(World world, EntityPlayer owner, DTIOAirspacePortalDescriptor descriptor, out string diagnostics)
+        {
+            if (world == null || owner == null || descriptor == null)
+            {
+                diagnostics = "unresolved world=" + (world != null) + " owner=" + (owner != null) + " portal=" + (descriptor != null);
+                return DTIOAirspacePortalState.UnknownHardBoundary;
+            }
+
+            string portal = "portal=" + descriptor.PortalId + " door=" + descriptor.DoorPosition;
+            BlockValue current = world.GetBlock(descriptor.DoorPosition);
+            if (current.isair)
+            {
+                diagnostics = portal + " door-removed";
+                return DTIOAirspacePortalState.Open;
+            }
+
+            Vector3i doorPosition;
+            BlockValue doorValue;
+            if (!DTIODoorTraversalAuthority.TryResolveDoorBlock(world, descriptor.DoorPosition, current, out doorPosition, out doorValue) || doorValue.Block == null)
+            {
+                diagnostics = portal + " door-unresolved block=" + (current.Block != null ? current.Block.GetBlockName() : "null");
+                return DTIOAirspacePortalState.UnknownHardBoundary;
+            }
+
+            string blockName = doorValue.Block.GetBlockName();
+            if (!string.Equals(blockName, descriptor.BlockName, System.StringComparison.Ordinal))
+            {
+                diagnostics = portal + " door-identity-changed snapshot=" + descriptor.BlockName + " current=" + blockName;
+                return DTIOAirspacePortalState.UnknownHardBoundary;
+            }
+
+            if (DTIODoorTraversalAuthority.IsDoorOpen(world, doorPosition, doorValue))
+            {
+                diagnostics = portal + " open block=" + blockName;
+                return DTIOAirspacePortalState.Open;
+            }
+
+            // A closed door is passable only when the owner could open it himself.
+            DTIOPlayerNavigationTraversalProvider provider = new DTIOPlayerNavigationTraversalProvider(
+                world,
+                owner.position - Origin.position,
+                Origin.position,
+                OwnerAccessRadius,
+                DTIOPlayerNavigationCore.ResolveOwnerUserId(owner, world),
+                null);
+            if (provider.IsAuthorizedDoorBlock(doorPosition, doorValue))
+            {
+                diagnostics = portal + " closed-owner-authorized block=" + blockName;
+                return DTIOAirspacePortalState.ConditionalOpen;
+            }
+
+            diagnostics = portal + " closed-owner-unauthorized block=" + blockName + " powered=" + descriptor.IsPoweredDoor;
+            return DTIOAirspacePortalState.Blocked;
         }
     }
 }

@@ -82,7 +82,7 @@ namespace DroneTurretInteractionOverhaul
         {
             if (world == null)
             {
-                return new DTIOAirspaceCellSample(position, DTIOAirspaceCellState.Unknown, DTIOAirspaceCellFlags.TruncatedBySafetyBudget, DTIOAirspaceBoundaryKind.Unknown, new DTIOAirspacePortalBuildDescriptor(), "world-null");
+                return new DTIOAirspaceCellSample(position, DTIOAirspaceCellState.Unmapped, DTIOAirspaceCellFlags.TruncatedBySafetyBudget, DTIOAirspaceBoundaryKind.Unknown, new DTIOAirspacePortalBuildDescriptor(), "world-null");
             }
 
             BlockValue blockValue = world.GetBlock(position);

@@ -112,7 +112,7 @@ namespace DroneTurretInteractionOverhaul {
                 }
                 OwnerRadarDirectionTier tier = (OwnerRadarDirectionTier)cursor.NextTier;
                 if (tier == OwnerRadarDirectionTier.Primary && expandedDroneNodes >= OwnerRadarMaximumNodes) {
-                    cursor.NextTier = (byte)OwnerRadarDirectionTier.Complete;
+                    cursor.NextTier = (byte)OwnerRadarDirectionTier.Completed;
                     activeArena.SaveExpansionCursor(currentBestId, cursor);
                     CompleteOwnerRadarExpansionBranch(activeArena, activeOpen, currentBestId, ref metrics);
                     continue;
@@ -140,7 +140,7 @@ namespace DroneTurretInteractionOverhaul {
 
                 Vector3 towardGoal = activeGoal - currentBest.Point;
                 if (towardGoal.sqrMagnitude <= 0.001f) {
-                    cursor.NextTier = (byte)OwnerRadarDirectionTier.Complete;
+                    cursor.NextTier = (byte)OwnerRadarDirectionTier.Completed;
                     activeArena.SaveExpansionCursor(currentBestId, cursor);
                     CompleteOwnerRadarExpansionBranch(activeArena, activeOpen, currentBestId, ref metrics);
                     continue;
@@ -149,7 +149,7 @@ namespace DroneTurretInteractionOverhaul {
                 Vector3 goalDirection = towardGoal.normalized;
                 bool accepted = false;
 
-                while (cursor.NextTier < (byte)OwnerRadarDirectionTier.Complete && expansionSteps < stepBudget) {
+                while (cursor.NextTier < (byte)OwnerRadarDirectionTier.Completed && expansionSteps < stepBudget) {
                     tier = (OwnerRadarDirectionTier)cursor.NextTier;
                     expansionSteps++;
                     metrics.OwnerExpansionSteps++;
@@ -231,14 +231,14 @@ namespace DroneTurretInteractionOverhaul {
                         accepted = true;
                         break;
                     }
-                    if (cursor.NextTier < (byte)OwnerRadarDirectionTier.Complete) {
+                    if (cursor.NextTier < (byte)OwnerRadarDirectionTier.Completed) {
                         metrics.OwnerDirectionTierCascades++;
                     }
                 }
                 if (metrics.OwnerVoxelBudgetExhausted) {
                     break;
                 }
-                if (!accepted && cursor.NextTier >= (byte)OwnerRadarDirectionTier.Complete) {
+                if (!accepted && cursor.NextTier >= (byte)OwnerRadarDirectionTier.Completed) {
                     CompleteOwnerRadarExpansionBranch(activeArena, activeOpen, currentBestId, ref metrics);
                 }
             }
@@ -271,7 +271,7 @@ namespace DroneTurretInteractionOverhaul {
                 if (parentId < 0 || !shouldRelease) {
                     return;
                 }
-                if (arena.IsActive(parentId) && arena.GetExpansionTier(parentId) < (byte)OwnerRadarDirectionTier.Complete) {
+                if (arena.IsActive(parentId) && arena.GetExpansionTier(parentId) < (byte)OwnerRadarDirectionTier.Completed) {
                     if (frontier.Enqueue(parentId)) {
                         metrics.OwnerDirectionTierReactivations++;
                     }

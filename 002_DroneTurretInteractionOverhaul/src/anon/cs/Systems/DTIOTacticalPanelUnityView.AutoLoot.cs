@@ -105,9 +105,9 @@ namespace DroneTurretInteractionOverhaul
                 protocolToggleTarget = model.AggregateState == DTIOOperationPanelAggregateState.On ? 1f : model.AggregateState == DTIOOperationPanelAggregateState.Mixed ? 0.5f : 0f;
                 protocolToggleColorTarget = model.AggregateState == DTIOOperationPanelAggregateState.On ? DTIOTacticalPanelTheme.Cyan : model.AggregateState == DTIOOperationPanelAggregateState.Mixed ? DTIOTacticalPanelTheme.Magenta : DTIOTacticalPanelTheme.Dim;
                 protocolState.color = aggressiveLocked ? DTIOTacticalPanelTheme.Red : model.AggregateState == DTIOOperationPanelAggregateState.On ? DTIOTacticalPanelTheme.Green : model.AggregateState == DTIOOperationPanelAggregateState.Mixed ? DTIOTacticalPanelTheme.Magenta : DTIOTacticalPanelTheme.Muted;
-                protocolToggleButton.interactable = !aggressiveLocked && model.AggregateState != DTIOOperationPanelAggregateState.Disabled && model.CommandState != DTIOOperationPanelCommandState.Pending;
+                protocolToggleButton.interactable = !aggressiveLocked && model.AggregateState != DTIOOperationPanelAggregateState.Unavailable && model.CommandState != DTIOOperationPanelCommandState.Pending;
                 strategyToggleTarget = Mathf.Clamp((int)model.LootMode, 0, 2) * 0.5f;
-                bool strategyAvailable = !aggressiveLocked && model.AggregateState != DTIOOperationPanelAggregateState.Disabled && model.CommandState != DTIOOperationPanelCommandState.Pending;
+                bool strategyAvailable = !aggressiveLocked && model.AggregateState != DTIOOperationPanelAggregateState.Unavailable && model.CommandState != DTIOOperationPanelCommandState.Pending;
                 for (int i = 0; i < strategyModeButtons.Length; i++)
                 {
                     strategyModeButtons[i].interactable = strategyAvailable;

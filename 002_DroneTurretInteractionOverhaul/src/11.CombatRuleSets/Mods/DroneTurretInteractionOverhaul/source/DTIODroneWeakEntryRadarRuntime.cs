@@ -486,7 +486,7 @@ namespace DroneTurretInteractionOverhaul
                 && plan.TargetEntityId == targetEntityId
                 && Time.time < plan.ExpiresAt)
             {
-                if (plan.Phase == WeakEntryPhase.Preflight
+                if (plan.Phase == WeakEntryPhase.ToAnchor
                     || plan.Phase == WeakEntryPhase.ToExterior
                     || plan.Phase == WeakEntryPhase.Door
                     || plan.Phase == WeakEntryPhase.Passage

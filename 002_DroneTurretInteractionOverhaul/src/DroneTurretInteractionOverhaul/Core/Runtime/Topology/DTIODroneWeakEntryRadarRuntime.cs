@@ -117,7 +117,8 @@ namespace DroneTurretInteractionOverhaul
                     owner.position - Origin.position,
                     Origin.position,
                     20f,
-                    DTIOPlayerNavigationCore.ResolveOwnerUserId(owner, world));
+                    DTIOPlayerNavigationCore.ResolveOwnerUserId(owner, world),
+                    null);
 
             WeakEntryCandidate best = default(WeakEntryCandidate);
             WeakEntryPlan linkedPlan;
@@ -438,7 +439,7 @@ namespace DroneTurretInteractionOverhaul
 
             if (!connectionRecoveryApplied &&
                 metrics.OwnerLinkAttempted &&
-                best.Kind == WeakEntryKind.Weak)
+                best.Kind == WeakEntryCandidateKind.BreakableObstacle)
             {
                 metrics.TerminationReason += "-owner-link-required";
                 return false;

@@ -168,11 +168,11 @@ namespace DroneTurretInteractionOverhaul
                     authority.GeneratedAtServerTicks);
                 return new DTIOTacticalDroneSnapshot(entry.EntityId, ownerEntityId, entry.DisplayName,
                     false, false, true, false, recovery.Health, recovery.MaxHealth, 0f, 0, 0f, 0, 0,
-                    0, 0, null, null, "dtioTacticalDroneDamagedStatus", DTIODroneCombatPolicy.Idle, DTIODronePanelCapability.Rename | DTIODronePanelCapability.EmergencyRecovery, recoveryAuthority, entry.AvatarId, entry.AvatarColorRgb, entry.NameColorRgb, entry.IdentityRevision);
+                    0, 0, null, null, "dtioTacticalDroneDamagedStatus", DTIODroneCombatPolicy.Unspecified, DTIODronePanelCapability.Rename | DTIODronePanelCapability.EmergencyRecovery, recoveryAuthority, entry.AvatarId, entry.AvatarColorRgb, entry.NameColorRgb, entry.IdentityRevision);
             }
             return new DTIOTacticalDroneSnapshot(entry.EntityId, ownerEntityId, entry.DisplayName,
                 false, false, false, false, 0, 0, 0f, 0, 0f, 0, 0, 0, 0,
-                null, null, "dtioTacticalStatusRemote", DTIODroneCombatPolicy.Idle, DTIODronePanelCapability.Rename, authority, entry.AvatarId, entry.AvatarColorRgb, entry.NameColorRgb, entry.IdentityRevision);
+                null, null, "dtioTacticalStatusRemote", DTIODroneCombatPolicy.Unspecified, DTIODronePanelCapability.Rename, authority, entry.AvatarId, entry.AvatarColorRgb, entry.NameColorRgb, entry.IdentityRevision);
         }
         private static float EstimateDrawPerSecond(EntityDrone drone)
         {
