@@ -38,6 +38,8 @@ public class DtioStartTests
         Log.LogCallbacks += onLog;
         try
         {
+            EntityDrone drone = DtioWorld.DeployDrone(DtioWorld.Player.position + new UnityEngine.Vector3(3f, 1f, 0f));
+            Assert.NotNull(drone);
             TestGame.Tick(40);
         }
         finally
