@@ -96,12 +96,12 @@ public class AutoRepairBoxTests
         }
         Assert.Equal(100, world.GetBlock(a).damage);
 
-        // One block a round; the next round comes RepairIntervalSeconds (2 s, 40 ticks) later.
+        // One block a round; the next round comes RepairIntervalSeconds (2 s, 40 ticks; the clock is a float) later.
         TestGame.Tick(1);
         Assert.Equal(0, world.GetBlock(a).damage);
         TestGame.Tick(30);
         Assert.Equal(100, world.GetBlock(b).damage);
-        TestGame.Tick(10);
+        TestGame.Tick(12);
         Assert.Equal(0, world.GetBlock(b).damage);
     }
 

@@ -154,7 +154,7 @@ public partial class EAIDroneItemTask : EAIBase
         attackEnterTimer = attackEnterTime;
     }
 
-    // The item key is the installed weapon mod that this task uses.
+    // The item key is the installed weapon mod that this task uses; the task that derives from this one picks the target.
     public override bool CanExecute()
     {
         if (drone == null || drone.IsDead() || !drone.CanAttack || drone.OriginalItemValue == null)
@@ -166,7 +166,7 @@ public partial class EAIDroneItemTask : EAIBase
             if (mod != null && mod.ItemClass != null && mod.ItemClass.HasAnyTags(WeaponModTags))
             {
                 ItemKey = mod.ItemClass.GetItemName();
-                return drone.GetAttackTarget() != null;
+                return true;
             }
         }
         return false;
@@ -182,7 +182,6 @@ public partial class EAIDroneItemTask : EAIBase
         }
         if (attackEnterTimer > 0f)
         {
-            attackEnterTimer -= Time.deltaTime;
             return true;
         }
         if (!weaponDischarged)
@@ -210,6 +209,15 @@ public partial class EAIDroneItemTask : EAIBase
     public override void Start()
     {
         OnAttackEnter();
+    }
+
+    // While the task runs, the enter time counts down: the weapon fires once it has run out.
+    public override void Update()
+    {
+        if (attackEnterTimer > 0f)
+        {
+            attackEnterTimer -= Time.deltaTime;
+        }
     }
 
     public virtual void OnAttackEnter()

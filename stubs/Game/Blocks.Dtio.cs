@@ -18,8 +18,20 @@ public partial class BlockShape
 
 public partial class Block
 {
-    // The material named by the Material property.
-    public MaterialBlock blockMaterial => MaterialBlock.materials.TryGetValue(Properties.GetString("Material"), out MaterialBlock m) ? m : null;
+    // The material named by the Material property; every block has one (materials not read from a file keep the defaults).
+    public MaterialBlock blockMaterial
+    {
+        get
+        {
+            string id = Properties.GetString("Material");
+            if (!MaterialBlock.materials.TryGetValue(id, out MaterialBlock m))
+            {
+                m = new MaterialBlock();
+                MaterialBlock.materials[id] = m;
+            }
+            return m;
+        }
+    }
 
     public bool IsCollideMovement => Collides("movement");
 

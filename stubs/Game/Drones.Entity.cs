@@ -19,17 +19,19 @@ public enum UpdateFlags
 
 public partial class EntityDrone
 {
+    // The mods name the follow state both Follow and Following (value 2), and the follow order, the one
+    // with no stay or wander order, both Follow and None (value 0).
     public enum State
     {
-        Idle, Sentry, Follow, Heal, Attack, Shutdown, None, FollowOwner, Following, Stay, AttackTarget, Attacking,
+        Idle, Sentry, Follow, Heal, Attack, Shutdown, None, FollowOwner, Stay, AttackTarget, Attacking,
         AttackExit, Combat, Healing, MedicalAftercare, Repair, Repairing, RepairDocked, RecallDocking, Loot, Item,
         Interact, Task, Teleport, Disabled, Dismantling, MovingToPosition, DirectPath, NoClip, Stuck, Random, Seek,
-        Return, Sleeper, ParentedToPlayer
+        Return, Sleeper, ParentedToPlayer, Following = Follow
     }
 
     public enum Orders
     {
-        Follow, Stay, Wander, None
+        Follow, Stay, Wander, None = Follow
     }
 
     public enum AttackMode
@@ -151,6 +153,9 @@ public partial class EntityDrone
                 break;
             case Orders.Follow:
                 SetState(State.Follow, false);
+                break;
+            case Orders.Wander:
+                // Wandering about its owner, the drone keeps the state it is in.
                 break;
             default:
                 SetState(State.Idle, false);
@@ -526,6 +531,7 @@ public partial class EntityDrone
         base.OnAddedToWorld();
         DroneManager.Instance.AddTrackedDrone(this);
         LoadMods();
+        EnsureInteractionCollider();
         if (!aiTasksAdded)
         {
             aiTasksAdded = true;
@@ -537,6 +543,7 @@ public partial class EntityDrone
     {
         base.OnEntityUnload();
         DroneManager.Instance.RemoveTrackedDrone(this);
+        interactionCollider?.gameObject.SetActive(false);
         if (NavObject != null)
         {
             NavObjectManager.Instance.UnRegisterNavObject(NavObject);

@@ -26,6 +26,13 @@ public partial class DroneManager
         dronesActive.Remove(_drone);
     }
 
+    // A drone whose chunk unloads is kept as its creation data until it is loaded again.
+    internal void AddUnloadedDrone(EntityDrone _drone)
+    {
+        dronesUnloaded.RemoveAll(d => d.id == _drone.entityId);
+        dronesUnloaded.Add(new EntityCreationData(_drone) { orderState = (int)_drone.OrderState, entityData = SaveDrone(_drone) });
+    }
+
     public EntityDrone GetActiveDronesWithId(int _entityId)
     {
         return dronesActive.Find(d => d.entityId == _entityId);
@@ -49,6 +56,13 @@ public partial class DroneManager
         if (_data.stats != null && _data.stats.Health != null)
         {
             drone.Health = (int)_data.stats.Health.Value;
+        }
+        if (_data.entityData != null)
+        {
+            using (var reader = new BinaryReader(new MemoryStream(_data.entityData)))
+            {
+                drone.Read(reader);
+            }
         }
         _world.SpawnEntityInWorld(drone);
         return drone;

@@ -19,8 +19,14 @@ public partial class NavObjectManager
 
     internal readonly List<NavObject> NavObjectList = new List<NavObject>();
 
+    // An entity keeps one marker of a class: registering it again gives back the one it has.
     public NavObject RegisterNavObject(string _className, Entity _entity, string _overrideSprite = "", bool _hiddenOnCompass = false)
     {
+        NavObject existing = NavObjectList.Find(n => n.NavObjectClassName == _className && n.TrackedEntity == _entity);
+        if (existing != null)
+        {
+            return existing;
+        }
         var navObject = new NavObject(_className, _entity);
         NavObjectList.Add(navObject);
         return navObject;

@@ -122,7 +122,8 @@ public enum PassiveEffects
     MaxRange,
     ReloadSpeedMultiplier,
     RepairItemTime,
-    RoundRayCount
+    RoundRayCount,
+    ModSlots
 }
 
 public enum PassiveEffect_ValueModifierTypes
@@ -284,6 +285,7 @@ public enum MinEventTypes
 {
     onSelfBuffUpdate,
     onSelfDamagedOther,
+    onSelfSecondaryActionEnd,
     onSelfPerkChanged
 }
 

@@ -37,11 +37,12 @@ public partial class EntityAlive
         inventory = new Inventory(this, 10);
     }
 
-    // Each tick the entity's timed buffs run down.
+    // Each tick the entity's timed buffs run down and its held item updates.
     public override void OnUpdateEntity()
     {
         base.OnUpdateEntity();
         Buffs.Update(Time.deltaTime);
+        UpdateHoldingItem();
     }
 
     public int Health

@@ -30,12 +30,9 @@ public partial class EntityBuffs
         {
             return BuffStatus.Added;
         }
-        if (!buffClasses.TryGetValue(_name, out BuffClass bc))
-        {
-            bc = new BuffClass(_name);
-            buffClasses[_name] = bc;
-        }
-        ActiveBuffs.Add(new BuffValue(bc, _instigatorId, _buffDuration));
+        // Without a given duration, the buff lasts as long as its class says.
+        BuffClass bc = GetBuffClass(_name);
+        ActiveBuffs.Add(new BuffValue(bc, _instigatorId, _buffDuration < 0f && bc.DurationMax > 0f ? bc.DurationMax : _buffDuration));
         return BuffStatus.Added;
     }
 
@@ -105,6 +102,7 @@ public enum EnumDamageTypes
     None,
     Piercing,
     Electrical,
+    Heat,
 }
 
 public enum EnumDamageSource

@@ -7,6 +7,15 @@ public partial class Entity
 
     // The body's height; a standing body until the entity sets its own.
     public float height = 1.8f;
+
+    // The model follows the entity: its transform sits at the position, relative to the world's origin.
+    internal void SyncTransformToPosition()
+    {
+        if (gameObject != null)
+        {
+            transform.position = position - Origin.position;
+        }
+    }
 }
 
 public partial class EntityAlive

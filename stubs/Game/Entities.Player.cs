@@ -205,13 +205,17 @@ public partial class Progression
         }
     }
 
-    // Every skill and perk starts at level 0 for a player.
+    // Every skill and perk starts at level 0 for a player, with its class once progression.xml is read.
     public ProgressionValue GetProgressionValue(string _name)
     {
         if (!values.TryGetValue(_name, out ProgressionValue pv))
         {
             pv = new ProgressionValue { Name = _name, Level = 0 };
             values[_name] = pv;
+        }
+        if (pv.ProgressionClass == null && ProgressionClasses.TryGetValue(_name, out ProgressionClass pc))
+        {
+            pv.ProgressionClass = pc;
         }
         return pv;
     }

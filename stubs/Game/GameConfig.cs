@@ -30,10 +30,7 @@ public static partial class GameConfig
         string items = Path.Combine(_folder, "items.xml");
         if (File.Exists(items))
         {
-            foreach (XElement e in XDocument.Load(items).Descendants("item"))
-            {
-                ItemClass.Register(e.Attribute("name").Value, ReadProperties(e));
-            }
+            LoadItems(XDocument.Load(items).Root);
         }
         string blocks = Path.Combine(_folder, "blocks.xml");
         if (File.Exists(blocks))

@@ -32,10 +32,14 @@ public partial class GameManager : MonoBehaviour
         Log.Out("[Tooltip] " + _text);
     }
 
+    // The game time kept in double, so that N ticks are N * deltaTime however long the game runs.
+    private static double elapsedTime;
+
     // One tick: time moves on, every entity and tile entity ticks, then GameUpdate fires.
     public void Update()
     {
-        Time.time += Time.deltaTime;
+        elapsedTime += Time.deltaTime;
+        Time.time = (float)elapsedTime;
         World.TickEntities();
         World.TickTileEntities();
         MonoBehaviour.RunFrame();

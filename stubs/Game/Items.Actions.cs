@@ -280,7 +280,7 @@ public partial class ItemActionRepair : ItemActionAttack
     // A press repairs the block the holder aims at by the repair amount.
     public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
     {
-        if (_bReleased || !(_actionData is ItemActionAttackData data) || data.hitInfo == null || !data.hitInfo.bHitValid)
+        if (_bReleased || !(_actionData is ItemActionAttackData data) || (data.hitInfo = GetExecuteActionTarget(data)) == null || !data.hitInfo.bHitValid)
         {
             return;
         }
@@ -331,7 +331,8 @@ public partial class ItemActionSpawnTurret : ItemAction
         return new ItemActionDataSpawnTurret(_invData, _indexInEntityOfAction);
     }
 
-    // Pressing starts placing at the cell in front of the holder (valid when the cell is air); releasing ends the placement.
+    // Pressing starts placing at the cell in front of the holder (valid when the cell is air); releasing ends the placement
+    // and places the item there: a drone only while the local player may deploy another.
     public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
     {
         if (!(_actionData is ItemActionDataSpawnTurret data) || data.invData?.holdingEntity == null)
@@ -340,7 +341,9 @@ public partial class ItemActionSpawnTurret : ItemAction
         }
         if (_bReleased)
         {
+            bool place = data.Placing && data.ValidPosition;
             data.Placing = false;
+            SpawnPlaced(data, place);
             return;
         }
         EntityAlive holder = data.invData.holdingEntity;

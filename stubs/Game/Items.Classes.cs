@@ -211,7 +211,7 @@ public partial class ItemValue
     public float MaxDurabilityModifier = 1f;
     public byte SelectedAmmoTypeIndex;
 
-    // A new value of the item; a quality item gets a random seed.
+    // A new value of the item; a quality item gets a random seed; its empty mod slots are as many as its ModSlots effect gives.
     public ItemValue(int _type, bool _bCreateDefaultParts)
     {
         type = _type;
@@ -219,6 +219,19 @@ public partial class ItemValue
         {
             Quality = 1;
             Seed = (ushort)new System.Random().Next(1, ushort.MaxValue);
+        }
+        CreateModSlots();
+    }
+
+    private void CreateModSlots()
+    {
+        if (ItemClass != null && ItemClass.Effects != null)
+        {
+            Modifications = new ItemValue[Math.Max(0, (int)EffectManager.GetValue(PassiveEffects.ModSlots, this))];
+            for (int i = 0; i < Modifications.Length; i++)
+            {
+                Modifications[i] = None.Clone();
+            }
         }
     }
 

@@ -60,6 +60,7 @@ public partial class ItemValue
     public ItemValue(int _type)
     {
         type = _type;
+        CreateModSlots();
     }
 
     public ItemClass ItemClass => type > 0 && type < ItemClass.list.Count ? ItemClass.list[type] : null;

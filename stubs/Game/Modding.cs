@@ -68,6 +68,9 @@ public static partial class ModManager
                 }
             }
         }
+        GameConfig.LoadItemEffects();
+        GameConfig.LoadBuffs();
+        GameConfig.LoadProgression();
         var data = new ModEvents.SGameStartDoneData();
         ModEvents.GameStartDone.Invoke(ref data);
     }

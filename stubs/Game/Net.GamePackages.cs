@@ -158,6 +158,8 @@ public partial class NetPackageTurretSpawn : NetPackage
         {
             EntityDrone spawned = go.AddComponent<EntityDrone>();
             spawned.OriginalItemValue = itemValue.Clone();
+            // The drone belongs to the placing player's platform identity (the host's own for the local player).
+            spawned.OwnerID = _world.GetEntity(entityThatPlaced) is EntityPlayerLocal ? Platform.PlatformManager.InternalLocalUserIdentifier : GameManager.Instance.GetPersistentPlayerList().GetPlayerDataFromEntityID(entityThatPlaced)?.PrimaryId;
             entity = spawned;
         }
         else
@@ -172,6 +174,8 @@ public partial class NetPackageTurretSpawn : NetPackage
         entity.rotation = rot;
         entity.belongsPlayerId = entityThatPlaced;
         _world.SpawnEntityInWorld(entity);
+        // The player who placed it owns it.
+        (_world.GetEntity(entityThatPlaced) as EntityPlayer)?.AddOwnedEntity(entity);
     }
 
     public override int GetLength()

@@ -93,7 +93,9 @@ public partial class TEFeatureStorage : TEFeatureAbs
 
     public TEFeatureStorage(TileEntityComposite _parent, DynamicProperties _props) : base(_parent)
     {
-        int slots = int.TryParse(_props?.GetString("Slots"), out int n) ? n : 24;
+        // As many slots as the Slots property says, else as the grid of its loot list, else 24.
+        LootContainer lootList = LootContainer.GetLootContainer(_props?.GetString("LootList"), false);
+        int slots = int.TryParse(_props?.GetString("Slots"), out int n) ? n : lootList != null ? lootList.size.x * lootList.size.y : 24;
         items = ItemStack.CreateArray(slots);
     }
 

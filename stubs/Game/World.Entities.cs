@@ -80,6 +80,12 @@ public partial class World
         {
             Players.Add(player);
         }
+        // Every entity in the world has its game object, as the entity factory makes it.
+        if (_entity.gameObject == null)
+        {
+            new GameObject(_entity.GetType().Name).Attach(_entity);
+        }
+        _entity.SyncTransformToPosition();
         _entity.OnAddedToWorld();
         EntityLoadedDelegates?.Invoke(_entity);
     }
@@ -118,6 +124,10 @@ public partial class World
             Players.Remove(player);
         }
         entity.OnEntityUnload();
+        if (_reason == EnumRemoveEntityReason.Unloaded && entity is EntityDrone drone)
+        {
+            DroneManager.Instance.AddUnloadedDrone(drone);
+        }
         EntityUnloadedDelegates?.Invoke(entity, _reason);
         return entity;
     }
@@ -130,6 +140,7 @@ public partial class World
             if (!entity.IsMarkedForUnload())
             {
                 entity.OnUpdateEntity();
+                entity.SyncTransformToPosition();
             }
         }
     }

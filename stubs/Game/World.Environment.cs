@@ -79,9 +79,10 @@ public static partial class GameUtils
     }
 }
 
+// The game's numbers: a mod that casts a number (EnemySpawnMode is 24) reads the same setting.
 public enum EnumGameStats
 {
-    EnemySpawnMode,
+    EnemySpawnMode = 24,
     AISpawnWave,
     BloodMoonDay,
     LandClaimSize,

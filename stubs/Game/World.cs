@@ -84,10 +84,13 @@ public partial class World : WorldBase
     private readonly Dictionary<(int, int), Chunk> chunks = new Dictionary<(int, int), Chunk>();
     private EntityPlayerLocal primaryPlayer;
 
+    // The local player joins: the game keeps persistent data (land claims, friends) for every player, the local one under the local user id.
     public void AddLocalPlayer(EntityPlayerLocal _player)
     {
         primaryPlayer = _player;
         SpawnEntityInWorld(_player);
+        PlatformUserIdentifierAbs userId = Platform.PlatformManager.InternalLocalUserIdentifier;
+        GameManager.Instance.GetPersistentPlayerList().Players[userId] = new PersistentPlayerData { PrimaryId = userId, EntityId = _player.entityId };
     }
 
     public EntityPlayerLocal GetPrimaryPlayer()

@@ -299,6 +299,7 @@ public partial class XUiC_BagStorageWindowGroup : XUiController
         group.onClose = _onClose;
         group.isValid = _isValid;
         group.containerWindow.onBagModified = _onBagModified;
+        group.containerWindow.EnsureSlotControllers(_bag.SlotCount);
         group.containerWindow.SetBag(_bag);
         if (_xui.playerUI != null)
         {

@@ -25,7 +25,7 @@ public partial class XUi
                 return group.Controller;
             }
         }
-        return null;
+        return CreateWindowGroupFromXml(_name);
     }
 
     public T GetChildByType<T>() where T : XUiController

@@ -209,9 +209,10 @@ namespace UnityEngine
             return gameObject.GetComponentInChildren<T>(false);
         }
 
+        // A component that was made without a game object (an entity the world created directly) has nothing under it.
         public T[] GetComponentsInChildren<T>(bool _includeInactive) where T : class
         {
-            return gameObject.GetComponentsInChildren<T>(_includeInactive);
+            return gameObject != null ? gameObject.GetComponentsInChildren<T>(_includeInactive) : new T[0];
         }
     }
 

@@ -71,6 +71,7 @@ namespace UnityEngine
         {
             name = _name;
             transform = new Transform { gameObject = this, name = _name };
+            created.Add(new WeakReference<GameObject>(this));
         }
 
         public bool activeSelf => active;

@@ -98,6 +98,11 @@ namespace UnityEngine
                 }
                 Bounds box = collider.bounds;
                 box.Expand(_radius * 2f);
+                // A ray (no radius) does not see a collider that it starts inside, as in Unity.
+                if (_radius <= 0f && box.Contains(_origin))
+                {
+                    continue;
+                }
                 if (!box.IntersectRay(ray, out float distance) || distance > _maxDistance)
                 {
                     continue;

@@ -402,6 +402,11 @@ namespace DroneTurretInteractionOverhaul
                         reason = "weak-entry-arrived:" + weakEntry.Reason;
                         return DTIONavigationExecutionState.Arrived;
                     }
+                    // Progress is measured toward the current waypoint: a new one starts the count again.
+                    if (!session.HasDirectGoal || (session.CurrentGoal - weakEntry.Destination).sqrMagnitude > 0.0025f)
+                    {
+                        session.ResetProgress();
+                    }
                     session.CurrentGoal = weakEntry.Destination;
                     session.HasDirectGoal = true;
                     TrackProgress(session, Vector3.Distance(drone.position, weakEntry.Destination));
@@ -1394,6 +1399,8 @@ namespace DroneTurretInteractionOverhaul
 
         private static void OnGameUpdate(ref ModEvents.SGameUpdateData data)
         {
+            // The direct follower's ghost sessions step at their own 30 Hz cadence from the same tick.
+            DTIODroneDirectFollowRuntime.StepContinuousSessions(GameManager.Instance != null ? GameManager.Instance.World : null);
             if (Time.time < nextPruneAt || (Sessions.Count == 0 && EntryCorrections.Count == 0))
             {
                 return;

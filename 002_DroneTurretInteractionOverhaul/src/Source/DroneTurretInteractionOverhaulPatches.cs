@@ -57,6 +57,7 @@ namespace DroneTurretInteractionOverhaul
             if (DTIOTurretRuntime.IsJunkTurret(__instance) && _addCallback != null)
             {
                 _addCallback(new EntityActivationCommand("dtio_turret_ammo_storage", "backpack", null, null));
+                _addCallback(new EntityActivationCommand(DTIOOperationPanelSessionController.ManageCommand, "wrench", null, null));
             }
         }
     }
@@ -75,7 +76,7 @@ namespace DroneTurretInteractionOverhaul
             var commands = turret.GetActivationCommands();
             for (var index = 0; index < commands.Length; index++)
             {
-                if (string.Equals(commands[index].commandId, "dtio_turret_ammo_storage", StringComparison.Ordinal))
+                if (string.Equals(commands[index].commandId, "dtio_turret_ammo_storage", StringComparison.Ordinal) || string.Equals(commands[index].commandId, DTIOOperationPanelSessionController.ManageCommand, StringComparison.Ordinal))
                 {
                     var command = commands[index];
                     command.enabled = turret.belongsPlayerId == _playerFocusing.entityId || turret.Owner != null && turret.Owner.entityId == _playerFocusing.entityId;
@@ -96,6 +97,12 @@ namespace DroneTurretInteractionOverhaul
     {
         static bool Prefix(EntityTurret __instance, EntityActivationCommand _command, EntityPlayerLocal _playerFocusing)
         {
+            if (string.Equals(_command.commandId, DTIOOperationPanelSessionController.ManageCommand, StringComparison.Ordinal))
+            {
+                DTIOOperationPanelSessionController.OpenDeployedTurret(__instance, _playerFocusing);
+                return false;
+            }
+
             if (!string.Equals(_command.commandId, "dtio_turret_ammo_storage", StringComparison.Ordinal))
             {
                 return true;
