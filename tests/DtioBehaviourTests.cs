@@ -10,8 +10,10 @@ using Xunit;
 public class DtioBehaviourTests : IDisposable
 {
     private const string AiPerk = "perkDTIOArtificialIntelligence";
+    private const string RunningSignal = "buffDTIODroneRunningActivitySignal";
     private Vector3 Spot = new Vector3(50000f, 60f, 50000f);
     private readonly List<EntityDrone> drones = new List<EntityDrone>();
+    private readonly List<Vector3i> placed = new List<Vector3i>();
     private readonly Vector3 playerPosBefore;
     private readonly int aiLevelBefore;
 
@@ -239,8 +241,6 @@ public class DtioBehaviourTests : IDisposable
         }
     }
 
-    private const string RunningSignal = "buffDTIODroneRunningActivitySignal";
-
     // Moves the player one metre east each tick.
     private static void Walk(int _metres)
     {
@@ -306,8 +306,6 @@ public class DtioBehaviourTests : IDisposable
             Assert.False(player.Buffs.HasBuff(RunningSignal));
         });
     }
-
-    private readonly List<Vector3i> placed = new List<Vector3i>();
 
     // Places a block as the local player does; a composite tile entity is the player's own.
     private TileEntity Place(string _block, Vector3 _offset)

@@ -36,7 +36,8 @@ public class DtioCombatTests
             Player.position = Origin;
         }
 
-        // A drone placed by the player with the weapon mod installed, a power core and rounds loaded into its virtual store.
+        // A drone placed by the player with the weapon mod installed; then, as the tactical panel's buttons do, a car battery from the backpack goes into its first core slot
+        // and the rounds from the backpack into its virtual ammo (what does not fit leaves the backpack too).
         public EntityDrone Drone(Vector3 _offset, string _weaponMod, string _ammo, int _rounds)
         {
             ItemValue item = ItemClass.GetItem("gunBotT3JunkDrone");
@@ -45,16 +46,26 @@ public class DtioCombatTests
             SingletonMonoBehaviour<ConnectionManager>.Instance.SendToServer(new NetPackageTurretSpawn().Setup(EntityClass.junkDroneClass, Origin + _offset, Vector3.zero, item, Player.entityId));
             var drone = (EntityDrone)World.GetEntity(id);
             spawned.Add(drone);
-            using (DTIODroneVirtualStoreRuntime.VirtualStoreTransaction store = DTIODroneVirtualStoreRuntime.BeginTransaction(drone))
+
+            Assert.True(Player.bag.AddItem(new ItemStack(ItemClass.GetItem("carBattery"), 1)));
+            int slot = Array.FindIndex(Player.bag.GetSlots(), st => !st.IsEmpty() && st.itemValue.ItemClass.GetItemName() == "carBattery");
+            ItemValue battery = Player.bag.GetSlots()[slot].itemValue;
+            Panel(drone, new DTIOPowerCorePayload(DTIOOperationPanelCommandType.InstallPowerCore, 2, slot, battery.type, battery.Seed, 0));
+            if (_rounds > 0)
             {
-                store.InstallPowerCore(ItemClass.GetItem("carBattery"), 0, out _);
-                if (_rounds > 0)
-                {
-                    store.AddAmmo(ItemClass.GetItem(_ammo), _rounds);
-                }
-                store.Commit(true);
+                ItemValue ammo = ItemClass.GetItem(_ammo);
+                Assert.True(Player.bag.AddItem(new ItemStack(ammo, _rounds)));
+                Panel(drone, new DTIOTransferCompatibleAmmoPayload(_ammo, 1f, _rounds));
+                Player.bag.DecItem(ammo, Player.bag.GetItemCount(ammo));
             }
             return drone;
+        }
+
+        private void Panel(EntityDrone _drone, IDTIOOperationPanelIntentPayload _payload)
+        {
+            var intent = new DTIOOperationPanelIntent(Guid.NewGuid(), Guid.Empty, Guid.NewGuid(), 1, _drone.entityId, Player.entityId,
+                DTIOOperationPanelAuthorityRuntime.GetRevision(_drone), _payload.CommandType, _payload);
+            Assert.True(DTIOTacticalPanelCommandRuntime.Request(_drone, Player, intent));
         }
 
         // A zombie with the given health; one that the player shot at has the player as its revenge target.
@@ -120,14 +131,16 @@ public class DtioCombatTests
         using (var scene = new Scene(70000f, 70000f))
         {
             EntityDrone drone = scene.Drone(new Vector3(2f, 1.5f, 0f), MachineGun, Ammo762, 50);
+            int loaded = Scene.Rounds(drone, Ammo762);
             EntityEnemy zombie = scene.Zombie(new Vector3(8f, 0f, 0f), 1000, true, false);
 
             TestGame.Tick(60);
 
+            Assert.True(loaded > 0);
             Assert.Contains(drone.aiManager.tasks.GetExecutingTasks(), t => t.action is DTIODroneItemModGunWeapon);
             Assert.Same(zombie, drone.GetAttackTarget());
             Assert.True(zombie.Health < 1000, "zombie health " + zombie.Health);
-            Assert.True(Scene.Rounds(drone, Ammo762) < 50);
+            Assert.True(Scene.Rounds(drone, Ammo762) < loaded);
         }
     }
 
@@ -225,6 +238,7 @@ public class DtioCombatTests
         using (var scene = new Scene(70200f, 70000f))
         {
             EntityDrone drone = scene.Drone(new Vector3(2f, 1.5f, 0f), "modTestDroneLance", "ammoTestLanceCell", 20);
+            int loaded = Scene.Rounds(drone, "ammoTestLanceCell");
             EntityEnemy zombie = scene.Zombie(new Vector3(8f, 0f, 0f), 1000, true, false);
 
             TestGame.Tick(60);
@@ -232,7 +246,7 @@ public class DtioCombatTests
             Assert.NotEmpty(factory.Shots);
             Assert.All(factory.Shots, shot => Assert.Equal(zombie.entityId, shot.TargetId));
             Assert.Equal(1000 - 40 * factory.Shots.Count, zombie.Health);
-            Assert.Equal(20 - 2 * factory.Shots.Count, Scene.Rounds(drone, "ammoTestLanceCell"));
+            Assert.Equal(loaded - 2 * factory.Shots.Count, Scene.Rounds(drone, "ammoTestLanceCell"));
             Assert.True(DTIODroneWeaponApiV1.IsFrozen);
             Assert.False(DTIODroneWeaponApiV1.TryRegister(LanceRegistration("test.latecomer", "test.late", "modTestDroneLate", new LanceFactory()), out DTIODroneWeaponRegistrationResultV1 late));
             Assert.Equal(DTIODroneWeaponRegistrationStatusV1.RegistryFrozen, late.Status);
@@ -279,12 +293,14 @@ public class DtioCombatTests
             var boxMax = new Vector3i(70409, 63, 70002);
             scene.Box(boxMin, boxMax, "cobblestoneBlock");
             EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), MachineGun, Ammo762, 50);
+            int loaded = Scene.Rounds(drone, Ammo762);
             EntityEnemy zombie = scene.Zombie(new Vector3(7.5f, 0f, 0.5f), 1000, true, false);
 
             TestGame.Tick(60);
 
             Assert.Equal(1000, zombie.Health);
-            Assert.Equal(50, Scene.Rounds(drone, Ammo762));
+            Assert.True(loaded > 0);
+            Assert.Equal(loaded, Scene.Rounds(drone, Ammo762));
             Assert.Equal(0, scene.World.GetBlock(new Vector3i(boxMin.x, 61, 70000)).damage);
         }
     }
@@ -308,7 +324,7 @@ public class DtioCombatTests
         }
     }
 
-    // A drone whose virtual store holds no compatible round does not fire and gets no combat directive.
+    // Virtual ammo only: the panel refuses 9 mm rounds for the 7.62 machine gun, so the drone's store holds no compatible round; it does not fire and gets no combat directive.
     [Fact]
     public void NoCompatibleAmmoMeansNoFire()
     {
@@ -326,7 +342,8 @@ public class DtioCombatTests
         }
     }
 
-    // J39: an aggressive drone whose target hides in a closed box of weak blocks runs its weak-entry radar round the box and shoots at the wall: the block takes the damage, the zombie none.
+    // J39: an aggressive drone whose target hides in a closed box of weak blocks runs its weak-entry radar round the box and shoots at the wall: the blocks take the damage, the zombie none;
+    // after three committed shots at one block the owner's drones fall back to a new scan.
     [Fact]
     public void WeakEntryRadarBreachesWeakWall()
     {
@@ -335,34 +352,50 @@ public class DtioCombatTests
             var boxMin = new Vector3i(70705, 59, 69998);
             var boxMax = new Vector3i(70709, 63, 70002);
             scene.Box(boxMin, boxMax, "woodFrameBlock");
-            EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), MachineGun, Ammo762, 200);
+            EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), "modDTIODroneSMGWeaponMod", "ammo9mmBulletBall", 200);
+            int loaded = Scene.Rounds(drone, "ammo9mmBulletBall");
             Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(drone, scene.Player, DTIODroneCombatPolicy.Aggressive));
             EntityEnemy zombie = scene.Zombie(new Vector3(7.5f, 0f, 0.5f), 1000, true, false);
 
-            // The radar scans round the box, the drone takes up its station and fires its committed shots at the wall.
-            Func<int> damagedWallBlocks = () =>
+            var fallbacks = new List<string>();
+            Action<string, string, LogType> onLog = (msg, trace, type) =>
             {
-                int count = 0;
-                for (int x = boxMin.x; x <= boxMax.x; x++)
+                if (msg.Contains("phase=fallback-block-rescan-triggered"))
                 {
-                    for (int y = boxMin.y; y <= boxMax.y; y++)
-                    {
-                        for (int z = boxMin.z; z <= boxMax.z; z++)
-                        {
-                            count += scene.World.GetBlock(new Vector3i(x, y, z)).damage > 0 ? 1 : 0;
-                        }
-                    }
+                    fallbacks.Add(msg);
                 }
-                return count;
             };
-            for (int i = 0; i < 1200 && damagedWallBlocks() == 0; i++)
+            Log.LogCallbacks += onLog;
+            DTIOLog.RadarDiagnosticsEnabled = true;
+            try
             {
-                TestGame.Tick(1);
+                for (int i = 0; i < 1200 && fallbacks.Count == 0; i++)
+                {
+                    TestGame.Tick(1);
+                }
+            }
+            finally
+            {
+                DTIOLog.RadarDiagnosticsEnabled = false;
+                Log.LogCallbacks -= onLog;
             }
 
-            Assert.True(damagedWallBlocks() > 0);
-            Assert.True(Scene.Rounds(drone, Ammo762) < 200);
+            int damaged = 0;
+            for (int x = boxMin.x; x <= boxMax.x; x++)
+            {
+                for (int y = boxMin.y; y <= boxMax.y; y++)
+                {
+                    for (int z = boxMin.z; z <= boxMax.z; z++)
+                    {
+                        damaged += scene.World.GetBlock(new Vector3i(x, y, z)).damage > 0 ? 1 : 0;
+                    }
+                }
+            }
+            Assert.True(damaged > 0);
+            Assert.True(Scene.Rounds(drone, "ammo9mmBulletBall") < loaded);
             Assert.Equal(1000, zombie.Health);
+            Assert.NotEmpty(fallbacks);
+            Assert.Contains("committedShots=3", fallbacks[0]);
         }
     }
 
@@ -373,16 +406,19 @@ public class DtioCombatTests
         using (var scene = new Scene(70800f, 70000f))
         {
             EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), "modDTIODroneLauncherWeaponMod", "ammoRocketHE", 5);
+            int loaded = Scene.Rounds(drone, "ammoRocketHE");
             EntityEnemy close = scene.Zombie(new Vector3(3f, 0f, 0f), 1000, true, false);
 
             TestGame.Tick(60);
 
             Assert.Equal(1000, close.Health);
-            Assert.Equal(5, Scene.Rounds(drone, "ammoRocketHE"));
+            Assert.True(loaded > 0);
+            Assert.Equal(loaded, Scene.Rounds(drone, "ammoRocketHE"));
         }
         using (var scene = new Scene(70900f, 70000f))
         {
             EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), "modDTIODroneLauncherWeaponMod", "ammoRocketHE", 5);
+            int loaded = Scene.Rounds(drone, "ammoRocketHE");
             EntityDrone parked = scene.Drone(new Vector3(9f, 1.5f, 2f), "modDTIODroneSolarPanel", Ammo762, 0);
             parked.setOrders(EntityDrone.Orders.Stay);
             EntityEnemy zombie = scene.Zombie(new Vector3(9f, 0f, 0f), 1000, true, false);
@@ -391,7 +427,7 @@ public class DtioCombatTests
             TestGame.Tick(60);
 
             Assert.True(zombie.Health < 1000, "zombie health " + zombie.Health);
-            Assert.True(Scene.Rounds(drone, "ammoRocketHE") < 5);
+            Assert.True(Scene.Rounds(drone, "ammoRocketHE") < loaded);
             Assert.Equal(parkedHealth, parked.Health);
         }
     }
@@ -444,7 +480,7 @@ public class DtioCombatTests
         }
     }
 
-    // J39, the door: the target hides behind steel walls with a door that the owner may open; the drone opens it and does not shoot the walls.
+    // J39, the door: the target hides behind steel walls (too strong to breach) with a door that the owner may open; the radar picks the door, the drone passes it and opens it, and shoots neither door nor walls.
     [Fact]
     public void WeakEntryRadarOpensOwnersDoor()
     {
@@ -462,21 +498,62 @@ public class DtioCombatTests
             Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(drone, scene.Player, DTIODroneCombatPolicy.Aggressive));
             EntityEnemy zombie = scene.Zombie(new Vector3(7.5f, 0f, 0.5f), 1000, true, false);
 
-            var lines = new List<string>();
-            Action<string, string, LogType> onLog = (msg, trace, type) => lines.Add(msg);
-            Log.LogCallbacks += onLog;
-            DTIOLog.DiagnosticLoggingEnabled = true;
-            DTIOLog.RadarDiagnosticsEnabled = true;
             for (int i = 0; i < 900 && (scene.World.GetBlock(doorPos).meta & 1) == 0; i++)
             {
                 TestGame.Tick(1);
             }
-            DTIOLog.DiagnosticLoggingEnabled = false;
-            DTIOLog.RadarDiagnosticsEnabled = false;
-            Log.LogCallbacks -= onLog;
-            System.IO.File.WriteAllLines("/tmp/i8a/door.log", lines);
 
             Assert.Equal(1, scene.World.GetBlock(doorPos).meta & 1);
+            Assert.Equal(0, scene.World.GetBlock(new Vector3i(boxMin.x, 62, 70000)).damage);
+            Assert.Equal(0, scene.World.GetBlock(doorPos).damage);
+        }
+    }
+
+    // Radar results are shared: the owner's second drone on the same walled-in target adopts the entry that the first drone's scan found.
+    [Fact]
+    public void WeakEntryResultIsSharedBetweenTheOwnersDrones()
+    {
+        using (var scene = new Scene(71200f, 70000f))
+        {
+            scene.Box(new Vector3i(71205, 59, 69998), new Vector3i(71209, 63, 70002), "steelBlock");
+            BlockValue door = Block.GetBlockValue("houseFrontDoor1_v1");
+            scene.World.SetBlockRPC(new Vector3i(71205, 60, 70000), door);
+            door.parent = new Vector3i(0, -1, 0);
+            scene.World.SetBlockRPC(new Vector3i(71205, 61, 70000), door);
+            EntityDrone first = scene.Drone(new Vector3(1f, 1.5f, 1f), MachineGun, Ammo762, 200);
+            EntityDrone second = scene.Drone(new Vector3(1f, 1.5f, -1f), MachineGun, Ammo762, 200);
+            Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(first, scene.Player, DTIODroneCombatPolicy.Aggressive));
+            Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(second, scene.Player, DTIODroneCombatPolicy.Aggressive));
+            scene.Zombie(new Vector3(7.5f, 0f, 0.5f), 1000, true, false);
+
+            var adopted = new List<string>();
+            Action<string, string, LogType> onLog = (msg, trace, type) =>
+            {
+                if (msg.Contains("phase=shared-result-adopted"))
+                {
+                    adopted.Add(msg);
+                }
+            };
+            Log.LogCallbacks += onLog;
+            DTIOLog.RadarDiagnosticsEnabled = true;
+            try
+            {
+                for (int i = 0; i < 600 && adopted.Count == 0; i++)
+                {
+                    TestGame.Tick(1);
+                }
+            }
+            finally
+            {
+                DTIOLog.RadarDiagnosticsEnabled = false;
+                Log.LogCallbacks -= onLog;
+            }
+
+            Assert.NotEmpty(adopted);
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(adopted[0], @" drone=(\d+) sourceDrone=(\d+) ");
+            Assert.True(m.Success);
+            Assert.Equal(new[] { first.entityId, second.entityId }.OrderBy(id => id), new[] { int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value) }.OrderBy(id => id));
+            Assert.Contains("candidateType=OpenableDoor", adopted[0]);
         }
     }
 }

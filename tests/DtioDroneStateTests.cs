@@ -314,7 +314,7 @@ public class DtioDroneStateTests
         Assert.Equal("Scout One", shown);
     }
 
-    // J17 rules: an empty name clears the custom name, a name is cut to 32 characters, and a rename package from a player who does not own the drone changes nothing.
+    // J17 rules: a name is cut to 32 characters, an unchanged name is applied again as a new revision, a rename package from a player who does not own the drone changes nothing, and an empty name with the editor's avatar and colours clears the custom name and keeps the new avatar and colours.
     [Fact]
     public void RenameClearsOnEmptyCutsLongNamesAndIgnoresStrangers()
     {
@@ -325,6 +325,8 @@ public class DtioDroneStateTests
         {
             DTIODroneRenameRuntime.RequestRename(drone, player, new string('x', 40));
             Assert.Equal(new string('x', 32), DTIODroneRenameRuntime.GetIdentity(drone).CustomName);
+            DTIODroneRenameRuntime.RequestRename(drone, player, new string('x', 32));
+            Assert.Equal(2, DTIODroneRenameRuntime.GetIdentity(drone).Revision);
 
             Connection.ProcessPackageFromClient(stranger, new NetPackageDTIODroneRename().SetupRequest(stranger.entityId, drone.entityId, "Stolen", 1, 0xFF0000, 0xFF0000, 1));
             Assert.Equal(new string('x', 32), DTIODroneRenameRuntime.GetIdentity(drone).CustomName);
@@ -334,7 +336,7 @@ public class DtioDroneStateTests
             Assert.False(drone.OriginalItemValue.TryGetMetadata(DTIODroneRenameRuntime.MetadataKey, out string _));
             Assert.Equal(3, identity.AvatarId);
             Assert.Equal(0x0000FF, identity.NameColorRgb);
-            Assert.Equal(2, identity.Revision);
+            Assert.Equal(3, identity.Revision);
         }
         finally
         {

@@ -32,12 +32,7 @@ public class DtioRulesTests : IDisposable
         turretsLevelBefore = player.Progression.GetProgressionValue("perkTurrets").Level;
         slotBefore = player.inventory.GetItem(0).Clone();
         holdingBefore = player.inventory.holdingItemIdx;
-        // The player starts here with none of the drones that other tests deployed.
         ownedBefore = player.GetOwnedEntities(EntityClass.junkDroneClass);
-        foreach (OwnedEntityData owned in ownedBefore)
-        {
-            player.RemoveOwnedEntity(owned.Id);
-        }
         player.position = Spot;
         player.rotation = Vector3.zero;
     }
@@ -52,10 +47,7 @@ public class DtioRulesTests : IDisposable
         }
         foreach (OwnedEntityData owned in ownedBefore)
         {
-            if (GameManager.Instance.World.GetEntity(owned.Id) is Entity entity)
-            {
-                player.AddOwnedEntity(entity);
-            }
+            player.AddOwnedEntity(owned);
         }
         player.Progression.GetProgressionValue(AiPerk).Level = aiLevelBefore;
         player.Progression.GetProgressionValue("perkTurrets").Level = turretsLevelBefore;
@@ -63,6 +55,15 @@ public class DtioRulesTests : IDisposable
         player.inventory.SetHoldingItemIdx(holdingBefore);
         player.position = playerPosBefore;
         player.rotation = playerRotBefore;
+    }
+
+    // The player owns none of the drones that other tests deployed (they come back when the test ends).
+    private void StartWithNoDrones()
+    {
+        foreach (OwnedEntityData owned in ownedBefore)
+        {
+            DtioWorld.Player.RemoveOwnedEntity(owned.Id);
+        }
     }
 
     private EntityDrone Deploy(Vector3 _offset)
@@ -104,6 +105,7 @@ public class DtioRulesTests : IDisposable
     [Fact]
     public void DeployLimitIsThreeDronesEachWithItsOwnMarker()
     {
+        StartWithNoDrones();
         EntityPlayerLocal player = DtioWorld.Player;
         player.inventory.SetItem(0, new ItemStack(ItemClass.GetItem("gunBotT3JunkDrone"), 4));
         player.inventory.SetHoldingItemIdx(0);
@@ -179,6 +181,7 @@ public class DtioRulesTests : IDisposable
     [Fact]
     public void AnotherPlayersDroneHasNoMarkerHere()
     {
+        StartWithNoDrones();
         var other = new EntityPlayer { entityId = EntityFactory.nextEntityID++, position = Spot + new Vector3(4f, 0f, 4f) };
         GameManager.Instance.World.SpawnEntityInWorld(other);
         spawned.Add(other);
@@ -526,5 +529,25 @@ public class DtioRulesTests : IDisposable
 
         Assert.Null(far.GetAttackTarget());
         Assert.Equal(detectBefore, player.DetectUsScale(far), 3);
+    }
+
+    // J33: the bonus goes by the module's tier (tier 6: 0.8, crafting takes 1/1.8 of the time), and only while the drone has power.
+    [Fact]
+    public void RepairSupportFollowsModuleTierAndNeedsPower()
+    {
+        ItemValue item = ItemClass.GetItem("gunBotT3JunkDrone");
+        ItemValue module = ItemClass.GetItem("modDTIODroneRepairModule");
+        module.Quality = 6;
+        item.Modifications = new[] { module };
+        int before = EntityFactory.nextEntityID;
+        SingletonMonoBehaviour<ConnectionManager>.Instance.SendToServer(new NetPackageTurretSpawn().Setup(EntityClass.junkDroneClass, Spot + new Vector3(-8f, 1f, 8f), Vector3.zero, item, DtioWorld.Player.entityId));
+        var drone = (EntityDrone)GameManager.Instance.World.GetEntity(before);
+        spawned.Add(drone);
+        TestGame.Tick(Mathf.CeilToInt(0.5f / Time.deltaTime));
+        Assert.Equal(18f, EffectManager.GetValue(PassiveEffects.CraftTime, null, 18f, DtioWorld.Player), 3);
+
+        InstallCore(drone);
+        TestGame.Tick(Mathf.CeilToInt(0.5f / Time.deltaTime));
+        Assert.Equal(10f, EffectManager.GetValue(PassiveEffects.CraftTime, null, 18f, DtioWorld.Player), 3);
     }
 }

@@ -79,7 +79,7 @@ public static partial class GameUtils
     }
 }
 
-// The game's numbers: a mod that casts a number (EnemySpawnMode is 24) reads the same setting.
+// The settings keep the numbers that the mods cast: DTIO reads EnemySpawnMode as (EnumGameStats)24.
 public enum EnumGameStats
 {
     EnemySpawnMode = 24,
