@@ -225,12 +225,14 @@ public class DtioCombatTests
     [Fact]
     public void ExternalWeaponFromAnotherModIsFiredThroughTheApi()
     {
+        // The other mod: its Config/items.xml read by the loader, its provider registered from its code (this test).
         string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DtioExternalWeaponMod_" + Guid.NewGuid().ToString("N"));
         System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "Config"));
         System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "Config", "items.xml"),
             "<items><item name=\"modTestDroneLance\"><property name=\"Tags\" value=\"droneWeapon\" /><property name=\"DTIOExternalWeaponId\" value=\"test.lance\" /></item>" +
             "<item name=\"ammoTestLanceCell\"><property name=\"Stacknumber\" value=\"500\" /></item></items>");
         GameConfig.LoadModConfig(new Mod { Name = "DtioExternalWeaponTestMod", Path = dir });
+        System.IO.Directory.Delete(dir, true);
         var factory = new LanceFactory();
         Assert.True(DTIODroneWeaponApiV1.TryRegister(LanceRegistration("test.lancemod", "test.lance", "modTestDroneLance", factory), out DTIODroneWeaponRegistrationResultV1 accepted));
         Assert.Equal(DTIODroneWeaponRegistrationStatusV1.Accepted, accepted.Status);
@@ -365,6 +367,7 @@ public class DtioCombatTests
                     fallbacks.Add(msg);
                 }
             };
+            bool radarLogBefore = DTIOLog.RadarDiagnosticsEnabled;
             Log.LogCallbacks += onLog;
             DTIOLog.RadarDiagnosticsEnabled = true;
             try
@@ -376,7 +379,7 @@ public class DtioCombatTests
             }
             finally
             {
-                DTIOLog.RadarDiagnosticsEnabled = false;
+                DTIOLog.RadarDiagnosticsEnabled = radarLogBefore;
                 Log.LogCallbacks -= onLog;
             }
 
@@ -534,6 +537,7 @@ public class DtioCombatTests
                     adopted.Add(msg);
                 }
             };
+            bool radarLogBefore = DTIOLog.RadarDiagnosticsEnabled;
             Log.LogCallbacks += onLog;
             DTIOLog.RadarDiagnosticsEnabled = true;
             try
@@ -545,7 +549,7 @@ public class DtioCombatTests
             }
             finally
             {
-                DTIOLog.RadarDiagnosticsEnabled = false;
+                DTIOLog.RadarDiagnosticsEnabled = radarLogBefore;
                 Log.LogCallbacks -= onLog;
             }
 
