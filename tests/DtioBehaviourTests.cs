@@ -149,6 +149,39 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(5, shown.ItemStack.count);
     }
 
+    // J22: the drone's 132-slot bag, opened from its dialog, shows page 1 of 2 in the bag window's 10x8 grid, and
+    // the DTIO pager's next and previous buttons turn the pages.
+    [Fact]
+    public void DroneBagOpensInPagesOfTenByEightTurnedByThePager()
+    {
+        Spot = new Vector3(55000f, 60f, 55000f);
+        DtioWorld.Player.position = Spot;
+        EntityDrone drone = Deploy(new Vector3(2f, 1f, 0f), "modDTIODroneAdvancedCargoModule");
+        TestGame.Tick(50);
+        drone.bag.SetSlot(85, new ItemStack(ItemClass.GetItem("resourceWood"), 5));
+
+        drone.OpenStorageFromDialog(DtioWorld.Player);
+        GUIWindowManager windows = DtioWorld.Player.PlayerUI.windowManager;
+        try
+        {
+            var group = (XUiC_BagStorageWindowGroup)DtioWorld.Player.PlayerUI.xui.FindWindowGroupByName(XUiC_BagStorageWindowGroup.ID);
+            var label = (XUiV_Label)group.GetChildById("dtioBagPageLabel").ViewComponent;
+            Assert.Equal("1 / 2", label.Text);
+
+            group.GetChildById("dtioBagPageNext").Pressed(0);
+            Assert.Equal("2 / 2", label.Text);
+            XUiC_ItemStack shown = group.containerWindow.GetItemStackControllers()[5];
+            Assert.Equal((85, 5), (shown.SlotNumber, shown.ItemStack.count));
+
+            group.GetChildById("dtioBagPagePrev").Pressed(0);
+            Assert.Equal("1 / 2", label.Text);
+        }
+        finally
+        {
+            windows.Close(XUiC_BagStorageWindowGroup.ID);
+        }
+    }
+
     // J23: an empty core stops attacking and following, and the HUD row says the power is depleted.
     [Fact]
     public void EmptyBatteryStopsAttackAndFollowAndHudSaysPowerDepleted()

@@ -344,27 +344,36 @@ public class DtioCombatTests
         }
     }
 
-    // J39: an aggressive drone whose target hides in a closed box of weak blocks runs its weak-entry radar round the box and shoots at the wall: the blocks take the damage, the zombie none;
-    // after three committed shots at one block the owner's drones fall back to a new scan.
+    // J39: the target hides in a closed steel box (too strong to breach) with one wood block in its side wall. The radar explores the box, then picks that block as
+    // its breakable entry; the drone flies round to the block's outside and shoots it there, and after three committed shots at it the owner's drones fall back to a new scan.
+    // Only the wood block takes damage; the steel and the zombie take none.
     [Fact]
     public void WeakEntryRadarBreachesWeakWall()
     {
-        using (var scene = new Scene(70700f, 70000f))
+        using (var scene = new Scene(75000f, 75000f))
         {
-            var boxMin = new Vector3i(70705, 59, 69998);
-            var boxMax = new Vector3i(70709, 63, 70002);
-            scene.Box(boxMin, boxMax, "woodFrameBlock");
+            var boxMin = new Vector3i(75005, 59, 74998);
+            var boxMax = new Vector3i(75009, 63, 75002);
+            scene.Box(boxMin, boxMax, "steelBlock");
+            var weak = new Vector3i(75007, 61, 75002);
+            scene.World.SetBlockRPC(weak, Block.GetBlockValue("woodFrameBlock"));
             EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), "modDTIODroneSMGWeaponMod", "ammo9mmBulletBall", 200);
-            int loaded = Scene.Rounds(drone, "ammo9mmBulletBall");
             Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(drone, scene.Player, DTIODroneCombatPolicy.Aggressive));
             EntityEnemy zombie = scene.Zombie(new Vector3(7.5f, 0f, 0.5f), 1000, true, false);
 
+            var entries = new List<string>();
             var fallbacks = new List<string>();
+            Vector3 droneAtFallback = Vector3.zero;
             Action<string, string, LogType> onLog = (msg, trace, type) =>
             {
-                if (msg.Contains("phase=fallback-block-rescan-triggered"))
+                if (msg.Contains("phase=candidate ") && msg.Contains("candidateType=BreakableObstacle"))
+                {
+                    entries.Add(msg);
+                }
+                if (msg.Contains("phase=fallback-block-rescan-triggered") && fallbacks.Count == 0)
                 {
                     fallbacks.Add(msg);
+                    droneAtFallback = drone.position;
                 }
             };
             bool radarLogBefore = DTIOLog.RadarDiagnosticsEnabled;
@@ -372,7 +381,7 @@ public class DtioCombatTests
             DTIOLog.RadarDiagnosticsEnabled = true;
             try
             {
-                for (int i = 0; i < 1200 && fallbacks.Count == 0; i++)
+                for (int i = 0; i < 3000 && fallbacks.Count == 0; i++)
                 {
                     TestGame.Tick(1);
                 }
@@ -383,22 +392,73 @@ public class DtioCombatTests
                 Log.LogCallbacks -= onLog;
             }
 
-            int damaged = 0;
-            for (int x = boxMin.x; x <= boxMax.x; x++)
+            Assert.NotEmpty(entries);
+            Assert.Contains("block=" + weak, entries[0]);
+            Assert.NotEmpty(fallbacks);
+            Assert.Contains("block=" + weak + " committedShots=3", fallbacks[0]);
+            // The drone fired from the plan's exterior hold point, outside the wood block.
+            Assert.True(droneAtFallback.z > boxMax.z + 1f && Vector3.Distance(droneAtFallback, weak.ToVector3() + Vector3.one * 0.5f) < 2.5f, "drone at " + droneAtFallback);
+            Assert.True(scene.World.GetBlock(weak).damage >= 24, "wood damage " + scene.World.GetBlock(weak).damage);
+            Assert.Equal(0, SteelDamage(scene, boxMin, boxMax, weak));
+            Assert.Equal(1000, zombie.Health);
+        }
+    }
+
+    private static int SteelDamage(Scene _scene, Vector3i _min, Vector3i _max, Vector3i _except)
+    {
+        int damage = 0;
+        for (int x = _min.x; x <= _max.x; x++)
+        {
+            for (int y = _min.y; y <= _max.y; y++)
             {
-                for (int y = boxMin.y; y <= boxMax.y; y++)
+                for (int z = _min.z; z <= _max.z; z++)
                 {
-                    for (int z = boxMin.z; z <= boxMax.z; z++)
-                    {
-                        damaged += scene.World.GetBlock(new Vector3i(x, y, z)).damage > 0 ? 1 : 0;
-                    }
+                    var pos = new Vector3i(x, y, z);
+                    damage += pos == _except ? 0 : _scene.World.GetBlock(pos).damage;
                 }
             }
-            Assert.True(damaged > 0);
-            Assert.True(Scene.Rounds(drone, "ammo9mmBulletBall") < loaded);
-            Assert.Equal(1000, zombie.Health);
-            Assert.NotEmpty(fallbacks);
-            Assert.Contains("committedShots=3", fallbacks[0]);
+        }
+        return damage;
+    }
+
+    // J39's refusals: a Normal drone does not take the breach path to a sealed-in target, and the breach policy never lets an Aggressive drone shoot a block
+    // under a land claim (its radar rejects every wall block and only explores). Both leave the wood block of the same steel box whole.
+    [Fact]
+    public void WeakEntryBreachRefusedWithoutAggressionOrUnderClaim()
+    {
+        PersistentPlayerData owner = GameManager.Instance.GetPersistentPlayerList().GetPlayerDataFromEntityID(DtioWorld.Player.entityId);
+        foreach (bool claimed in new[] { false, true })
+        {
+            float x = claimed ? 75100f : 75050f;
+            using (var scene = new Scene(x, 75000f))
+            {
+                var boxMin = new Vector3i((int)x + 5, 59, 74998);
+                var boxMax = new Vector3i((int)x + 9, 63, 75002);
+                scene.Box(boxMin, boxMax, "steelBlock");
+                var weak = new Vector3i((int)x + 7, 61, 75002);
+                scene.World.SetBlockRPC(weak, Block.GetBlockValue("woodFrameBlock"));
+                var claim = new Vector3i((int)x + 7, 60, 75000);
+                if (claimed)
+                {
+                    owner.LPBlocks.Add(claim);
+                }
+                try
+                {
+                    EntityDrone drone = scene.Drone(new Vector3(1f, 1.5f, 0f), "modDTIODroneSMGWeaponMod", "ammo9mmBulletBall", 200);
+                    Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(drone, scene.Player, claimed ? DTIODroneCombatPolicy.Aggressive : DTIODroneCombatPolicy.Normal));
+                    EntityEnemy zombie = scene.Zombie(new Vector3(7.5f, 0f, 0.5f), 1000, true, false);
+
+                    TestGame.Tick(600);
+
+                    Assert.Equal(0, scene.World.GetBlock(weak).damage);
+                    Assert.Equal(0, SteelDamage(scene, boxMin, boxMax, weak));
+                    Assert.Equal(1000, zombie.Health);
+                }
+                finally
+                {
+                    owner.LPBlocks.Remove(claim);
+                }
+            }
         }
     }
 

@@ -570,4 +570,84 @@ public class DtioDroneStateTests
             Leave(client);
         }
     }
+
+    // J19: an aggressive drone sent after a zombie that the player shot at, far beyond its gun's reach, first searches for it: the HUD reads the threat
+    // and the threat scan sweeps its lit cone from the drone toward the zombie. In reach, the drone fires, and with the attack-range preview switched on
+    // at the panel's card the attack preview draws its diamond on the target in the player's view.
+    [Fact]
+    public void ThreatScanWhileSearchingThenAttackPreviewWhileFiring()
+    {
+        EntityPlayerLocal player = DtioWorld.Player;
+        Vector3 spot = new Vector3(45000f, 60f, 45000f);
+        Vector3 lookBefore = player.rotation;
+        player.position = spot;
+        player.rotation = new Vector3(0f, 90f, 0f);
+        EntityDrone drone = DeployArmed(player, spot + new Vector3(2f, 1.5f, 0f), 100);
+        Assert.True(DTIODroneCombatPolicyRuntime.RequestPolicy(drone, player, DTIODroneCombatPolicy.Aggressive));
+        PickTacticalCardButton(drone, player, "AttackRangePreview");
+        TestGame.Tick(10);
+        EntityEnemy zombie = SpawnZombie(spot + new Vector3(30f, 0f, 0f));
+        zombie.SetRevengeTarget(player);
+
+        for (int i = 0; i < 40 && HudStatus(drone) != Localization.Get("dtioHudThreatDetected"); i++)
+        {
+            TestGame.Tick(1);
+        }
+        TestGame.Tick(2);
+        Assert.Equal(Localization.Get("dtioHudThreatDetected"), HudStatus(drone));
+        Assert.True(GameObject.Find("DTIO_ThreatConeScanPulse").GetComponentInChildren<Light>(true).intensity > 0f);
+        Assert.Null(GameObject.Find("DTIO_AttackPreview_Target_" + zombie.entityId));
+
+        TestGame.Tick(120);
+        Assert.Equal(Localization.Get("dtioHudAttacking"), HudStatus(drone));
+        Assert.True(zombie.Health < 1000);
+        LineRenderer diamond = GameObject.Find("DTIO_AttackPreview_Target_" + zombie.entityId).GetComponentsInChildren<LineRenderer>(true).Single(l => l.name == "target_diamond");
+        Assert.True(diamond.enabled);
+        Assert.Equal(4, diamond.positionCount);
+
+        player.rotation = lookBefore;
+        World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Despawned);
+        PickUp(drone, player);
+        TestGame.Tick(200); // the combat dialogue's 10 s topic cooldown lapses before the next test
+    }
+
+    // J19 rule: without the attack-range preview switched on at the panel, a firing drone draws no attack preview.
+    [Fact]
+    public void NoAttackPreviewUnlessSwitchedOnAtThePanel()
+    {
+        EntityPlayerLocal player = DtioWorld.Player;
+        Vector3 spot = new Vector3(45100f, 60f, 45000f);
+        player.position = spot;
+        EntityDrone drone = DeployArmed(player, spot + new Vector3(2f, 1.5f, 0f), 100);
+        CloseScreens(player);
+        EntityEnemy zombie = SpawnZombie(drone.position + new Vector3(6f, -1.5f, 0f), player);
+
+        TestGame.Tick(40);
+
+        Assert.Equal(Localization.Get("dtioHudAttacking"), HudStatus(drone));
+        Assert.Null(GameObject.Find("DTIO_AttackPreview_Target_" + zombie.entityId));
+        World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Despawned);
+        PickUp(drone, player);
+        TestGame.Tick(200); // the combat dialogue's 10 s topic cooldown lapses before the next test
+    }
+
+    // The drone's HUD status from the presentation runtime's last snapshots.
+    private static string HudStatus(EntityDrone _drone)
+    {
+        var snapshots = new List<DTIODroneHudSnapshot>();
+        DTIODronePresentationRuntime.CopySnapshots(snapshots);
+        return snapshots.Single(sn => sn.Drone == _drone).StatusText;
+    }
+
+    // The player opens the tactical panel from the drone's radial, presses a button of its card and closes the panel.
+    private static void PickTacticalCardButton(EntityDrone _drone, EntityPlayerLocal _player, string _button)
+    {
+        var radial = new XUiC_Radial { xui = _player.PlayerUI.xui };
+        radial.SetCurrentEntityData(World, _drone, _player);
+        radial.commandHandler(radial, 9221, radial.context);
+        TestGame.Tick(2);
+        GameObject canvas = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).Select(b => b.gameObject).First(g => g.name == "DTIO_TacticalPanelCanvas");
+        canvas.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.gameObject.name == _button).onClick.Invoke();
+        CloseScreens(_player);
+    }
 }

@@ -47,9 +47,6 @@ public partial struct TextureFullArray
 
 public partial struct BlockValue
 {
-    // One of the 24 rotations of a block (0..23), a quarter turn about the vertical axis per step for the first four.
-    public byte rotation;
-
     // Type, rotation and meta packed as the game saves them: type in bits 0-15, rotation in 16-20, meta in 21-24.
     public uint rawData => (uint)(type & 0xFFFF) | ((uint)(rotation & 31) << 16) | ((uint)(meta & 15) << 21);
 }

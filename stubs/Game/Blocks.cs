@@ -51,6 +51,9 @@ public partial struct BlockValue
     public int damage;
     public byte meta;
 
+    // One of the 24 rotations of a block (0..23), a quarter turn about the vertical axis per step for the first four.
+    public byte rotation;
+
     // Offset from a child cell of a multi-block to its parent cell; zero for the parent and for single blocks.
     public Vector3i parent;
 

@@ -90,11 +90,17 @@ public partial class Entity
         return !IsDead() && !markedForUnload;
     }
 
-    // A granted lock opens the entity's bag in the local player's looting window.
+    // A granted lock opens the entity's bag: a bag lock in the player's bag storage window (until the entity dies or
+    // unloads; closing it lets go of the lock), any other in the looting window.
     public void OnLockedLocal(bool _success, ILockContext _context)
     {
         LocalPlayerUI ui = LocalPlayerUI.GetUIForPrimaryPlayer();
-        if (_success && ui != null)
+        if (_success && ui != null && _context is EntityLockContext lockContext && lockContext.Bag != null)
+        {
+            XUiC_BagStorageWindowGroup.Open(ui.xui, this, lockContext.Bag, LootContainer.GetLootContainer(GetLootList(), false), LocalizedEntityName,
+                OnBagModified, () => LockManager.Instance.UnlockRequestLocal(), () => !IsDead() && !markedForUnload, lockContext.FirstTimeTouched);
+        }
+        else if (_success && ui != null)
         {
             ui.windowManager.Open("looting", true);
         }

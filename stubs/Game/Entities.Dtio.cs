@@ -14,6 +14,7 @@ public partial class Entity
         if (gameObject != null)
         {
             transform.position = position - Origin.position;
+            (this as EntityPlayerLocal)?.SyncPlayerCamera();
         }
     }
 }

@@ -14,6 +14,9 @@ public partial struct HitInfoDetails
 {
     public Vector3i blockPos;
     public BlockValue blockValue;
+    public UnityEngine.Vector3 pos;
+    public BlockFace blockFace;
+    public float distanceSq;
 }
 
 public partial class WorldRayHitInfo

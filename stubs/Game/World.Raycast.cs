@@ -2,13 +2,6 @@
 using System;
 using UnityEngine;
 
-public partial struct HitInfoDetails
-{
-    public Vector3 pos;
-    public BlockFace blockFace;
-    public float distanceSq;
-}
-
 public partial class WorldRayHitInfo
 {
     public WorldRayHitInfo Clone()

@@ -286,7 +286,7 @@ public partial class XUiC_BagStorageWindowGroup : XUiController
         }
         if (group.containerWindow == null)
         {
-            group.containerWindow = new XUiC_BagContainer();
+            group.containerWindow = CreateContainerWindow(_xui);
             group.AddChild(group.containerWindow);
         }
         if (_bag.SlotCount == 0 && _lootContainer != null)

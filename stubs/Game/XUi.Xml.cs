@@ -50,6 +50,28 @@ public partial class XUi
         return null;
     }
 
+    // Adds to the game's window of that name the elements that the loaded mods' windows.xml append to it
+    // (<append xpath="/windows/window[@name='...']">).
+    internal void AppendModWindowChildren(string _windowName, XUiController _window)
+    {
+        string xpath = "/windows/window[@name='" + _windowName + "']";
+        foreach (Mod mod in ModManager.LoadedMods)
+        {
+            string windows = Path.Combine(mod.Path, "Config", "XUi", "windows.xml");
+            if (!File.Exists(windows))
+            {
+                continue;
+            }
+            foreach (XElement append in XDocument.Load(windows).Root.Elements("append").Where(a => ((string)a.Attribute("xpath") ?? string.Empty).Replace('"', '\'') == xpath))
+            {
+                foreach (XElement child in append.Elements())
+                {
+                    _window.AddChild(CreateControllerFromXml(child, mod));
+                }
+            }
+        }
+    }
+
     // An element's controller: its controller attribute names the class (the game's XUiC_<name>, or a mod's
     // "Namespace.Class, Assembly"); a label or sprite without one gets its view of that kind.
     private static XUiController CreateControllerFromXml(XElement _e, Mod _mod)

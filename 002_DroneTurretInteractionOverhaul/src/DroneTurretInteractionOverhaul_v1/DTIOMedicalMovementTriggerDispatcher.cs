@@ -212,7 +212,7 @@ namespace DroneTurretInteractionOverhaul
             }
         }
 
-        private static object ResolveStableParentPointer(XElement element, MinEffectController.SourceParentType parentType, object parentPointer)
+        internal static object ResolveStableParentPointer(XElement element, MinEffectController.SourceParentType parentType, object parentPointer)
         {
             if (parentType == MinEffectController.SourceParentType.BuffClass
                 && element != null
@@ -287,19 +287,19 @@ namespace DroneTurretInteractionOverhaul
                 return string.Join(",", parts);
             }
 
-            private static float ParseFloat(string text, float fallback)
+            internal static float ParseFloat(string text, float fallback)
             {
                 return string.IsNullOrEmpty(text) || !float.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out float value)
                     ? fallback
                     : value;
             }
 
-            private static bool ParseBool(string text, bool fallback)
+            internal static bool ParseBool(string text, bool fallback)
             {
                 return string.IsNullOrEmpty(text) || !bool.TryParse(text, out bool value) ? fallback : value;
             }
 
-            private static string FirstNonEmpty(params string[] values)
+            internal static string FirstNonEmpty(params string[] values)
             {
                 for (int i = 0; values != null && i < values.Length; i++)
                 {

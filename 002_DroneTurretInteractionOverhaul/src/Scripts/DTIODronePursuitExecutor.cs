@@ -392,8 +392,15 @@ namespace DroneTurretInteractionOverhaul
             Vector3 face = weakEntry.FacePoint;
             switch (weakEntry.Action)
             {
-                case DTIOWeakEntryAction.Move:
                 case DTIOWeakEntryAction.Recover:
+                    // The recovery hold after a failed owner link: the drone holds, and the radar's
+                    // next scan for this target no longer requires the owner link.
+                    HoldStation(drone, face);
+                    session.ResetProgress();
+                    DTIODroneWeakEntryRadarRuntime.MarkConnectionRecoveryApplied(drone, session.SubjectId);
+                    reason = "weak-entry-recover:" + weakEntry.Reason;
+                    return DTIONavigationExecutionState.Pending;
+                case DTIOWeakEntryAction.Move:
                     float arrival = Mathf.Max(0.2f, weakEntry.ArrivalDistance);
                     if ((drone.position - weakEntry.Destination).sqrMagnitude <= arrival * arrival)
                     {
@@ -420,8 +427,7 @@ namespace DroneTurretInteractionOverhaul
                         return DTIONavigationExecutionState.Blocked;
                     }
                     StepToward(session, drone, weakEntry.Destination, face, speed);
-                    reason = (weakEntry.Action == DTIOWeakEntryAction.Recover ? "weak-entry-recover:" : "weak-entry-move:") +
-                        weakEntry.Reason;
+                    reason = "weak-entry-move:" + weakEntry.Reason;
                     return DTIONavigationExecutionState.Moving;
                 case DTIOWeakEntryAction.Hold:
                     HoldStation(drone, face);

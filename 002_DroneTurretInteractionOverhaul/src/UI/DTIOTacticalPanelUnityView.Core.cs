@@ -445,7 +445,7 @@ namespace DroneTurretInteractionOverhaul
             {
                 if (panelFont == null)
                 {
-                    panelFont = CreatePanelFont(out ownsPanelFont);
+                    panelFont = DTIODroneUnityHudRuntime.CreateHudFont(out ownsPanelFont);
                     if (panelFont == null)
                     {
                         DTIOLog.Warn("Tactical panel font unavailable");
@@ -697,42 +697,6 @@ namespace DroneTurretInteractionOverhaul
             {
                 UnityEngine.Object.Destroy(sprite);
                 sprite = null;
-            }
-        }
-
-        private static Font CreatePanelFont(out bool ownsFont)
-        {
-            ownsFont = false;
-            try
-            {
-                Font dynamic = Font.CreateDynamicFontFromOSFont(
-                    new[]
-                    {
-                        "Microsoft YaHei UI",
-                        "Microsoft YaHei",
-                        "Noto Sans CJK SC",
-                        "Noto Sans CJK",
-                        "Arial Unicode MS",
-                        "Arial"
-                    },
-                    32);
-                if (dynamic != null)
-                {
-                    ownsFont = true;
-                    return dynamic;
-                }
-            }
-            catch
-            {
-            }
-
-            try
-            {
-                return Resources.GetBuiltinResource<Font>("Arial.ttf");
-            }
-            catch
-            {
-                return null;
             }
         }
 

@@ -338,7 +338,7 @@ namespace DroneTurretInteractionOverhaul
             canvasCreationFailed = false;
         }
 
-        private static Font CreateHudFont(out bool ownsFont)
+        internal static Font CreateHudFont(out bool ownsFont)
         {
             ownsFont = false;
 

@@ -308,7 +308,7 @@ namespace DroneTurretInteractionOverhaul
                 mesh.name = "DTIO_Reachability_Mesh_" + name;
                 mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                 filter.sharedMesh = mesh;
-                material = CreateMaterial(color);
+                material = DTIOAirspaceUltrasoundDebugVisualRuntime.VisualBucket.CreateMaterial(color);
                 renderer.sharedMaterial = material;
             }
 
@@ -354,28 +354,6 @@ namespace DroneTurretInteractionOverhaul
                 if (material != null)
                     UnityEngine.Object.Destroy(material);
                 UnityEngine.Object.Destroy(gameObject);
-            }
-
-            private static Material CreateMaterial(Color color)
-            {
-                Shader shader = Shader.Find("Sprites/Default");
-                if (shader == null)
-                    shader = Shader.Find("Legacy Shaders/Particles/Alpha Blended");
-                if (shader == null)
-                    return null;
-                Material created = new Material(shader);
-                created.hideFlags = HideFlags.DontSave;
-                created.SetOverrideTag("RenderType", "Transparent");
-                created.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
-                created.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
-                created.SetInt("_ZWrite", 0);
-                created.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
-                created.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Overlay;
-                if (created.HasProperty("_Color"))
-                    created.SetColor("_Color", color);
-                if (created.HasProperty("_TintColor"))
-                    created.SetColor("_TintColor", color);
-                return created;
             }
         }
     }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Xml.Linq;
+using static DroneTurretInteractionOverhaul.DTIOMedicalMovementTriggerDispatcher.Entry;
 
 namespace DroneTurretInteractionOverhaul
 {
@@ -178,20 +178,11 @@ namespace DroneTurretInteractionOverhaul
             }
         }
 
+        // The buff-name rule is the medical movement trigger's; past it, a parent that the game passes without a pointer is keyed by its name.
         private static object ResolveStableParentPointer(XElement element, MinEffectController.SourceParentType parentType, object parentPointer)
         {
-            if (parentType == MinEffectController.SourceParentType.BuffClass
-                && element != null
-                && string.Equals(element.Name.LocalName, "buff", StringComparison.OrdinalIgnoreCase))
-            {
-                string buffName = element.GetAttribute("name");
-                if (!string.IsNullOrEmpty(buffName))
-                {
-                    return buffName;
-                }
-            }
-
-            if (parentPointer == null && element != null)
+            object stableParentPointer = DTIOMedicalMovementTriggerDispatcher.ResolveStableParentPointer(element, parentType, parentPointer);
+            if (stableParentPointer == null && element != null)
             {
                 string name = element.GetAttribute("name");
                 if (!string.IsNullOrEmpty(name))
@@ -200,7 +191,7 @@ namespace DroneTurretInteractionOverhaul
                 }
             }
 
-            return parentPointer;
+            return stableParentPointer;
         }
 
         private static string BuildKey(Entry entry, XElement effectGroup, XElement triggeredEffect)
@@ -231,6 +222,7 @@ namespace DroneTurretInteractionOverhaul
             internal FastTags<TagGroup.Global> TargetTags;
             internal readonly DTIOTurretZoneLogic.Options LogicOptions = new DTIOTurretZoneLogic.Options();
 
+            // ParseFloat, ParseBool and FirstNonEmpty are DTIOMedicalMovementTriggerDispatcher.Entry's (using static above).
             internal void Configure(XElement element)
             {
                 string zone = FirstNonEmpty(element.GetAttribute("zone"), element.GetAttribute("zone_id"));
@@ -302,30 +294,6 @@ namespace DroneTurretInteractionOverhaul
                 }
 
                 return string.Equals(ParentPointer.ToString(), itemClass.Name, StringComparison.OrdinalIgnoreCase);
-            }
-
-            private static float ParseFloat(string text, float fallback)
-            {
-                return string.IsNullOrEmpty(text) || !float.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out float value)
-                    ? fallback
-                    : value;
-            }
-
-            private static bool ParseBool(string text, bool fallback)
-            {
-                return string.IsNullOrEmpty(text) || !bool.TryParse(text, out bool value) ? fallback : value;
-            }
-
-            private static string FirstNonEmpty(params string[] values)
-            {
-                for (int i = 0; values != null && i < values.Length; i++)
-                {
-                    if (!string.IsNullOrEmpty(values[i]))
-                    {
-                        return values[i];
-                    }
-                }
-                return null;
             }
         }
     }

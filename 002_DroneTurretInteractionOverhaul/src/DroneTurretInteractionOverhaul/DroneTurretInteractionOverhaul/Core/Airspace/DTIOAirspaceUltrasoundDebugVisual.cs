@@ -512,7 +512,7 @@ namespace DroneTurretInteractionOverhaul
             internal float ExpiresAt;
         }
 
-        private sealed class VisualBucket
+        internal sealed class VisualBucket
         {
             private readonly GameObject gameObject;
             private readonly Mesh mesh;
@@ -580,7 +580,7 @@ namespace DroneTurretInteractionOverhaul
                 UnityEngine.Object.Destroy(gameObject);
             }
 
-            private static Material CreateMaterial(Color color)
+            internal static Material CreateMaterial(Color color)
             {
                 Shader shader = Shader.Find("Sprites/Default");
                 if (shader == null)
