@@ -10,6 +10,12 @@ public class AutoRepairBoxTests
 
     private static EntityPlayerLocal Player => world.GetPrimaryPlayer();
 
+    // The mod's types are there once the game has loaded the mods.
+    public AutoRepairBoxTests()
+    {
+        TestGame.Start();
+    }
+
     private static Vector3i Place(Vector3i _pos, string _block)
     {
         world.SetBlockRPC(_pos, Block.GetBlockValue(_block));

@@ -463,7 +463,8 @@ public class DtioBehaviourTests : IDisposable
         InstallCore(plain, 0f);
         EntityDrone empty = Deploy(new Vector3(-2f, 1f, 0f), "modDTIODroneProspectorModule");
         InstallCore(empty, 5000f);
-        TestGame.Tick(2);
+        // Past the prospector's 0.25 s cache of who has an active prospector.
+        TestGame.Tick(10);
 
         Assert.Equal(0, OpenNewContainers(100));
     }

@@ -1,8 +1,28 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ByNameOrderer", "Tests")]
+[assembly: TestCaseOrderer("ByNameOrderer", "Tests")]
+
+// The tests share one game, so they run in one fixed order: by class name, then by test name.
+public class ByNameOrderer : ITestCollectionOrderer, ITestCaseOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> _collections)
+    {
+        return _collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+    }
+
+    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> _cases) where TTestCase : ITestCase
+    {
+        return _cases.OrderBy(c => c.TestMethod.Method.Name, StringComparer.Ordinal);
+    }
+}
 
 // The stand-in game with the built mods loaded through the mod loader, once for all tests.
 public static class TestGame

@@ -212,13 +212,15 @@ public partial class ItemValue
     public byte SelectedAmmoTypeIndex;
 
     // A new value of the item; a quality item gets a random seed; its empty mod slots are as many as its ModSlots effect gives.
+    private static readonly System.Random seeds = new System.Random(GameRandom.WorldSeed);
+
     public ItemValue(int _type, bool _bCreateDefaultParts)
     {
         type = _type;
         if (ItemClass != null && ItemClass.HasQuality)
         {
             Quality = 1;
-            Seed = (ushort)new System.Random().Next(1, ushort.MaxValue);
+            Seed = (ushort)seeds.Next(1, ushort.MaxValue);
         }
         CreateModSlots();
     }

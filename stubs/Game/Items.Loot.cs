@@ -16,10 +16,12 @@ public partial struct Vector2i
     }
 }
 
-// A seeded source of random numbers.
+// A seeded source of random numbers: the same world seed gives the same numbers.
 public partial class GameRandom
 {
-    private readonly System.Random random = new System.Random();
+    private readonly System.Random random = new System.Random(WorldSeed);
+
+    public const int WorldSeed = 7;
 
     public float RandomFloat => (float)random.NextDouble();
 

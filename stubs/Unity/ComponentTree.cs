@@ -7,6 +7,8 @@ namespace UnityEngine
 {
     public partial class Object
     {
+        private static int nextInstanceId;
+        private readonly int instanceId = ++nextInstanceId;
         private bool destroyed;
 
         // A destroyed object compares equal to null, as in Unity.
@@ -36,9 +38,10 @@ namespace UnityEngine
             return _other is Object o ? this == o : (_other == null && destroyed);
         }
 
+        // The object's instance id, as in Unity, so that sets of objects keep one order from run to run.
         public override int GetHashCode()
         {
-            return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+            return instanceId;
         }
 
         // Objects survive scene loads anyway: the stand-in has one scene.
