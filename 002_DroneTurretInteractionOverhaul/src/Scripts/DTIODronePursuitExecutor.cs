@@ -569,27 +569,10 @@ namespace DroneTurretInteractionOverhaul
                 out waypoint,
                 out doorDestinationBlock,
                 out doorReason);
-            if (doorState == DTIODoorTraversalExecutionState.Opening ||
-                doorState == DTIODoorTraversalExecutionState.Waiting)
+            DTIONavigationExecutionState doorStep;
+            if (TryApplyDoorStep(session, drone, doorState, doorReason, waypoint, targetPoint, targetPoint, speed, "direct-door-", out doorStep, out reason))
             {
-                HoldStation(drone, targetPoint);
-                session.ResetProgress();
-                reason = "direct-door-" + doorState.ToString().ToLowerInvariant() + ":" + doorReason;
-                return DTIONavigationExecutionState.Pending;
-            }
-            if (doorState == DTIODoorTraversalExecutionState.Blocked)
-            {
-                HoldStation(drone, targetPoint);
-                reason = "direct-door-fail-closed:" + doorReason;
-                return DTIONavigationExecutionState.Blocked;
-            }
-            if (doorState == DTIODoorTraversalExecutionState.Bypassing)
-            {
-                PlaceAt(session, drone, waypoint, speed);
-                DTIODroneDoorTraversalRuntime.Release(drone, "door-timeout-bypass-complete");
-                session.ResetProgress();
-                reason = "direct-door-bypass:" + doorReason;
-                return DTIONavigationExecutionState.Moving;
+                return doorStep;
             }
 
             bool traversingDoor = doorState == DTIODoorTraversalExecutionState.Traversing;
@@ -1184,27 +1167,10 @@ namespace DroneTurretInteractionOverhaul
                 out waypoint,
                 out doorDestinationBlock,
                 out doorReason);
-            if (doorState == DTIODoorTraversalExecutionState.Opening ||
-                doorState == DTIODoorTraversalExecutionState.Waiting)
+            DTIONavigationExecutionState doorStep;
+            if (TryApplyDoorStep(session, drone, doorState, doorReason, waypoint, waypoint, facePoint, speed, "route-door-", out doorStep, out reason))
             {
-                HoldStation(drone, waypoint);
-                session.ResetProgress();
-                reason = "route-door-" + doorState.ToString().ToLowerInvariant() + ":" + doorReason;
-                return DTIONavigationExecutionState.Pending;
-            }
-            if (doorState == DTIODoorTraversalExecutionState.Blocked)
-            {
-                HoldStation(drone, facePoint);
-                reason = "direct-door-fail-closed:" + doorReason;
-                return DTIONavigationExecutionState.Blocked;
-            }
-            if (doorState == DTIODoorTraversalExecutionState.Bypassing)
-            {
-                PlaceAt(session, drone, waypoint, speed);
-                DTIODroneDoorTraversalRuntime.Release(drone, "door-timeout-bypass-complete");
-                session.ResetProgress();
-                reason = "route-door-bypass:" + doorReason;
-                return DTIONavigationExecutionState.Moving;
+                return doorStep;
             }
 
             StepToward(session, drone, waypoint, facePoint, speed);
@@ -1293,6 +1259,42 @@ namespace DroneTurretInteractionOverhaul
         {
             MoveGhost(drone, NextStep(drone.position, destination, speed), facePoint, speed);
             session.GhostMotionUntil = Time.time + GhostMotionHoldSeconds;
+        }
+
+        // A door on the way: hold while it opens (or stay put when it is shut to the owner), or pass a door
+        // that timed out. False when the door leaves the step to go on as planned.
+        private static bool TryApplyDoorStep(Session session, EntityDrone drone, DTIODoorTraversalExecutionState doorState, string doorReason,
+            Vector3 waypoint, Vector3 pendingFacePoint, Vector3 blockedFacePoint, float speed, string reasonPrefix,
+            out DTIONavigationExecutionState state, out string reason)
+        {
+            if (doorState == DTIODoorTraversalExecutionState.Opening ||
+                doorState == DTIODoorTraversalExecutionState.Waiting)
+            {
+                HoldStation(drone, pendingFacePoint);
+                session.ResetProgress();
+                reason = reasonPrefix + doorState.ToString().ToLowerInvariant() + ":" + doorReason;
+                state = DTIONavigationExecutionState.Pending;
+                return true;
+            }
+            if (doorState == DTIODoorTraversalExecutionState.Blocked)
+            {
+                HoldStation(drone, blockedFacePoint);
+                reason = "direct-door-fail-closed:" + doorReason;
+                state = DTIONavigationExecutionState.Blocked;
+                return true;
+            }
+            if (doorState == DTIODoorTraversalExecutionState.Bypassing)
+            {
+                PlaceAt(session, drone, waypoint, speed);
+                DTIODroneDoorTraversalRuntime.Release(drone, "door-timeout-bypass-complete");
+                session.ResetProgress();
+                reason = reasonPrefix + "bypass:" + doorReason;
+                state = DTIONavigationExecutionState.Moving;
+                return true;
+            }
+            state = DTIONavigationExecutionState.Moving;
+            reason = null;
+            return false;
         }
 
         private static void PlaceAt(Session session, EntityDrone drone, Vector3 position, float speed)
