@@ -132,7 +132,7 @@ public class AutoRepairBoxTests
 
         Assert.True(Activate(box, "take"));
         Assert.True(world.GetBlock(box).isair);
-        Assert.Contains(LocalPlayerUI.GetUIForPlayer(Player).xui.PlayerInventory.Backpack, s => s.itemValue.ItemClass?.Name == "autoRepairBox" && s.count == 1);
+        Assert.Contains(Player.bag.GetSlots(), s => s.itemValue.ItemClass?.Name == "autoRepairBox" && s.count == 1);
     }
 
     [Fact]

@@ -109,44 +109,47 @@ public class DtioBehaviourTests : IDisposable
         return status.Remaining;
     }
 
-    // J22 rule: the DTIO warehouse (160 slots) is shown in pages of 10 by 8 in the game's loot grid, turned with
-    // the DTIO pager controls of the looting window.
+    // J22 rule: the owner opens the DTIO warehouse (160 slots) through its block; the looting window shows it in pages of 10 by 8,
+    // turned with the DTIO pager, and a stack taken from the grid leaves the warehouse. A plain crate opens without the pager.
     [Fact]
     public void WarehouseIsShownInPagesOfTenByEight()
     {
-        var warehouse = (TileEntityComposite)Place("cntDTIODroneWarehouse", new Vector3(6f, 0f, 0f));
-        TEFeatureStorage storage = warehouse.GetFeature<TEFeatureStorage>();
-        storage.items[85] = new ItemStack(ItemClass.GetItem("resourceWood"), 5);
-        // The looting window as the game builds it: an item grid with its slots, and the pager controls.
-        var root = new XUiController { xui = DtioWorld.Player.PlayerUI.xui };
-        new XUiWindowGroup("looting", root);
-        var grid = new XUiC_LootContainer();
-        grid.ViewComponent = new XUiV_Grid("queue") { Controller = grid, Columns = 9, Rows = 10 };
-        root.AddChild(grid);
-        for (int i = 0; i < 90; i++)
+        TEFeatureStorage storage = ((TileEntityComposite)Place("cntDTIODroneWarehouse", new Vector3(6f, 0f, 0f))).GetFeature<TEFeatureStorage>();
+        storage.items[5] = new ItemStack(ItemClass.GetItem("resourceWood"), 5);
+        storage.items[120] = new ItemStack(ItemClass.GetItem("resourceWood"), 7);
+        Place("cntCardboardBox", new Vector3(-6f, 0f, 0f));
+        GUIWindowManager windows = DtioWorld.Player.PlayerUI.windowManager;
+        Func<float, bool> open = (_x) =>
         {
-            grid.AddChild(new XUiC_ItemStack());
-        }
-        foreach (string id in new[] { "dtioLootPager", "dtioLootPagePrev", "dtioLootPageNext" })
-        {
-            var control = new XUiController();
-            control.ViewComponent.ID = id;
-            root.AddChild(control);
-        }
-        var label = new XUiController();
-        label.ViewComponent = new XUiV_Label("dtioLootPageLabel") { Controller = label };
-        root.AddChild(label);
+            var pos = new Vector3i(Spot + new Vector3(_x, 0f, 0f));
+            BlockValue bv = GameManager.Instance.World.GetBlock(pos);
+            return bv.Block.OnBlockActivated("open", GameManager.Instance.World, pos, bv, DtioWorld.Player);
+        };
 
-        grid.SetSlots(storage, storage.items);
-        var view = (XUiV_Grid)grid.ViewComponent;
-        Assert.Equal((10, 8), (view.Columns, view.Rows));
-        Assert.Equal("1 / 2", ((XUiV_Label)label.ViewComponent).Text);
+        Assert.True(open(6f));
+        var group = (XUiC_LootWindowGroup)DtioWorld.Player.PlayerUI.xui.FindWindowGroupByName(XUiC_LootWindowGroup.ID);
+        var label = (XUiV_Label)group.GetChildById("dtioLootPageLabel").ViewComponent;
+        var view = (XUiV_Grid)group.lootContainer.ViewComponent;
+        Assert.True(windows.IsWindowOpen(XUiC_LootWindowGroup.ID));
+        Assert.Equal((10, 8, "1 / 2"), (view.Columns, view.Rows, label.Text));
+        Assert.Equal(5, group.lootContainer.GetItemStackControllers()[5].ItemStack.count);
 
-        root.GetChildById("dtioLootPageNext").Pressed(0);
-        Assert.Equal("2 / 2", ((XUiV_Label)label.ViewComponent).Text);
-        XUiC_ItemStack shown = grid.GetItemStackControllers()[5];
-        Assert.Equal(85, shown.SlotNumber);
-        Assert.Equal(5, shown.ItemStack.count);
+        group.GetChildById("dtioLootPageNext").Pressed(0);
+        Assert.Equal("2 / 2", label.Text);
+        XUiC_ItemStack shown = group.lootContainer.GetItemStackControllers()[40];
+        Assert.Equal((120, 7), (shown.SlotNumber, shown.ItemStack.count));
+        XUiC_DragAndDropWindow hand = DtioWorld.Player.PlayerUI.xui.DragAndDropWindow;
+        shown.HandleStackSwap();
+        Assert.Equal(7, hand.CurrentStack.count);
+        Assert.True(storage.items[120].IsEmpty());
+        hand.CurrentStack = ItemStack.Empty.Clone();
+        windows.Close(XUiC_LootWindowGroup.ID);
+        Assert.False(storage.IsUserAccessing());
+
+        Assert.True(open(-6f));
+        Assert.Equal(9, group.lootContainer.GetItemStackControllers().Length);
+        Assert.False(group.GetChildById("dtioLootPager").ViewComponent.IsVisible);
+        windows.Close(XUiC_LootWindowGroup.ID);
     }
 
     // J22: the drone's 132-slot bag, opened from its dialog, shows page 1 of 2 in the bag window's 10x8 grid, and
@@ -425,7 +428,7 @@ public class DtioBehaviourTests : IDisposable
 
     private static int Coins()
     {
-        return DtioWorld.Player.PlayerUI.xui.PlayerInventory.Backpack
+        return DtioWorld.Player.bag.GetSlots()
             .Where(st => !st.IsEmpty() && st.itemValue.ItemClass.GetItemName() == "casinoCoin").Sum(st => st.count);
     }
 

@@ -258,15 +258,21 @@ public class DtioCombatTests
         }
     }
 
-    // J40: an aggressive drone (on the follow command, Wander) with no enemy about flies into the sleeper volume of a point of interest near its owner and wakes it.
-    [Fact]
-    public void AggressiveDroneRaidsSleeperVolume()
+    // J40: an aggressive drone (on the follow command, Wander) with no enemy about flies into the sleeper volume of a point of interest near its owner and wakes it,
+    // with the owner west, east, south or north of the volume.
+    [Theory]
+    [InlineData(70000, 15, 0)]
+    [InlineData(70100, -15, 0)]
+    [InlineData(70200, 0, 15)]
+    [InlineData(70300, 0, -15)]
+    public void AggressiveDroneRaidsSleeperVolume(int _z, int _dx, int _dz)
     {
-        using (var scene = new Scene(70300f, 70000f))
+        using (var scene = new Scene(70300f, _z))
         {
-            var poi = new PrefabInstance { name = "test_cabin", boundingBoxPosition = new Vector3i(70310, 58, 69995), boundingBoxSize = new Vector3i(10, 8, 10) };
-            var volume = new SleeperVolume { BoxMin = new Vector3i(70312, 60, 69997), BoxMax = new Vector3i(70318, 63, 70003), groupId = 1, prefabInstance = poi };
-            volume.spawnPointList.Add(new Vector3i(70315, 60, 70000));
+            var centre = new Vector3i(70300 + _dx, 60, _z + _dz);
+            var poi = new PrefabInstance { name = "test_cabin", boundingBoxPosition = centre + new Vector3i(-5, -2, -5), boundingBoxSize = new Vector3i(10, 8, 10) };
+            var volume = new SleeperVolume { BoxMin = centre + new Vector3i(-3, 0, -3), BoxMax = centre + new Vector3i(3, 3, 3), groupId = 1, prefabInstance = poi };
+            volume.spawnPointList.Add(centre);
             poi.sleeperVolumes.Add(volume);
             GameManager.Instance.GetDynamicPrefabDecorator().allPrefabs.Add(poi);
             scene.World.AddSleeperVolume(volume);

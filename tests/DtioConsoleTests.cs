@@ -59,12 +59,12 @@ public class DtioConsoleTests
         return _slots.Where(s => !s.IsEmpty() && s.itemValue.ItemClass.Name == _name).Sum(s => s.count);
     }
 
-    // J1: the command puts the bundle in the backpack; opening it hands out the kit and raises the player to level 99.
+    // J1: the command puts the bundle in the player's bag; opening it hands out the kit, whose batteries the tactical panel installs, and raises the player to level 99.
     [Fact]
     public void TestKitGiveAndOpenHandsOutTheKitAndLevel()
     {
         EntityPlayerLocal player = DtioWorld.Player;
-        ItemStack[] backpack = player.PlayerUI.xui.PlayerInventory.Backpack;
+        ItemStack[] backpack = player.bag.GetSlots();
         ItemStack[] saved = ItemStack.Clone(backpack);
         int level = player.Progression.Level;
         int toNext = player.Progression.ExpToNextLevel;
@@ -90,6 +90,15 @@ public class DtioConsoleTests
             Assert.Equal(1, CountOf(backpack, "modDTIODroneMachineGunWeaponMod"));
             Assert.Equal(20, CountOf(backpack, "itemDTIODroneTraumaNanogel"));
             Assert.Equal(6, backpack.Single(s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "gunMGT3M60").itemValue.Quality);
+
+            EntityDrone drone = DtioWorld.DeployDrone(Home + new Vector3(3f, 1.5f, 0f));
+            int slot = Array.FindIndex(backpack, s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "carBattery");
+            var payload = new DTIOPowerCorePayload(DTIOOperationPanelCommandType.InstallPowerCore, 2, slot, backpack[slot].itemValue.type, backpack[slot].itemValue.Seed, 0);
+            Assert.True(DTIOTacticalPanelCommandRuntime.Request(drone, player, new DTIOOperationPanelIntent(Guid.NewGuid(), Guid.Empty, Guid.NewGuid(), 1, drone.entityId,
+                player.entityId, DTIOOperationPanelAuthorityRuntime.GetRevision(drone), payload.CommandType, payload)));
+            Assert.Equal(8, CountOf(backpack, "carBattery"));
+            Assert.True(DTIODroneVirtualStoreRuntime.TryGetSnapshot(drone, out DTIOVirtualStoreSnapshot store) && !store.PowerCores[0].Empty);
+            Remove(drone);
         }
         finally
         {
@@ -140,7 +149,7 @@ public class DtioConsoleTests
     public void TestKitDropsOnAFullBackpackAndOpensOnlyForTheLocalPlayer()
     {
         EntityPlayerLocal player = DtioWorld.Player;
-        ItemStack[] backpack = player.PlayerUI.xui.PlayerInventory.Backpack;
+        ItemStack[] backpack = player.bag.GetSlots();
         ItemStack[] saved = ItemStack.Clone(backpack);
         int next = EntityFactory.nextEntityID;
         try

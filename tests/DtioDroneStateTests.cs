@@ -246,12 +246,23 @@ public class DtioDroneStateTests
         }
     }
 
-    // J16: a recall brings the owner's drone beside the owner and sets it to follow.
+    // The owner walks 15 m east at 3 m/s, then stands a second.
+    private static void WalkFifteenMetres(EntityPlayer _player)
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            _player.position += new Vector3(0.15f, 0f, 0f);
+            TestGame.Tick(1);
+        }
+        TestGame.Tick(20);
+    }
+
+    // J16: a recall brings the owner's drone beside the owner and sets it to follow; it comes along as the owner walks off.
     [Fact]
     public void RecallBringsDroneBesideOwner()
     {
         EntityPlayerLocal player = DtioWorld.Player;
-        EntityDrone drone = DeployArmed(player, Home + new Vector3(30f, 1.5f, 0f), 10);
+        EntityDrone drone = DeployArmed(player, Home + new Vector3(40f, 1.5f, 0f), 10);
         drone.setOrders(EntityDrone.Orders.Stay);
 
         List<string> log = Logged(() => DTIODroneRecallRuntime.RequestRecall(player, drone.entityId, "radial"));
@@ -259,6 +270,8 @@ public class DtioDroneStateTests
         Assert.True((drone.position - player.position).magnitude < 4f);
         Assert.Equal(EntityDrone.State.ParentedToPlayer, drone.GetState());
         Assert.Contains(log, l => l.Contains("recall completed") && l.Contains("mode=active"));
+        WalkFifteenMetres(player);
+        Assert.True((drone.position - player.position).magnitude < 5f);
         PickUp(drone, player);
     }
 
@@ -285,6 +298,8 @@ public class DtioDroneStateTests
             Assert.Equal(10, DTIODroneVirtualStoreRuntime.CountAmmo(back, new List<string> { "ammo762mmBulletBall" }));
             Assert.Contains(log, l => l.Contains("recall completed") && l.Contains("mode=unloaded"));
             Assert.DoesNotContain(DroneManager.Instance.dronesUnloaded, d => d.id == drone.entityId);
+            WalkFifteenMetres(player);
+            Assert.True((back.position - player.position).magnitude < 5f);
             PickUp(back, player);
         }
         finally

@@ -422,7 +422,8 @@ public class DtioRulesTests : IDisposable
         Assert.InRange(beside.magnitude, 1f, 2f);
     }
 
-    // J29: a following drone the walking owner looks at stays passable for under a second, then stops and turns solid.
+    // J29: a following drone the walking owner looks at stays passable for under a second, then stops and turns solid;
+    // once the owner looks away and walks on 20 m, it follows again.
     [Fact]
     public void LookingAtFollowingDroneForASecondMakesItSolid()
     {
@@ -433,7 +434,7 @@ public class DtioRulesTests : IDisposable
         {
             for (int i = 0; i < Mathf.CeilToInt(_seconds / Time.deltaTime); i++)
             {
-                player.position += new Vector3(0f, 0f, 0.06f);
+                player.position += new Vector3(0.03f, 0f, 0f);
                 LookAt(drone);
                 TestGame.Tick(1);
             }
@@ -444,6 +445,15 @@ public class DtioRulesTests : IDisposable
         Assert.Equal(EntityDrone.State.Follow, drone.GetState());
         Assert.False(walkLooking(0.6f));
         Assert.Equal(EntityDrone.State.Idle, drone.GetState());
+
+        player.rotation = new Vector3(0f, -90f, 0f);
+        for (int i = 0; i < 134; i++)
+        {
+            player.position += new Vector3(0f, 0f, 0.15f);
+            TestGame.Tick(1);
+        }
+        Assert.Equal(EntityDrone.State.Follow, drone.GetState());
+        Assert.True((drone.position - player.position).magnitude < 5f);
     }
 
     // J31: the critical hull alert comes back every 20 s while the hull stays at 5 % or less; a hull back at 20 % gives none.

@@ -193,8 +193,9 @@ public partial class BlockCompositeTileEntity : Block
         return (BlockActivationCommand[])cmds.Clone();
     }
 
+    // The block hands its activation command to its tile entity's features.
     public override bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
     {
-        return _commandName == "open" && _world.GetTileEntity(_blockPos) != null;
+        return _commandName == "open" && _world.GetTileEntity(_blockPos) is TileEntityComposite te && te.OnBlockActivated(_commandName, _world, _blockPos, _blockValue, _player);
     }
 }

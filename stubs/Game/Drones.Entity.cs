@@ -567,6 +567,7 @@ public partial class EntityDrone
         switch (state)
         {
             case State.Follow:
+            case State.ParentedToPlayer:
                 followState();
                 break;
             case State.Idle:
@@ -636,10 +637,15 @@ public partial class EntityDrone
         }
     }
 
-    // Stays put; a sentry drone goes back to its sentry position.
+    // Stays put; a sentry drone goes back to its sentry position, and a drone ordered to follow follows again once its owner is farther than its follow distance.
     private void idleState()
     {
         motion = Vector3.zero;
+        if (state == State.Idle && OrderState == Orders.Follow && Owner != null && (Owner.position - position).magnitude > FollowDistance)
+        {
+            SetState(State.Follow, false);
+            return;
+        }
         if (state == State.Sentry && (SentryPos - position).sqrMagnitude > 0.01f)
         {
             SetPosition(SentryPos, false);

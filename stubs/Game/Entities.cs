@@ -43,37 +43,26 @@ public partial class LocalPlayerUI
 
 public partial class XUi
 {
-    public readonly XUiM_PlayerInventory PlayerInventory = new XUiM_PlayerInventory();
+    public readonly XUiM_PlayerInventory PlayerInventory;
 }
 
+// The inventory model of the UI's local player: it reads and writes that player's own bag.
 public partial class XUiM_PlayerInventory
 {
-    public readonly ItemStack[] Backpack = ItemStack.CreateArray(45);
+    private readonly XUi xui;
+
+    public XUiM_PlayerInventory(XUi _xui)
+    {
+        xui = _xui;
+    }
+
+    private Bag bag => xui.playerUI.entityPlayer.bag;
+
+    public ItemStack[] Backpack => bag.GetSlots();
 
     // Stacks onto equal items first, then fills empty slots; false when it does not all fit.
     public bool AddItem(ItemStack _stack)
     {
-        int left = _stack.count;
-        int max = _stack.itemValue.ItemClass?.Stacknumber ?? 1;
-        foreach (ItemStack s in Backpack)
-        {
-            if (left > 0 && !s.IsEmpty() && s.itemValue.type == _stack.itemValue.type && s.count < max)
-            {
-                int n = System.Math.Min(max - s.count, left);
-                s.count += n;
-                left -= n;
-            }
-        }
-        for (int i = 0; i < Backpack.Length && left > 0; i++)
-        {
-            if (Backpack[i].IsEmpty())
-            {
-                int n = System.Math.Min(max, left);
-                Backpack[i] = new ItemStack(_stack.itemValue.Clone(), n);
-                left -= n;
-            }
-        }
-        _stack.count = left;
-        return left == 0;
+        return bag.AddItem(_stack);
     }
 }

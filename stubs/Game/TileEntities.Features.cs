@@ -156,11 +156,17 @@ public partial class TEFeatureStorage : IInventory
         }
     }
 
+    // A granted lock opens the storage in the local player's looting window; closing the window lets go of the lock.
     public void OnLockedLocal(bool _success, ILockContext _context)
     {
         if (_success)
         {
             SetUserAccessing(true);
+            LocalPlayerUI ui = LocalPlayerUI.GetUIForPrimaryPlayer();
+            if (ui != null)
+            {
+                XUiC_LootWindowGroup.Open(ui.xui, this, () => LockManager.Instance.UnlockRequestLocal());
+            }
         }
     }
 

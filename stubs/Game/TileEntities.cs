@@ -85,6 +85,19 @@ public partial class TileEntityComposite : TileEntity
             f.UpdateTick(_world);
         }
     }
+
+    // Each feature in turn is offered the activation command; true once one takes it.
+    public bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
+    {
+        foreach (TEFeatureAbs f in features)
+        {
+            if (f.OnBlockActivated(_commandName, _world, _blockPos, _blockValue, _player))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
 }
 
 public partial class TEFeatureStorage : TEFeatureAbs

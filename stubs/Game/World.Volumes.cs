@@ -47,7 +47,7 @@ public partial class SleeperVolume
     // A volume that waits for a trigger does not wake by touch and does not respawn.
     public bool IsTriggerAndNoRespawn => TriggeredByIndices.Count > 0;
 
-    // Whether a point is inside the padded box of a volume that a touch still wakes.
+    // Whether a point is inside the padded box, faces included, of a volume that a touch still wakes.
     public bool CheckTrigger(World _world, Vector3 _pos)
     {
         if (IsTriggerAndNoRespawn || isSpawned || isSpawning)
@@ -56,7 +56,7 @@ public partial class SleeperVolume
         }
         Vector3 min = (BoxMin - triggerPaddingMin).ToVector3();
         Vector3 max = (BoxMax + triggerPaddingMax).ToVector3();
-        return _pos.x >= min.x && _pos.x < max.x && _pos.y >= min.y && _pos.y < max.y && _pos.z >= min.z && _pos.z < max.z;
+        return _pos.x >= min.x && _pos.x <= max.x && _pos.y >= min.y && _pos.y <= max.y && _pos.z >= min.z && _pos.z <= max.z;
     }
 
     // The player touches this volume and, when it has a group, every volume of its group in the same point of interest.

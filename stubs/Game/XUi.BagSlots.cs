@@ -1,9 +1,9 @@
 // Stand-in for 7 Days to Die: the bag storage window, an item grid of 10 columns by 8 rows with one item stack controller for each slot of the bag it shows (up to the grid's cells), and what the mods append to it.
 using System;
 
-public partial class XUiC_BagContainer
+public partial class XUiC_ItemStackGrid
 {
-    // The grid gets or loses slot controllers until it has one for each of the bag's slots that its cells hold.
+    // The grid gets or loses slot controllers until it has one for each of the shown bag's or container's slots that its cells hold.
     public void EnsureSlotControllers(int _slotCount)
     {
         if (grid != null)

@@ -12,6 +12,7 @@ public partial class XUi
 
     public XUi()
     {
+        PlayerInventory = new XUiM_PlayerInventory(this);
         DragAndDropWindow.xui = this;
     }
 
@@ -62,7 +63,7 @@ public partial class XUiM_PlayerInventory : IInventory
     // Puts the stack onto equal stacks of the backpack from the start index on, without using empty slots.
     public (bool anyMoved, bool allMoved) TryStackItem(int _startIndex, ItemStack _itemStack)
     {
-        return ItemSlots.TryStack(Backpack, _startIndex, _itemStack);
+        return bag.TryStackItem(_startIndex, _itemStack);
     }
 
     public ItemStack[] GetBackpackItemStacks()

@@ -680,21 +680,29 @@ namespace DroneTurretInteractionOverhaul
             if (proof != null)
             {
                 AdoptProof(session, proof);
-                DTIONavigationExecutionState routeState = StepAlongProof(
-                    session,
-                    drone,
-                    owner,
-                    DTIONavigationTaskKind.SleeperRaid,
-                    volumeId,
-                    speed,
-                    RaidArrivalDistance,
-                    face,
-                    out reason);
-                session.LastReason = reason;
-                return routeState;
+                // The route ends at its last cell's centre; from there (its waypoint index past the end) the last leg flies to the flight endpoint.
+                if (session.WaypointIndex < proof.PointCount)
+                {
+                    DTIONavigationExecutionState routeState = StepAlongProof(
+                        session,
+                        drone,
+                        owner,
+                        DTIONavigationTaskKind.SleeperRaid,
+                        volumeId,
+                        speed,
+                        RaidArrivalDistance,
+                        face,
+                        out reason);
+                    session.LastReason = reason;
+                    if (routeState != DTIONavigationExecutionState.Arrived)
+                    {
+                        return routeState;
+                    }
+                    session.WaypointIndex = proof.PointCount;
+                }
             }
 
-            // No airspace route: a straight approach while the segment is clear.
+            // No airspace route, or its last leg: a straight approach while the segment is clear.
             World world = GameManager.Instance.World;
             session.HasDirectGoal = true;
             session.CurrentGoal = flightEndpointWorld;
