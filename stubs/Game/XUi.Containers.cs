@@ -278,12 +278,7 @@ public partial class XUiC_BagStorageWindowGroup : XUiController
     // check fails, and tells the caller when it closed.
     public static void Open(XUi _xui, Entity _entity, Bag _bag, LootContainer _lootContainer, string _title, Action _onBagModified, Action _onClose, Func<bool> _isValid, bool _firstTimeTouched)
     {
-        XUiC_BagStorageWindowGroup group = _xui.FindWindowGroupByName(ID) as XUiC_BagStorageWindowGroup;
-        if (group == null)
-        {
-            group = new XUiC_BagStorageWindowGroup { xui = _xui };
-            _xui.WindowGroups.Add(new XUiWindowGroup(ID, group));
-        }
+        XUiC_BagStorageWindowGroup group = _xui.GetOrAddWindowGroup<XUiC_BagStorageWindowGroup>(ID);
         if (group.containerWindow == null)
         {
             group.containerWindow = CreateContainerWindow(_xui);

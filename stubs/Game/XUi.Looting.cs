@@ -15,11 +15,9 @@ public partial class XUiC_LootWindowGroup : XUiController
     // Shows the container's slots in the player's looting window, bound to the container; tells the caller when the window closed.
     public static void Open(XUi _xui, ITileEntityLootable _te, Action _onClose)
     {
-        XUiC_LootWindowGroup group = _xui.FindWindowGroupByName(ID) as XUiC_LootWindowGroup;
-        if (group == null)
+        XUiC_LootWindowGroup group = _xui.GetOrAddWindowGroup<XUiC_LootWindowGroup>(ID);
+        if (group.lootContainer == null)
         {
-            group = new XUiC_LootWindowGroup { xui = _xui };
-            _xui.WindowGroups.Add(new XUiWindowGroup(ID, group));
             var window = new XUiController { xui = _xui };
             window.ViewComponent.ID = WindowName;
             group.lootContainer = new XUiC_LootContainer { xui = _xui };

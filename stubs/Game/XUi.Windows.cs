@@ -29,6 +29,18 @@ public partial class XUi
         return CreateWindowGroupFromXml(_name);
     }
 
+    // The window group of that name that the stand-in builds in code: the one there is, else a new empty one added.
+    internal T GetOrAddWindowGroup<T>(string _id) where T : XUiController, new()
+    {
+        if (FindWindowGroupByName(_id) is T found)
+        {
+            return found;
+        }
+        var group = new T { xui = this };
+        WindowGroups.Add(new XUiWindowGroup(_id, group));
+        return group;
+    }
+
     public T GetChildByType<T>() where T : XUiController
     {
         foreach (XUiWindowGroup group in WindowGroups)
@@ -499,12 +511,7 @@ public partial class XUiC_MessageBoxWindowGroup : XUiController
     // Shows a message with an OK button in the player's message box window.
     public static void ShowOk(XUi _xui, string _title, string _text, string _buttonText = "", Action _onOk = null, bool _openMainMenuOnClose = false, bool _modal = true, bool _bCloseAllOpenWindows = true)
     {
-        XUiC_MessageBoxWindowGroup box = _xui.FindWindowGroupByName(ID) as XUiC_MessageBoxWindowGroup;
-        if (box == null)
-        {
-            box = new XUiC_MessageBoxWindowGroup { xui = _xui };
-            _xui.WindowGroups.Add(new XUiWindowGroup(ID, box));
-        }
+        XUiC_MessageBoxWindowGroup box = _xui.GetOrAddWindowGroup<XUiC_MessageBoxWindowGroup>(ID);
         box.Title = _title ?? string.Empty;
         box.Text = _text ?? string.Empty;
         box.OnOk = _onOk;
