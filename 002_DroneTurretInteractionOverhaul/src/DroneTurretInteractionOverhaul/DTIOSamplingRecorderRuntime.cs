@@ -588,6 +588,8 @@ namespace DroneTurretInteractionOverhaul
             {
                 writerError = exception.ToString();
                 Log.Error("[DTIO Capture] writer failed: " + exception);
+                // Keep taking items until Stop, so a full queue never holds the game thread.
+                foreach (CaptureWriteItem unwritten in writeQueue.GetConsumingEnumerable()) { }
             }
         }
         private static void WriteTopology(TopologyWriteItem item)
