@@ -326,6 +326,30 @@ public class DtioBehaviourTests : IDisposable
         });
     }
 
+    // J26 rule: distance run before the effect's buff is on does not count toward it.
+    [Fact]
+    public void MoveDistanceEffectCountsOnlyDistanceRunUnderItsBuff()
+    {
+        EntityPlayerLocal player = DtioWorld.Player;
+        FastTags<TagGroup.Global> movementBefore = player.CurrentMovementTag;
+        player.CurrentMovementTag = FastTags<TagGroup.Global>.Parse("running");
+        try
+        {
+            Walk(20);
+            WithMoveDistanceEffect(() =>
+            {
+                Walk(20);
+                Assert.False(player.Buffs.HasBuff(RunningSignal));
+                Walk(6);
+                Assert.True(player.Buffs.HasBuff(RunningSignal));
+            });
+        }
+        finally
+        {
+            player.CurrentMovementTag = movementBefore;
+        }
+    }
+
     // J26 rule: a step with other movement tags resets the distance run so far.
     [Fact]
     public void MoveDistanceEffectResetsWhenMovementDoesNotMatch()

@@ -81,8 +81,8 @@ namespace DroneTurretInteractionOverhaul
 
                 bool movementMismatch = !entry.MatchesMovement(player);
                 DTIOMedicalMovementTriggerRuntime.TimingState timing = state.GetTiming(entry.Key);
-                if (UpdateDistance(entry, timing, state.LastDistanceDelta, movementMismatch)
-                    && TryGetActiveBuff(player, entry.ParentPointer, out BuffValue sourceBuff))
+                if (TryGetActiveBuff(player, entry.ParentPointer, out BuffValue sourceBuff)
+                    && UpdateDistance(entry, timing, state.LastDistanceDelta, movementMismatch))
                 {
                     Execute(entry, player, sourceBuff);
                 }
