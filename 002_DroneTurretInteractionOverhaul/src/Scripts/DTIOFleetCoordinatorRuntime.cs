@@ -817,8 +817,16 @@ namespace DroneTurretInteractionOverhaul
             bool hasUnassigned = false;
             bool hasAny = false;
             int bestTier = int.MaxValue;
-            long topologyRevision = 0L;
-            long permissionRevision = 0L;
+            long topologyRevision;
+            long permissionRevision;
+            if (!DTIOAirspaceRuntime.TryPeekOwnerRevisions(
+                    owner.entityId,
+                    out topologyRevision,
+                    out permissionRevision))
+            {
+                topologyRevision = 0L;
+                permissionRevision = 0L;
+            }
 
             for (int index = 0; index < candidates.Count; index++)
             {
