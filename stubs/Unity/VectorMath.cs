@@ -378,20 +378,20 @@ namespace UnityEngine
             float tMax = float.PositiveInfinity;
             float[] origin = { _ray.origin.x, _ray.origin.y, _ray.origin.z };
             float[] dir = { _ray.direction.x, _ray.direction.y, _ray.direction.z };
-            float[] los = { lo.x, lo.y, lo.z };
-            float[] his = { hi.x, hi.y, hi.z };
+            float[] lows = { lo.x, lo.y, lo.z };
+            float[] highs = { hi.x, hi.y, hi.z };
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(dir[i]) < 1E-12f)
                 {
-                    if (origin[i] < los[i] || origin[i] > his[i])
+                    if (origin[i] < lows[i] || origin[i] > highs[i])
                     {
                         return false;
                     }
                     continue;
                 }
-                float t1 = (los[i] - origin[i]) / dir[i];
-                float t2 = (his[i] - origin[i]) / dir[i];
+                float t1 = (lows[i] - origin[i]) / dir[i];
+                float t2 = (highs[i] - origin[i]) / dir[i];
                 tMin = Math.Max(tMin, Math.Min(t1, t2));
                 tMax = Math.Min(tMax, Math.Max(t1, t2));
             }

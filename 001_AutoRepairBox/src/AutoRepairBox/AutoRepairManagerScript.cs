@@ -151,7 +151,7 @@ public static class AutoRepairManager
 
             // Calcul du pourcentage de réparation à effectuer
             int rawDamage = bv.damage;
-            float progress = (float)rawDamage / block.MaxDamage;
+            float damageFraction = (float)rawDamage / block.MaxDamage;
             bool canRepair = true;
             Dictionary<string, int> requiredAmounts = new Dictionary<string, int>();
             var repairItems = block.RepairItems;
@@ -162,7 +162,7 @@ public static class AutoRepairManager
                 if (bv.damage >= block.MaxDamagePlusDowngrades)
                 {
                     // Utiliser des réparations de niveau inférieur à la place
-                    progress = 1f;
+                    damageFraction = 1f;
                     repairItems = block.RepairItemsMeshDamage;
                 }
             }
@@ -170,7 +170,7 @@ public static class AutoRepairManager
             // Vérifier si la station a les matériaux suffisants
             foreach (var item in repairItems)
             {
-                int requiredAmount = Utils.FastMax((int)(item.Count * progress * block.ResourceScale), 1);
+                int requiredAmount = Utils.FastMax((int)(item.Count * damageFraction * block.ResourceScale), 1);
                 requiredAmounts[item.ItemName] = requiredAmount;
 
                 if (!HasEnoughItem(te, item.ItemName, requiredAmount))

@@ -243,8 +243,8 @@ namespace DroneTurretInteractionOverhaul
                 return false;
             }
 
-            Vector3 currentPlayerFeet = candidate.PlayerFeetOffset;
-            Vector3 requiredDroneFinalPosition = triggerPoint - currentPlayerFeet + Vector3.up * 1.35f;
+            Vector3 playerFeetOffset = candidate.PlayerFeetOffset;
+            Vector3 requiredDroneFinalPosition = triggerPoint - playerFeetOffset + Vector3.up * 1.35f;
             if ((drone.position - requiredDroneFinalPosition).sqrMagnitude
                 > TriggerArrivalRadiusSqr)
             {

@@ -13,7 +13,7 @@ namespace DroneTurretInteractionOverhaul
         private const float ScanRadius = 12f;
         private const float CellOverlayRadius = 12f;
         private const float CellOverlayRadiusSq = CellOverlayRadius * CellOverlayRadius;
-        private const int StructuralLayerMask = unchecked((int)0x40010000);
+        private const int StructuralLayerMask = 0x40010000;
         private const int RayDirectionCount = 128;
         private const int RayHitBufferSize = 16;
         private const int MaximumRenderedCells = 9000;
@@ -221,7 +221,7 @@ namespace DroneTurretInteractionOverhaul
                     StructuralLayerMask,
                     QueryTriggerInteraction.Ignore);
                 float nearest = ScanRadius;
-                bool hitENT = false;
+                bool hasHit = false;
                 int limit = Mathf.Min(count, RayHits.Length);
                 for (int index = 0; index < limit; index++)
                 {
@@ -229,11 +229,11 @@ namespace DroneTurretInteractionOverhaul
                     if (hit.collider == null || hit.distance < 0f || hit.distance >= nearest)
                         continue;
                     nearest = hit.distance;
-                    hitENT = true;
+                    hasHit = true;
                 }
                 Vector3 end = probeLocal + direction * nearest;
                 lineBucket.AddLine(probeLocal, end);
-                if (hitENT)
+                if (hasHit)
                 {
                     hitRayCount++;
                     hitBucket.AddCross(end, 0.1f);

@@ -15,7 +15,7 @@ public static class DTIOApprovedCandidateSelector {
         }
 
         int retained = -1;
-        int bestDistance = -1;
+        int bestIndex = -1;
         for (int i = 0; i < candidates.Count; ++i) {
             DTIOApprovedCandidateSelectionFact candidate = candidates[i];
             if (!candidate.IsCurrent ||
@@ -27,19 +27,19 @@ public static class DTIOApprovedCandidateSelector {
                 (retained < 0 || IsBetterTie(candidate, candidates[retained]))) {
                 retained = i;
             }
-            if (bestDistance < 0 ||
-                IsBetter(candidate, candidates[bestDistance])) {
-                bestDistance = i;
+            if (bestIndex < 0 ||
+                IsBetter(candidate, candidates[bestIndex])) {
+                bestIndex = i;
             }
         }
-        return retained >= 0 ? retained : bestDistance;
+        return retained >= 0 ? retained : bestIndex;
     }
 
     private static bool IsBetter(
         DTIOApprovedCandidateSelectionFact candidate,
         DTIOApprovedCandidateSelectionFact current) {
-        int distance = candidate.DistanceSqr.CompareTo(current.DistanceSqr);
-        return distance < 0 || (distance == 0 && IsBetterTie(candidate, current));
+        int distanceOrder = candidate.DistanceSqr.CompareTo(current.DistanceSqr);
+        return distanceOrder < 0 || (distanceOrder == 0 && IsBetterTie(candidate, current));
     }
 
     private static bool IsBetterTie(

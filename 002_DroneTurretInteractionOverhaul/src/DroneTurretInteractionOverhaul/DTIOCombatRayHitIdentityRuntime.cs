@@ -76,8 +76,7 @@ namespace DroneTurretInteractionOverhaul
             }
 
             string resolutionSource;
-            System.Object vanillaObject = ItemActionAttack.FindHitEntityNoTagCheck(hitInfo, out resolutionSource);
-            EntityAlive entity = vanillaObject as EntityAlive;
+            EntityAlive entity = ItemActionAttack.FindHitEntityNoTagCheck(hitInfo, out resolutionSource) as EntityAlive;
             string identitySource = "item-action";
             if (entity == null && hitInfo.transform != null)
             {

@@ -99,13 +99,13 @@ namespace DroneTurretInteractionOverhaul
             }
 
             var origin = World.worldToBlockPos(hitWorld);
-            for (var x = -1; x <= 1; x++)
+            for (var dy = -1; dy <= 1; dy++)
             {
-                for (var y = -1; y <= 1; y++)
+                for (var dz = -1; dz <= 1; dz++)
                 {
-                    for (var z = -1; z <= 1; z++)
+                    for (var dx = -1; dx <= 1; dx++)
                     {
-                        var sample = origin + new Vector3i(z, x, y);
+                        var sample = origin + new Vector3i(dx, dy, dz);
                         var sampledBlock = world.GetBlock(sample);
                         if (TryResolveDoorBlock(world, sample, sampledBlock, out var resolvedPosition, out var resolvedValue))
                         {
@@ -159,9 +159,8 @@ namespace DroneTurretInteractionOverhaul
 
             var blockCenter = resolvedPosition.ToVector3() + (Vector3.one * 0.5f);
             var delta = pointWorld - blockCenter;
-            var xyz = new Vector3(Mathf.Abs(delta.x), Mathf.Abs(delta.y), Mathf.Abs(delta.z));
-            var nearDoor = xyz.x <= 0.75f + padding && xyz.z <= 0.75f + padding && xyz.y <= 1.5f + padding;
-            return nearDoor;
+            var absoluteOffset = new Vector3(Mathf.Abs(delta.x), Mathf.Abs(delta.y), Mathf.Abs(delta.z));
+            return absoluteOffset.x <= 0.75f + padding && absoluteOffset.z <= 0.75f + padding && absoluteOffset.y <= 1.5f + padding;
         }
 
         private static readonly List<UnityEngine.Bounds> PassageBounds = new List<UnityEngine.Bounds>(4);

@@ -268,8 +268,8 @@ namespace DroneTurretInteractionOverhaul
                     return;
                 }
 
-                Vector3 targetWorld = target.getChestPosition() - Origin.position;
-                Vector3 viewport = cam.WorldToViewportPoint(targetWorld);
+                Vector3 targetLocal = target.getChestPosition() - Origin.position;
+                Vector3 viewport = cam.WorldToViewportPoint(targetLocal);
                 bool onScreen = viewport.z > 0.05f && viewport.x >= -0.05f &&
                     viewport.x <= 1.05f && viewport.y >= -0.05f && viewport.y <= 1.05f;
                 if (!onScreen)
@@ -294,16 +294,16 @@ namespace DroneTurretInteractionOverhaul
                     dataPulse.SetPosition(1, GetPointAtDistance(end) - Origin.position);
                 }
 
-                float distance = Vector3.Distance(cam.transform.position, targetWorld);
+                float distance = Vector3.Distance(cam.transform.position, targetLocal);
                 float size = Mathf.Clamp(distance * 0.012f, 0.18f, 0.54f);
                 float pulse = 0.94f + Mathf.Sin(now * 5.5f) * 0.06f;
                 Vector3 up = cam.transform.up * (size * pulse);
                 Vector3 right = cam.transform.right * (size * pulse);
                 diamond.positionCount = 4;
-                diamond.SetPosition(0, targetWorld + up);
-                diamond.SetPosition(1, targetWorld + right);
-                diamond.SetPosition(2, targetWorld - up);
-                diamond.SetPosition(3, targetWorld - right);
+                diamond.SetPosition(0, targetLocal + up);
+                diamond.SetPosition(1, targetLocal + right);
+                diamond.SetPosition(2, targetLocal - up);
+                diamond.SetPosition(3, targetLocal - right);
             }
 
             internal void Dispose()

@@ -340,8 +340,7 @@ namespace DroneTurretInteractionOverhaul
             {
                 return null;
             }
-            Entity entity = world.GetEntity(entityId);
-            return entity as EntityDrone;
+            return world.GetEntity(entityId) as EntityDrone;
         }
 
         private static void Release()

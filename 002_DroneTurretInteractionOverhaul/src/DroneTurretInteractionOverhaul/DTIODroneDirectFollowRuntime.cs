@@ -209,7 +209,7 @@ namespace DroneTurretInteractionOverhaul
             if (DTIODroneTacticalContextRuntime.TryGetPendingRegroupFamily(
                     drone,
                     out DTIOFleetTaskFamily pendingFamily,
-                    out string pendingTask))
+                    out string pendingReason))
             {
                 if (!DTIODroneBehaviorCoordinator.CanRunBehavior(
                         drone,

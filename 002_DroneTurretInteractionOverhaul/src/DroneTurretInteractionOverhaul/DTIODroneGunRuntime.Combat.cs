@@ -410,8 +410,7 @@ namespace DroneTurretInteractionOverhaul
                 return true;
             }
 
-            Entity entity = hitEntity;
-            return entity is EntityTurret;
+            return hitEntity is EntityTurret;
         }
 
         public static void MarkLauncherExplosionSource(ItemValue launcherValue, EntityDrone drone, EntityAlive owner)

@@ -181,16 +181,16 @@ namespace DroneTurretInteractionOverhaul
                 EffectManager.GetValue(PassiveEffects.EntityDamage, itemValue, entityDamage, null, null, GunEffectTags));
             blockDamage = Mathf.RoundToInt(
                 EffectManager.GetValue(PassiveEffects.BlockDamage, itemValue, blockDamage, null, null, GunEffectTags));
-            float mod_range = EffectManager.GetValue(
+            float modRange = EffectManager.GetValue(
                 PassiveEffects.MaxRange,
                 itemValue,
                 range,
                 null,
                 null,
                 GunEffectTags);
-            if (mod_range > 0f)
+            if (modRange > 0f)
             {
-                range = mod_range;
+                range = modRange;
             }
             launcherRadius = DTIODroneGunRuntime.ReadFloatProperty(
                 itemValue,
@@ -497,11 +497,11 @@ namespace DroneTurretInteractionOverhaul
             for (int i = 0; i < rayCountToUse; i++)
             {
                 Vector3 rayDirection = (localTargetPosition - startPosition).normalized;
-                var depthData = Quaternion.Euler(
+                var spreadDirection = Quaternion.Euler(
                         gameRandom.RandomRange(raySpreadHorizontal.x, raySpreadHorizontal.y),
                         gameRandom.RandomRange(raySpreadVertical.x, raySpreadVertical.y),
                         0f) * rayDirection;
-                Ray ray = new Ray(startPosition + Origin.position, depthData);
+                Ray ray = new Ray(startPosition + Origin.position, spreadDirection);
                 int maxHits = Mathf.Max((weaponKind == DTIODroneGunRuntime.DroneWeaponKind.Sniper
                     ? Mathf.FloorToInt(EffectManager.GetValue(
                         PassiveEffects.EntityPenetrationCount,
@@ -773,13 +773,13 @@ namespace DroneTurretInteractionOverhaul
             {
                 launcherTargetPoint = target.getChestPosition();
             }
-            Vector3 surfaceDirection = (launcherTargetPoint - muzzleData.WorldPosition).normalized;
+            Vector3 launchDirection = (launcherTargetPoint - muzzleData.WorldPosition).normalized;
             if (!SpawnVanillaRocketProjectile(
                     entityDrone,
                     owner,
                     ammoItemValue,
                     muzzleData,
-                    surfaceDirection,
+                    launchDirection,
                     tuning))
             {
                 InvokeFireComplete();
@@ -790,7 +790,7 @@ namespace DroneTurretInteractionOverhaul
                 "launcher-projectile-fired drone=" + entityDrone.entityId
                 + " ammo=" + DTIODroneGunRuntime.SafeItemName(ammoItemValue)
                 + " start=" + muzzleData.WorldPosition.ToCultureInvariantString("0.##")
-                + " dir=" + surfaceDirection.ToCultureInvariantString("0.###")
+                + " dir=" + launchDirection.ToCultureInvariantString("0.###")
                 + " damageMult=" + tuning.DamageMult.ToCultureInvariantString("0.###"));
         }
 

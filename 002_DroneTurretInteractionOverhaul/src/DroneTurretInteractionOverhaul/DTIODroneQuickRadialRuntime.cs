@@ -736,7 +736,7 @@ namespace DroneTurretInteractionOverhaul
     }
 
     [HarmonyPatch(typeof(XUiC_ItemStack), "ItemNameText", MethodType.Getter)]
-    public static class Patch_DTIODroneRename_XUiCItemStack_ItemNameText
+    public static class Patch_DTIODroneRename_XUiC_ItemStack_ItemNameText
     {
         private static void Postfix(XUiC_ItemStack __instance, ref string __result)
         {
@@ -748,7 +748,7 @@ namespace DroneTurretInteractionOverhaul
     }
 
     [HarmonyPatch(typeof(XUiC_ItemInfoWindow), nameof(XUiC_ItemInfoWindow.GetBindingValueInternal))]
-    public static class Patch_DTIODroneRename_XUiCItemInfoWindow_GetBindingValueInternal
+    public static class Patch_DTIODroneRename_XUiC_ItemInfoWindow_GetBindingValueInternal
     {
         private static void Postfix(XUiC_ItemInfoWindow __instance, ref string value, string bindingName, ref bool __result)
         {

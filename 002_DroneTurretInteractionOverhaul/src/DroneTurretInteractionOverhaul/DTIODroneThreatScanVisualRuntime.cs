@@ -59,8 +59,7 @@ namespace DroneTurretInteractionOverhaul
                     float nextAllowed;
                     if (!NextTargetPulseAt.TryGetValue(snapshot.CombatTargetEntityId, out nextAllowed) || now >= nextAllowed)
                     {
-                        Entity entity = world.GetEntity(snapshot.CombatTargetEntityId);
-                        EntityAlive target = entity as EntityAlive;
+                        EntityAlive target = world.GetEntity(snapshot.CombatTargetEntityId) as EntityAlive;
                         if (target != null && !target.IsDead() && !target.IsMarkedForUnload())
                         {
                             Spawn(drone, target, now);
@@ -279,7 +278,7 @@ namespace DroneTurretInteractionOverhaul
                     float layerAlpha = Mathf.Sin(layerProgress * Mathf.PI) * 0.24f * visibility;
                     for (int segment = 0; segment < RingSegments; segment++)
                     {
-                        float angle = (segment / (float)ConeHalfAngleDegrees) * Mathf.PI * 2f;
+                        float angle = (segment / (float)RingSegments) * Mathf.PI * 2f;
                         Vector3 radial = u * Mathf.Cos(angle) + w * Mathf.Sin(angle);
                         int vertexIndex = layer * RingSegments + segment;
                         vertices[vertexIndex] = eye + axis * layerAxial + radial * layerRadialRadius - origin;

@@ -215,10 +215,10 @@ namespace DroneTurretInteractionOverhaul
                 plan.PassageDirection,
                 out var resolvedDoorPosition,
                 out var interiorPoint,
-                out var reason0)
+                out var endpointReason)
                 || resolvedDoorPosition != plan.BlockPosition)
             {
-                reason = reason0;
+                reason = endpointReason;
                 return false;
             }
             if (TryAcceptOpenDoorInteriorOrigin(
@@ -340,11 +340,11 @@ namespace DroneTurretInteractionOverhaul
                         " hitDrone=" + hit.EntityId.ToString() +
                         " context=open-door-interior hostileEntitiesStillBlock=True",
                         1.25f);
-                    var advance0 = Mathf.Min(
+                    var friendlySkipAdvance = Mathf.Min(
                         remaining,
                         Mathf.Max(0.12f, hit.Distance + 0.12f));
-                    cursor += direction * advance0;
-                    remaining -= advance0;
+                    cursor += direction * friendlySkipAdvance;
+                    remaining -= friendlySkipAdvance;
                     continue;
                 }
                 Vector3i doorPosition;

@@ -720,11 +720,11 @@ namespace DroneTurretInteractionOverhaul
                     ? Voxel.phyxRaycastHit.normal
                     : BlockFaces.GetNormal(rayHit.hit.blockFace);
                 DTIOCombatRayHitIdentity identity = DTIOCombatRayHitIdentityRuntime.Classify(rayHit);
-                bool blocksFurtherPath = identity.Kind != DTIOCombatRayHitKind.StructuralBlock;
+                bool entityHit = identity.Kind != DTIOCombatRayHitKind.StructuralBlock;
                 Entity entity = identity.Entity;
                 hit = new RadarHit(
                     true,
-                    blocksFurtherPath,
+                    entityHit,
                     entity,
                     point,
                     surfaceDistance,

@@ -26,7 +26,7 @@ namespace DroneTurretInteractionOverhaul
             if (drone == null || owner == null) return false;
             int ownerId = owner.entityId;
             ScanRequestAt[drone.entityId] = Time.time; ScanRequestOwner[drone.entityId] = ownerId; ScanRequestTarget[drone.entityId] = targetEntityId;
-            var waiting = new List<int>(); foreach (var r in ScanRequestAt) if (ScanRequestOwner.TryGetValue(r.Key, out int oid) && oid == ownerId && Time.time - r.Value < 2.5f) waiting.Add(r.Key);
+            var waiting = new List<int>(); foreach (var r in ScanRequestAt) if (ScanRequestOwner.TryGetValue(r.Key, out int requestOwnerId) && requestOwnerId == ownerId && Time.time - r.Value < 2.5f) waiting.Add(r.Key);
             waiting.Sort(); if (waiting.Count == 0 || Time.time < nextGlobalScanAt) return false;
             if (!ScanRoundRobinCursor.TryGetValue(ownerId, out int cursor)) cursor = -1;
             int chosen = waiting[(cursor + 1 + waiting.Count) % waiting.Count]; if (chosen != drone.entityId) return false;
@@ -89,7 +89,7 @@ namespace DroneTurretInteractionOverhaul
             return true;
         }
         private static bool IsPlanPreferredToActive(WeakEntryPlan candidate, WeakEntryPlan active)
-        { if (candidate == null) return false; if (active == null) return true; int rank = GetSharedPlanRank(candidate), active_rank = GetSharedPlanRank(active); if (rank != active_rank) return rank > active_rank; if (rank == 1 && candidate.RemainingHealth != active.RemainingHealth) return candidate.RemainingHealth < active.RemainingHealth; return candidate.Route.TotalDistance + .25f < active.Route.TotalDistance; }
+        { if (candidate == null) return false; if (active == null) return true; int rank = GetSharedPlanRank(candidate), activeRank = GetSharedPlanRank(active); if (rank != activeRank) return rank > activeRank; if (rank == 1 && candidate.RemainingHealth != active.RemainingHealth) return candidate.RemainingHealth < active.RemainingHealth; return candidate.Route.TotalDistance + .25f < active.Route.TotalDistance; }
         private static int GetSharedPlanRank(WeakEntryPlan plan) { if (plan == null) return -1; if (plan.OpenableDoor) return 3; if (plan.ClearView) return 2; return plan.Observation ? 0 : 1; }
         private static bool TryCreateRecipientPlan(EntityDrone drone, EntityPlayer owner, EntityAlive target, DroneWeapons.Weapon weapon, World world, SharedTacticalResult shared, out WeakEntryPlan plan, out string rejection)
         {
@@ -99,9 +99,9 @@ namespace DroneTurretInteractionOverhaul
             if (shared.CandidateKind == WeakEntryCandidateKind.ClearView)
             {
                 if (!DTIODroneDoorBreachAuthorizationRuntime.HasDroneBodyClearance(shared.AnchorPoint)) { rejection = "shared-clear-view-body-blocked"; return false; }
-                if (!DTIODroneFireCorridorRuntime.TryEvaluateFromOrigin(drone, weapon, target, shared.AnchorPoint, target.getChestPosition(), out DTIODroneFireCorridorResult cv) || cv.State != DTIODroneFireCorridorState.Clear) { rejection = "shared-clear-view-local-corridor-rejected"; return false; }
-                var cvc = new WeakEntryCandidate(shared.AnchorPoint, target.getChestPosition(), route);
-                plan = new WeakEntryPlan(target.entityId, cvc, drone.position); return true;
+                if (!DTIODroneFireCorridorRuntime.TryEvaluateFromOrigin(drone, weapon, target, shared.AnchorPoint, target.getChestPosition(), out DTIODroneFireCorridorResult clearViewCorridor) || clearViewCorridor.State != DTIODroneFireCorridorState.Clear) { rejection = "shared-clear-view-local-corridor-rejected"; return false; }
+                var clearViewCandidate = new WeakEntryCandidate(shared.AnchorPoint, target.getChestPosition(), route);
+                plan = new WeakEntryPlan(target.entityId, clearViewCandidate, drone.position); return true;
             }
             BlockValue block = world.GetBlock(shared.BlockPosition); if (!TryResolveCandidateBlock(world, shared.BlockPosition, block, out Vector3i exact, out BlockValue exactBlock) || exact != shared.BlockPosition || exactBlock.type != shared.BlockType) { rejection = "shared-exact-block-identity-rejected"; return false; }
             var roleProvider = new DTIOPlayerNavigationTraversalProvider(world, owner.position - Origin.position, Origin.position, 20f, DTIOPlayerNavigationCore.ResolveOwnerUserId(owner, world), null);

@@ -503,7 +503,7 @@ namespace DroneTurretInteractionOverhaul
             snapshot.OwnerEntityId = owner.entityId;
             snapshot.PreviousRevision = previousPlan != null ? previousPlan.Revision : 0L;
             snapshot.UnityTime = Time.time;
-            snapshot.WorldTime = world != null ? (ulong)world.worldTime : 0UL;
+            snapshot.WorldTime = world != null ? world.worldTime : 0UL;
             if (DTIOAirspaceRuntime.TryPeekOwnerRevisions(
                     owner.entityId,
                     out long ownerTopologyRevision,

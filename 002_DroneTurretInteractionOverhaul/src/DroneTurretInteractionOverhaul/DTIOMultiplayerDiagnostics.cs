@@ -46,19 +46,19 @@ namespace DroneTurretInteractionOverhaul
             var owner = drone.Owner;
             DTIODroneBatteryRuntime.DroneBatteryStatus battery;
             DTIODroneBatteryRuntime.TryGetBatteryStatus(drone, out battery);
-            ItemValue iv;
-            bool hasWeapon = DTIODroneGunRuntime.TryGetInstalledWeaponMod(drone, out iv);
+            ItemValue weaponMod;
+            bool hasWeapon = DTIODroneGunRuntime.TryGetInstalledWeaponMod(drone, out weaponMod);
             var labels = new List<string>();
             int ammo = -1;
             if (hasWeapon)
             {
-                DTIODroneGunRuntime.ReadAmmoItems(iv, labels);
+                DTIODroneGunRuntime.ReadAmmoItems(weaponMod, labels);
                 ammo = DTIODroneGunRuntime.CountDroneAmmo(drone, labels);
             }
             var weapons = drone.GetInstalledWeapons();
             EntityAlive healTarget = null; bool healWeaponReady = false; bool healEligible = false;
             try { if (drone.healWeapon != null) { healTarget = drone.GetNearestHealTargetInRange(15f); healWeaponReady = drone.healWeapon.canFire(); healEligible = healTarget != null && drone.TargetCanBeHealed(healTarget) && drone.IsTargetInNeedOfMedical(healTarget); } } catch { }
-            return "drone=" + drone.entityId + " belongs=" + drone.belongsPlayerId + " ownerEntity=" + (owner != null ? owner.entityId : -1) + " ownerPlatform=" + (drone.OwnerID != null ? drone.OwnerID.ToString() : "NULL") + " ownerPending=" + drone.isOwnerSyncPending + " remote=" + drone.isEntityRemote + " state=" + drone.GetState() + " order=" + drone.OrderState + " onGround=" + drone.onGround + " pos=" + Vector(drone.position) + " rot=" + Vector(drone.rotation) + " motion=" + Vector(drone.motion) + " bag={" + DescribeBag(drone.bag) + "} batteryCount=" + battery.BatteryCount + " batteryRemaining=" + battery.Remaining.ToString("0.###", CultureInfo.InvariantCulture) + " batteryCapacity=" + battery.Capacity.ToString("0.###", CultureInfo.InvariantCulture) + " weaponMod=" + (hasWeapon ? DescribeItemValue(iv) : "none") + " installedWeapons=" + (weapons != null ? weapons.Count : -1) + " ammo=" + ammo + " healMod=" + (drone.healWeapon != null) + " healCanFire=" + healWeaponReady + " healTarget=" + (healTarget != null ? healTarget.entityId : -1) + " healEligible=" + healEligible + " activeWeapon=" + (drone.activeWeapon != null ? drone.activeWeapon.ItemName : "none") + " original={" + DescribeItemValue(drone.OriginalItemValue) + "}";
+            return "drone=" + drone.entityId + " belongs=" + drone.belongsPlayerId + " ownerEntity=" + (owner != null ? owner.entityId : -1) + " ownerPlatform=" + (drone.OwnerID != null ? drone.OwnerID.ToString() : "NULL") + " ownerPending=" + drone.isOwnerSyncPending + " remote=" + drone.isEntityRemote + " state=" + drone.GetState() + " order=" + drone.OrderState + " onGround=" + drone.onGround + " pos=" + Vector(drone.position) + " rot=" + Vector(drone.rotation) + " motion=" + Vector(drone.motion) + " bag={" + DescribeBag(drone.bag) + "} batteryCount=" + battery.BatteryCount + " batteryRemaining=" + battery.Remaining.ToString("0.###", CultureInfo.InvariantCulture) + " batteryCapacity=" + battery.Capacity.ToString("0.###", CultureInfo.InvariantCulture) + " weaponMod=" + (hasWeapon ? DescribeItemValue(weaponMod) : "none") + " installedWeapons=" + (weapons != null ? weapons.Count : -1) + " ammo=" + ammo + " healMod=" + (drone.healWeapon != null) + " healCanFire=" + healWeaponReady + " healTarget=" + (healTarget != null ? healTarget.entityId : -1) + " healEligible=" + healEligible + " activeWeapon=" + (drone.activeWeapon != null ? drone.activeWeapon.ItemName : "none") + " original={" + DescribeItemValue(drone.OriginalItemValue) + "}";
         }
 
         public static string DescribeBag(Bag bag)

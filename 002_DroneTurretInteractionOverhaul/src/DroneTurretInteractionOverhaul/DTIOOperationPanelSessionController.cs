@@ -61,8 +61,8 @@ namespace DroneTurretInteractionOverhaul
             ModEvents.GameUpdate.RegisterHandler(OnGameUpdate);
             ModEvents.WorldShuttingDown.RegisterHandler(OnWorldShuttingDown);
             ModEvents.GameShutdown.RegisterHandler(OnGameShutdown);
-            DTIODroneCombatPolicyRuntime.PolicyResultReceived += QueuePolicyResult;
-            DTIOTacticalPanelCommandRuntime.CommandResultReceived += QueuePolicyResult;
+            DTIODroneCombatPolicyRuntime.PolicyResultReceived += QueueCommandResult;
+            DTIOTacticalPanelCommandRuntime.CommandResultReceived += QueueCommandResult;
             registered = true;
         }
 
@@ -310,7 +310,7 @@ namespace DroneTurretInteractionOverhaul
             ApplyTacticalDiff(TacticalPresenter.BeginPolicyCommand(intent, policy, UnityEngine.Time.unscaledTime));
             if (!DTIOOperationPanelCommandRouter.SetDroneCombatPolicy(player, targetDrone, intent))
             {
-                QueuePolicyResult(new DTIOOperationPanelResult(
+                QueueCommandResult(new DTIOOperationPanelResult(
                     intent.OperationId,
                     intent.BatchId,
                     entityId,
@@ -397,7 +397,7 @@ namespace DroneTurretInteractionOverhaul
             ApplyTacticalDiff(TacticalPresenter.BeginServiceCommand(intent, UnityEngine.Time.unscaledTime));
             if (!DTIODroneEmergencyRecoveryRuntime.RequestAction(player, intent))
             {
-                QueuePolicyResult(new DTIOOperationPanelResult(
+                QueueCommandResult(new DTIOOperationPanelResult(
                     intent.OperationId,
                     intent.BatchId,
                     intent.TargetEntityId,
@@ -944,7 +944,7 @@ namespace DroneTurretInteractionOverhaul
             ApplyTacticalDiff(TacticalPresenter.BeginServiceCommand(intent, UnityEngine.Time.unscaledTime));
             if (!DTIOOperationPanelCommandRouter.ExecuteTacticalCommand(player, drone, intent))
             {
-                QueuePolicyResult(new DTIOOperationPanelResult(
+                QueueCommandResult(new DTIOOperationPanelResult(
                     intent.OperationId,
                     intent.BatchId,
                     intent.TargetEntityId,
@@ -960,7 +960,7 @@ namespace DroneTurretInteractionOverhaul
 
         private static void OnGameUpdate(ref ModEvents.SGameUpdateData data)
         {
-            DrainPolicyResults();
+            DrainCommandResults();
             if (!isOpen && pendingTacticalOpen)
             {
                 TryOpenPendingTacticalPanel();
@@ -1049,7 +1049,7 @@ namespace DroneTurretInteractionOverhaul
             pendingTacticalOpenExpiresAt = 0f;
         }
 
-        private static void QueuePolicyResult(DTIOOperationPanelResult result)
+        private static void QueueCommandResult(DTIOOperationPanelResult result)
         {
             if (result == null)
             {
@@ -1062,7 +1062,7 @@ namespace DroneTurretInteractionOverhaul
             }
         }
 
-        private static void DrainPolicyResults()
+        private static void DrainCommandResults()
         {
             while (true)
             {

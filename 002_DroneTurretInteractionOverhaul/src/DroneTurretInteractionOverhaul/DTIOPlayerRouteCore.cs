@@ -522,12 +522,12 @@ namespace DroneTurretInteractionOverhaul
             int radius = Mathf.CeilToInt(2.25f);
             for (int dy = -radius; dy <= radius; dy++)
             {
-                for (int dx = -radius; dx <= radius; dx++)
+                for (int dz = -radius; dz <= radius; dz++)
                 {
-                    for (int dz = -radius; dz <= radius; dz++)
+                    for (int dx = -radius; dx <= radius; dx++)
                     {
                         DTIOAirspaceCell candidate;
-                        if (!snapshot.TryGetCell(targetCell + new Vector3i(dz, dy, dx), out candidate) ||
+                        if (!snapshot.TryGetCell(targetCell + new Vector3i(dx, dy, dz), out candidate) ||
                             !candidate.IsOpenForPlayer)
                         {
                             continue;

@@ -198,15 +198,15 @@ namespace DroneTurretInteractionOverhaul
                 {
                     for (var x = minX; x <= maxX; x++)
                     {
-                        Vector3i volume = new Vector3i(x, y, z);
-                        BlockValue value = world.GetBlock(volume);
+                        Vector3i blockPosition = new Vector3i(x, y, z);
+                        BlockValue value = world.GetBlock(blockPosition);
                         Block block = value.Block;
                         if (block == null || !block.IsCollideMovement)
                         {
                             continue;
                         }
                         if ((block.HasTag(BlockTags.Door) || block.HasTag(BlockTags.DoorRotated)) &&
-                            traversalProvider.IsAuthorizedDoorBlock(volume, value))
+                            traversalProvider.IsAuthorizedDoorBlock(blockPosition, value))
                         {
                             continue;
                         }
@@ -225,7 +225,7 @@ namespace DroneTurretInteractionOverhaul
                             float dz = feet.z - nearestZ;
                             if (dx * dx + dz * dz < bodyProfile.Radius * bodyProfile.Radius)
                             {
-                                blocker = volume;
+                                blocker = blockPosition;
                                 blockerName = block.GetBlockName();
                                 return false;
                             }
@@ -239,9 +239,9 @@ namespace DroneTurretInteractionOverhaul
         private static bool IntersectsActiveHazard(Vector3 feet, DTIOPlayerBodyProfile bodyProfile, out string hazardName)
         {
             hazardName = string.Empty;
-            Vector3 worldFeet = feet - Origin.position;
-            Vector3 point1 = worldFeet + Vector3.up * bodyProfile.Radius;
-            Vector3 point2 = worldFeet + Vector3.up * Mathf.Max(bodyProfile.Radius, bodyProfile.Height - bodyProfile.Radius);
+            Vector3 localFeet = feet - Origin.position;
+            Vector3 point1 = localFeet + Vector3.up * bodyProfile.Radius;
+            Vector3 point2 = localFeet + Vector3.up * Mathf.Max(bodyProfile.Radius, bodyProfile.Height - bodyProfile.Radius);
             Collider[] colliders = Physics.OverlapCapsule(point1, point2, bodyProfile.Radius, ~0,
                 QueryTriggerInteraction.Collide);
             for (var colliderIndex = 0; colliderIndex < colliders.Length; colliderIndex++)
@@ -570,16 +570,16 @@ namespace DroneTurretInteractionOverhaul
             try
             {
                 if (!DTIODoorTraversalAuthority.TryResolveDoorFromColliderHit(world, collider, direction, hitWorld,
-                    out Vector3i volume, out BlockValue value))
+                    out Vector3i blockPosition, out BlockValue value))
                 {
                     return false;
                 }
-                if (!traversalProvider.IsAuthorizedDoorBlock(volume, value))
+                if (!traversalProvider.IsAuthorizedDoorBlock(blockPosition, value))
                 {
                     return false;
                 }
                 return allowClosedAuthorizedDoors ||
-                    DTIODoorTraversalAuthority.IsDoorOpen(world, volume, value);
+                    DTIODoorTraversalAuthority.IsDoorOpen(world, blockPosition, value);
             }
             catch
             {

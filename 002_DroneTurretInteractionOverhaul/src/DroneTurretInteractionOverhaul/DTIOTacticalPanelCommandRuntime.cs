@@ -614,7 +614,7 @@ namespace DroneTurretInteractionOverhaul
                     }
                     if (returned != null && !returned.IsEmpty())
                     {
-                        var returnStack = new ItemStack((ItemValue)returned.Clone(), 1);
+                        var returnStack = new ItemStack(returned.Clone(), 1);
                         if (!player.inventory.AddItem(returnStack) && !player.bag.AddItem(returnStack))
                         {
                             RestoreInventory(player, drone, inventoryBackup, backpackBackup, null);
@@ -688,7 +688,7 @@ namespace DroneTurretInteractionOverhaul
                         reasonKey = "dtioTacticalAmmoUnavailable";
                         return DTIOOperationPanelResultCode.ResourceUnavailable;
                     }
-                    var stack = new ItemStack((ItemValue)returnedValue.Clone(), removed);
+                    var stack = new ItemStack(returnedValue.Clone(), removed);
                     if (!player.inventory.AddItem(stack) && !player.bag.AddItem(stack))
                     {
                         RestoreInventory(player, drone, inventoryBackup, backpackBackup, null);
@@ -866,7 +866,7 @@ namespace DroneTurretInteractionOverhaul
                     reasonKey = "dtioTacticalModuleStale";
                     return DTIOOperationPanelResultCode.StaleRevision;
                 }
-                var returnedStack = new ItemStack((ItemValue)existing.Clone(), 1);
+                var returnedStack = new ItemStack(existing.Clone(), 1);
                 ItemStack[] playerInventoryBackup = ItemStack.Clone(player.inventory.GetSlots());
                 ItemStack[] playerBackpackBackup = ItemStack.Clone(player.bag.GetSlots());
                 ItemValue[] modificationBackup = CloneItemValues(modifications);
@@ -941,7 +941,7 @@ namespace DroneTurretInteractionOverhaul
                     ? DTIOOperationPanelResultCode.CapacityUnavailable
                     : DTIOOperationPanelResultCode.Rejected;
             }
-            ItemStack[] backpackInventory = ItemStack.Clone(player.inventory.GetSlots());
+            ItemStack[] inventoryBackup = ItemStack.Clone(player.inventory.GetSlots());
             ItemStack[] backpackBackup = ItemStack.Clone(player.bag.GetSlots());
             ItemValue[] installedBackup = CloneItemValues(modifications);
             string installFailurePhase = "remove-player-module";
@@ -949,7 +949,7 @@ namespace DroneTurretInteractionOverhaul
             {
                 RemoveModuleAt(player, sourceKind, sourceSlot);
                 installFailurePhase = "write-drone-module";
-                modifications[emptySlot] = (ItemValue)candidate.Clone();
+                modifications[emptySlot] = candidate.Clone();
                 installFailurePhase = "load-mods";
                 drone.LoadMods();
                 consumedInventoryItemName = payload.ItemName;
@@ -971,7 +971,7 @@ namespace DroneTurretInteractionOverhaul
                     " error=" + FormatExceptionForLog(exception));
                 try
                 {
-                    player.inventory.SetSlots(backpackInventory, true);
+                    player.inventory.SetSlots(inventoryBackup, true);
                     player.bag.SetSlots(backpackBackup);
                     drone.OriginalItemValue.Modifications = installedBackup;
                     drone.LoadMods();
@@ -1112,7 +1112,7 @@ namespace DroneTurretInteractionOverhaul
         {
             var clone = new ItemValue[values != null ? values.Length : 0];
             for (int index = 0; index < clone.Length; index++)
-                clone[index] = values[index] != null ? (ItemValue)values[index].Clone() : ItemValue.None;
+                clone[index] = values[index] != null ? values[index].Clone() : ItemValue.None;
             return clone;
         }
 
@@ -1397,7 +1397,7 @@ namespace DroneTurretInteractionOverhaul
                     RestoreInventory(player, null, inventoryBackup, backpackBackup, null);
                     return false;
                 }
-                returnedValue = (ItemValue)returnedValue.Clone();
+                returnedValue = returnedValue.Clone();
                 if (string.IsNullOrEmpty(result.ReturnedInventoryItemData))
                     returnedValue.Quality = (ushort)Math.Max(0, result.ReturnedInventoryItemQuality);
                 var returnedStack = new ItemStack(

@@ -147,7 +147,7 @@ namespace DroneTurretInteractionOverhaul
                 policyKey.text = DTIOLocalization.Get("dtioTacticalCombatPolicyHeader");
                 policyFeedback = CreateText("PolicyFeedback", root.transform, 10, DTIOTacticalPanelTheme.Muted, TextAnchor.MiddleRight);
                 SetRect(policyFeedback.rectTransform, 188f, -358f, 210f, 20f);
-                string[] policyLabelsz = new string[] {
+                string[] policyLabelTexts = new string[] {
                     DTIOLocalization.Get("dtioTacticalPolicyAggressive"),
                     DTIOLocalization.Get("dtioTacticalPolicyNormal"),
                     DTIOLocalization.Get("dtioTacticalPolicySilent")
@@ -159,7 +159,7 @@ namespace DroneTurretInteractionOverhaul
                 for (int policyIndex = 0; policyIndex < 3; policyIndex++)
                 {
                     int capturedIndex = policyIndex;
-                    Button policyButton = CreateButton("Policy" + policyIndex, root.transform, policyLabelsz[policyIndex], 22f + policyIndex * 126f, -382f, 120f, 45f, delegate
+                    Button policyButton = CreateButton("Policy" + policyIndex, root.transform, policyLabelTexts[policyIndex], 22f + policyIndex * 126f, -382f, 120f, 45f, delegate
                     {
                         if (entityId < 0) return;
 
@@ -172,7 +172,7 @@ namespace DroneTurretInteractionOverhaul
                     policyButtons[policyIndex] = policyButton;
                     policyImages[policyIndex] = policyButton.GetComponent<Image>();
                     policyLabels[policyIndex] = policyButton.GetComponentInChildren<Text>();
-                    policyBaseLabels[policyIndex] = policyLabelsz[policyIndex];
+                    policyBaseLabels[policyIndex] = policyLabelTexts[policyIndex];
                 }
                 policyInfoRoot = CreatePanel("PolicyInfoDrawer", root.transform, 22f, -431f, 377.33f, 56f, DTIOTacticalPanelTheme.Drawer);
                 policyInfoRect = policyInfoRoot.GetComponent<RectTransform>();

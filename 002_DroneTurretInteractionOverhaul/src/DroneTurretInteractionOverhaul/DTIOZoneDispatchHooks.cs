@@ -83,9 +83,9 @@ namespace DroneTurretInteractionOverhaul
 
             original = element;
             var clone = new XElement(element);
-            foreach (var surrogate in FindCustomPassives(clone))
+            foreach (var passive in FindCustomPassives(clone))
             {
-                surrogate.Remove();
+                passive.Remove();
             }
             foreach (var trigger in FindCustomTriggers(clone))
             {
@@ -96,8 +96,7 @@ namespace DroneTurretInteractionOverhaul
 
         private static List<XElement> FindCustomPassives(XElement element)
         {
-            var results = new List<XElement>();
-            return results;
+            return new List<XElement>();
         }
 
         private static List<XElement> FindCustomTriggers(XElement element)

@@ -17,14 +17,14 @@ namespace DroneTurretInteractionOverhaul
                 return;
             }
 
-            var delegate_ = _xuiRadialWindow.commandHandler;
+            var commandHandler = _xuiRadialWindow.commandHandler;
             var context = _xuiRadialWindow.context;
             var controllerIcon = _xuiRadialWindow.selectionControllerButton;
-            var rvd = _xuiRadialWindow.validCheckDelegate;
+            var validCheckDelegate = _xuiRadialWindow.validCheckDelegate;
             var specialAction = _xuiRadialWindow.hasSpecialActionPriorToRadialVisibility;
             var index = _epl.inventory.holdingItemItemValue.SelectedAmmoTypeIndex;
             _xuiRadialWindow.CreateRadialEntry(9109, "ui_game_symbol_backpack", "UIAtlas", string.Empty, Localization.Get("dtioTurretAmmoBackpackName", false, null), false);
-            _xuiRadialWindow.SetCommonData(controllerIcon, delegate_, context, index, specialAction, rvd);
+            _xuiRadialWindow.SetCommonData(controllerIcon, commandHandler, context, index, specialAction, validCheckDelegate);
         }
     }
 

@@ -34,7 +34,7 @@ public class MinEventActionVPCLoseEnemyTargets : MinEventActionBase
 
     public override void Execute(MinEventParams _params)
     {
-        EntityAlive self = _params != null ? _params.Self as EntityAlive : null;
+        EntityAlive self = _params != null ? _params.Self : null;
         if (self == null)
         {
             return;
