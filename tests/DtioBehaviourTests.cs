@@ -5,7 +5,7 @@ using DroneTurretInteractionOverhaul;
 using UnityEngine;
 using Xunit;
 
-// 002 DTIO drone behaviours (J21 to J27), each run from its own trigger in the game that the loader started.
+// 002 DTIO drone behaviours, each run from its own trigger in the game that the loader started.
 // This file's spot of the world is x,z around 50000.
 public class DtioBehaviourTests : IDisposable
 {
@@ -67,7 +67,7 @@ public class DtioBehaviourTests : IDisposable
         DtioWorld.Player.Progression.GetProgressionValue(AiPerk).Level = _level;
     }
 
-    // J22: the bag is the game's roboticDrone container (8x4) plus the AI bonus plus 8 a vanilla cargo mod.
+    // The bag is the game's roboticDrone container (8x4) plus the AI bonus plus 8 a vanilla cargo mod.
     [Fact]
     public void CargoBagIsRoboticDroneContainerPlusAiBonusPlusCargoMod()
     {
@@ -77,7 +77,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(32 + 5 + 8, drone.bag.SlotCount);
     }
 
-    // J22 rule: the advanced cargo module adds 100 at its base tier, and the bag stays within 180 slots.
+    // The advanced cargo module adds 100 at its base tier, and the bag stays within 180 slots.
     [Fact]
     public void CargoBagWithAdvancedModuleIsCappedAt180()
     {
@@ -109,7 +109,7 @@ public class DtioBehaviourTests : IDisposable
         return status.Remaining;
     }
 
-    // J22 rule: the owner opens the DTIO warehouse (160 slots) through its block; the looting window shows it in pages of 10 by 8,
+    // The owner opens the DTIO warehouse (160 slots) through its block; the looting window shows it in pages of 10 by 8,
     // turned with the DTIO pager, and a stack taken from the grid leaves the warehouse. A plain crate opens without the pager.
     [Fact]
     public void WarehouseIsShownInPagesOfTenByEight()
@@ -152,7 +152,7 @@ public class DtioBehaviourTests : IDisposable
         windows.Close(XUiC_LootWindowGroup.ID);
     }
 
-    // J22: the drone's 132-slot bag, opened from its dialog, shows page 1 of 2 in the bag window's 10x8 grid, and
+    // The drone's 132-slot bag, opened from its dialog, shows page 1 of 2 in the bag window's 10x8 grid, and
     // the DTIO pager's next and previous buttons turn the pages.
     [Fact]
     public void DroneBagOpensInPagesOfTenByEightTurnedByThePager()
@@ -185,7 +185,7 @@ public class DtioBehaviourTests : IDisposable
         }
     }
 
-    // J23: an empty core stops attacking and following, and the HUD row says the power is depleted.
+    // An empty core stops attacking and following, and the HUD row says the power is depleted.
     [Fact]
     public void EmptyBatteryStopsAttackAndFollowAndHudSaysPowerDepleted()
     {
@@ -202,7 +202,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal("Power depleted", hud.Single(s => s.Drone == drone).StatusText);
     }
 
-    // J23 rule: a T1 core holds 5000 and drains 50 a minute, five times that while the drone has a live attack target.
+    // A T1 core holds 5000 and drains 50 a minute, five times that while the drone has a live attack target.
     [Fact]
     public void BatteryDrainsFiveTimesFasterWhileAttacking()
     {
@@ -223,7 +223,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(5f * idleUsed, fightUsed, 1);
     }
 
-    // J23 rule: the solar module charges by day only, the blood-moon converter on the blood-moon day only.
+    // The solar module charges by day only, the blood-moon converter on the blood-moon day only.
     [Fact]
     public void SolarChargesByDayAndConverterOnBloodMoonDay()
     {
@@ -253,7 +253,7 @@ public class DtioBehaviourTests : IDisposable
         }
     }
 
-    // J23 rule: the repair module mends the owner's held weapon below half durability, paying 2000 charge.
+    // The repair module mends the owner's held weapon below half durability, paying 2000 charge.
     [Fact]
     public void RepairModuleMendsHeldWeaponForItsCharge()
     {
@@ -307,7 +307,7 @@ public class DtioBehaviourTests : IDisposable
         }
     }
 
-    // J26: the XML move-distance effect runs each time the player has run its 25 m.
+    // The XML move-distance effect runs each time the player has run its 25 m.
     [Fact]
     public void MoveDistanceEffectRunsEachTimePlayerRunsItsDistance()
     {
@@ -326,7 +326,7 @@ public class DtioBehaviourTests : IDisposable
         });
     }
 
-    // J26 rule: distance run before the effect's buff is on does not count toward it.
+    // Distance run before the effect's buff is on does not count toward it.
     [Fact]
     public void MoveDistanceEffectCountsOnlyDistanceRunUnderItsBuff()
     {
@@ -350,7 +350,7 @@ public class DtioBehaviourTests : IDisposable
         }
     }
 
-    // J26 rule: a step with other movement tags resets the distance run so far.
+    // A step with other movement tags resets the distance run so far.
     [Fact]
     public void MoveDistanceEffectResetsWhenMovementDoesNotMatch()
     {
@@ -403,7 +403,7 @@ public class DtioBehaviourTests : IDisposable
         return DTIODroneAutoLootRuntime.TryGetHudMessage(_drone, out string message) ? message : null;
     }
 
-    // J24: by the owner's base the drone unloads its cargo into the warehouse, then charges at the station
+    // By the owner's base the drone unloads its cargo into the warehouse, then charges at the station
     // until its core is full, burning a gas can for each 250 (a little over 1000 missing: five cans).
     [Fact]
     public void DroneUnloadsIntoWarehouseThenChargesAtStation()
@@ -429,7 +429,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(10 - 5, station.CurrentFuel);
     }
 
-    // J24 rule: a drone goes to charge only with its core at 90 % or less, and only while its owner is within
+    // A drone goes to charge only with its core at 90 % or less, and only while its owner is within
     // 30 m of the station.
     [Fact]
     public void ChargingNeedsCoreAtNinetyPercentAndOwnerWithin30m()
@@ -469,7 +469,7 @@ public class DtioBehaviourTests : IDisposable
         return Coins() - before;
     }
 
-    // J27: with a charged prospector drone, about one untouched container in ten gives the opener 100 casino coins.
+    // With a charged prospector drone, about one untouched container in ten gives the opener 100 casino coins.
     [Fact]
     public void ProspectorAddsCoinsToAboutOneContainerInTen()
     {
@@ -482,7 +482,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.InRange(coins / 100, 5, 45);
     }
 
-    // J27 rule: no coins without a prospector module, nor from a drone whose core is empty.
+    // No coins without a prospector module, nor from a drone whose core is empty.
     [Fact]
     public void ProspectorNeedsModuleAndCharge()
     {
@@ -496,7 +496,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(0, OpenNewContainers(100));
     }
 
-    // J27 rule: while the owner has a charged prospector drone, the owner's loot respawn days count 1.3 times and
+    // While the owner has a charged prospector drone, the owner's loot respawn days count 1.3 times and
     // map encumbrance 0.7 times (the values the code applies to these two effects).
     [Fact]
     public void ProspectorScalesOwnersLootRespawnDaysAndMapEncumbrance()
@@ -512,7 +512,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(7f, EffectManager.GetValue(PassiveEffects.MapEncumbrance, null, 10f, player), 3);
     }
 
-    // J27: while a quest container is to be fetched, the prospector shows its hologram and pays 3 % of its
+    // While a quest container is to be fetched, the prospector shows its hologram and pays 3 % of its
     // core every 15 s; the hologram goes with the quest.
     [Fact]
     public void ProspectorShowsQuestHologramAndPaysBattery()
@@ -565,7 +565,7 @@ public class DtioBehaviourTests : IDisposable
         return _slots.Where(st => !st.IsEmpty() && st.itemValue.ItemClass.GetItemName() == _item).Sum(st => st.count);
     }
 
-    // J21: with AI level 1, rules set in the auto-loot window (wood, Invasive) send the drone to a container in
+    // With AI level 1, rules set in the auto-loot window (wood, Invasive) send the drone to a container in
     // its radius; it takes the wood, pays 50 charge for the loot and says what it found.
     [Fact]
     public void AutoLootDroneTakesMatchingItemsFromContainerInRadius()
@@ -596,7 +596,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.EndsWith(" x2.", found);
     }
 
-    // J21 rule: below AI level 1 the auto-loot window does not open; the owner is told it is locked.
+    // Below AI level 1 the auto-loot window does not open; the owner is told it is locked.
     [Fact]
     public void AutoLootIsRefusedBelowAiLevelOne()
     {
@@ -610,7 +610,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.False(DTIODroneAutoLootRuntime.IsEnabled(drone));
     }
 
-    // J21 rule: the loot radius grows with the AI level (8 m at level 1, 12 m at level 3).
+    // The loot radius grows with the AI level (8 m at level 1, 12 m at level 3).
     [Fact]
     public void AutoLootRadiusGrowsWithAiLevel()
     {
@@ -628,7 +628,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(2, CountOf(drone.bag.GetSlots(), "resourceWood"));
     }
 
-    // J21 rule: outside a POI, Conservative leaves fixed containers alone, and Spoils takes only from loot bags.
+    // Outside a POI, Conservative leaves fixed containers alone, and Spoils takes only from loot bags.
     [Fact]
     public void ConservativeAndSpoilsLeaveFixedContainersOutsidePoiAlone()
     {
@@ -649,7 +649,7 @@ public class DtioBehaviourTests : IDisposable
         Assert.Equal(0, CountOf(conservative.bag.GetSlots(), "resourceWood") + CountOf(spoils.bag.GetSlots(), "resourceWood"));
     }
 
-    // J25: the owner asks the medic drone to heal (the request is queued); it treats the bleeding with its trauma
+    // The owner asks the medic drone to heal (the request is queued); it treats the bleeding with its trauma
     // nanogel: the injury buff goes, the beam and player particles show and the owner's heal cooldown is set.
     [Fact]
     public void MedicDroneTreatsOwnerWithDtioMedicine()
@@ -688,7 +688,7 @@ public class DtioBehaviourTests : IDisposable
         }
     }
 
-    // J25 rule: a client's heal request package is answered only with the sender's own drone; the treatment's
+    // A client's heal request package is answered only with the sender's own drone; the treatment's
     // cooldown goes back to that client in the cooldown package.
     [Fact]
     public void MedicHealRequestPackageServesOnlyTheSendersDrone()

@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
 
-// 002 DTIO combat AI (issue 8, J36 to J40): drones with weapon mods against zombies, in the world around x,z 70000.
+// 002 DTIO combat AI: drones with weapon mods against zombies, in the world around x,z 70000.
 public class DtioCombatTests
 {
     private const string MachineGun = "modDTIODroneMachineGunWeaponMod";
@@ -124,7 +124,7 @@ public class DtioCombatTests
         }
     }
 
-    // J37: the XML task DroneItemModGunWeapon runs as DTIODroneItemModGunWeapon; the drone shoots the zombie that attacks its owner, from its virtual ammo.
+    // The XML task DroneItemModGunWeapon runs as DTIODroneItemModGunWeapon; the drone shoots the zombie that attacks its owner, from its virtual ammo.
     [Fact]
     public void DroneGunShootsThreatFromVirtualAmmo()
     {
@@ -144,7 +144,7 @@ public class DtioCombatTests
         }
     }
 
-    // J36: on the fleet tick each drone gets its own directive: two zombies that the owner shot at draw one aggressive drone each.
+    // On the fleet tick each drone gets its own directive: two zombies that the owner shot at draw one aggressive drone each.
     [Fact]
     public void FleetSendsEachDroneAfterItsOwnTarget()
     {
@@ -220,7 +220,7 @@ public class DtioCombatTests
         return new DTIODroneWeaponRegistrationV1(_providerId, 0, caps, descriptor, _factory);
     }
 
-    // J38: another mod ships a weapon item (property DTIOExternalWeaponId) and registers its provider; a drone carrying it fires through DTIO's authorisation, paying the exact ammo cost,
+    // Another mod ships a weapon item (property DTIOExternalWeaponId) and registers its provider; a drone carrying it fires through DTIO's authorisation, paying the exact ammo cost,
     // the registry freezes once the world resolves a weapon, and unloading the drone shuts the weapon down.
     [Fact]
     public void ExternalWeaponFromAnotherModIsFiredThroughTheApi()
@@ -258,7 +258,7 @@ public class DtioCombatTests
         }
     }
 
-    // J40: an aggressive drone (on the follow command, Wander) with no enemy about flies into the sleeper volume of a point of interest near its owner and wakes it,
+    // An aggressive drone (on the follow command, Wander) with no enemy about flies into the sleeper volume of a point of interest near its owner and wakes it,
     // with the owner west, east, south or north of the volume.
     [Theory]
     [InlineData(70000, 15, 0)]
@@ -350,7 +350,7 @@ public class DtioCombatTests
         }
     }
 
-    // J39: the target hides in a closed steel box (too strong to breach) with one wood block in its side wall. The radar explores the box, then picks that block as
+    // The target hides in a closed steel box (too strong to breach) with one wood block in its side wall. The radar explores the box, then picks that block as
     // its breakable entry; the drone flies round to the block's outside and shoots it there, and after three committed shots at it the owner's drones fall back to a new scan.
     // Only the wood block takes damage; the steel and the zombie take none.
     [Fact]
@@ -427,7 +427,7 @@ public class DtioCombatTests
         return damage;
     }
 
-    // J39's refusals: a Normal drone does not take the breach path to a sealed-in target, and the breach policy never lets an Aggressive drone shoot a block
+    // The breach refusals: a Normal drone does not take the breach path to a sealed-in target, and the breach policy never lets an Aggressive drone shoot a block
     // under a land claim (its radar rejects every wall block and only explores). Both leave the wood block of the same steel box whole.
     [Fact]
     public void WeakEntryBreachRefusedWithoutAggressionOrUnderClaim()
@@ -549,7 +549,7 @@ public class DtioCombatTests
         }
     }
 
-    // J39, the door: the target hides behind steel walls (too strong to breach) with a door that the owner may open; the radar picks the door, the drone passes it and opens it, and shoots neither door nor walls.
+    // Through a door: the target hides behind steel walls (too strong to breach) with a door that the owner may open; the radar picks the door, the drone passes it and opens it, and shoots neither door nor walls.
     [Fact]
     public void WeakEntryRadarOpensOwnersDoor()
     {

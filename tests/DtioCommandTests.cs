@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// 002 DTIO drone command and control: the radial entries (J6), the tactical panel (J7) and its server commands (J8 to J12).
+// 002 DTIO drone command and control: the radial entries, the tactical panel and its server commands.
 // Each test stands the player at x,z 30000 with an empty backpack and a fleet of its own, and puts all back afterwards.
 public class DtioCommandTests : IDisposable
 {

@@ -7,7 +7,7 @@ using DroneTurretInteractionOverhaul;
 using UnityEngine;
 using Xunit;
 
-// 002 DTIO's console commands (J1 to J5), each run from the game's console, around x,z 20000.
+// 002 DTIO's console commands, each run from the game's console, around x,z 20000.
 public class DtioConsoleTests
 {
     private static readonly Vector3 Home = new Vector3(20000f, 60f, 20000f);
@@ -59,7 +59,7 @@ public class DtioConsoleTests
         return _slots.Where(s => !s.IsEmpty() && s.itemValue.ItemClass.Name == _name).Sum(s => s.count);
     }
 
-    // J1: the command puts the bundle in the player's bag; opening it hands out the kit, whose batteries the tactical panel installs, and raises the player to level 99.
+    // The command puts the bundle in the player's bag; opening it hands out the kit, whose batteries the tactical panel installs, and raises the player to level 99.
     [Fact]
     public void TestKitGiveAndOpenHandsOutTheKitAndLevel()
     {
@@ -109,17 +109,17 @@ public class DtioConsoleTests
         }
     }
 
-    // J2: a capture session started, marked and stopped from the console writes its files under DTIO_CAPTURE_ROOT.
+    // A capture session started, marked and stopped from the console writes its files under DTIO_CAPTURE_ROOT.
     [Fact]
     public void CaptureSessionWritesItsFilesUnderTheRoot()
     {
         EntityDrone drone = DtioWorld.DeployDrone(Home + new Vector3(3f, 1.5f, 0f));
         try
         {
-            string started = Run("dtiocapture start i5 poi").Single();
+            string started = Run("dtiocapture start warehouse poi").Single();
             Assert.StartsWith("DTIO capture started: " + captureRoot, started);
             string session = started.Substring("DTIO capture started: ".Length);
-            Assert.EndsWith("_i5_poi", session);
+            Assert.EndsWith("_warehouse_poi", session);
             TestGame.Tick(20);
             Assert.Contains("active=True", Run("dtiocapture status").Single());
             Assert.Contains("session=" + Path.GetFileName(session), Run("dtiocapture mark door-open").Single());
@@ -144,7 +144,7 @@ public class DtioConsoleTests
         }
     }
 
-    // J1 rules: a full backpack gets the bundle dropped at the player's feet; the bundle opens only for the local player.
+    // A full backpack gets the bundle dropped at the player's feet; the bundle opens only for the local player.
     [Fact]
     public void TestKitDropsOnAFullBackpackAndOpensOnlyForTheLocalPlayer()
     {
@@ -175,7 +175,7 @@ public class DtioConsoleTests
         }
     }
 
-    // J3: the weak-entry radar visual switches on and off and reports its state.
+    // The weak-entry radar visual switches on and off and reports its state.
     [Fact]
     public void RadarVisualSwitchesAndReports()
     {
@@ -191,7 +191,7 @@ public class DtioConsoleTests
         }
     }
 
-    // J4: switched on, the ultrasound observer's update hook probes from the owner's following drone; off, it clears.
+    // Switched on, the ultrasound observer's update hook probes from the owner's following drone; off, it clears.
     [Fact]
     public void UltrasoundObserverRunsOnTicksOnceSwitchedOn()
     {
@@ -214,7 +214,7 @@ public class DtioConsoleTests
         }
     }
 
-    // J5: the direct-follow switch turns DTIODroneDirectFollowRuntime off and on and reports it.
+    // The direct-follow switch turns DTIODroneDirectFollowRuntime off and on and reports it.
     [Fact]
     public void DirectFollowSwitchesAndReports()
     {
@@ -232,7 +232,7 @@ public class DtioConsoleTests
         }
     }
 
-    // J2 rules: a second start is refused while a session runs, and a client cannot start one.
+    // A second start is refused while a session runs, and a client cannot start one.
     [Fact]
     public void CaptureRefusesASecondStartAndAClient()
     {

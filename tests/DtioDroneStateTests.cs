@@ -5,7 +5,7 @@ using DroneTurretInteractionOverhaul;
 using UnityEngine;
 using Xunit;
 
-// 002 DTIO drone state and presentation (issue 6, J13 to J20), around x,z 40000.
+// 002 DTIO drone state and presentation, around x,z 40000.
 public class DtioDroneStateTests
 {
     private static readonly Vector3 Home = new Vector3(40000f, 60f, 40000f);
@@ -112,7 +112,7 @@ public class DtioDroneStateTests
         return lines;
     }
 
-    // J13: what the drone used of its virtual store goes with its item when it is picked up, and comes back when it is deployed again.
+    // What the drone used of its virtual store goes with its item when it is picked up, and comes back when it is deployed again.
     [Fact]
     public void VirtualStoreTravelsWithThePickedUpItem()
     {
@@ -132,7 +132,7 @@ public class DtioDroneStateTests
         PickUp(again, player);
     }
 
-    // J14: a client's policy request package sets the policy in the drone's metadata, the result package answers, and LoadMods maps it onto the game's attack mode.
+    // A client's policy request package sets the policy in the drone's metadata, the result package answers, and LoadMods maps it onto the game's attack mode.
     [Fact]
     public void CombatPolicyPackageSetsPolicyAndAttackMode()
     {
@@ -191,7 +191,7 @@ public class DtioDroneStateTests
         return result;
     }
 
-    // J15: the status package reports the shut-down drone and the kits; the action package repairs it for five repair kits.
+    // The status package reports the shut-down drone and the kits; the action package repairs it for five repair kits.
     [Fact]
     public void EmergencyRepairThroughStatusAndActionPackages()
     {
@@ -219,7 +219,7 @@ public class DtioDroneStateTests
         }
     }
 
-    // J15 rules: fewer than five kits refuse the repair, another player's claim is refused, and a discard removes the drone from its owner.
+    // Fewer than five kits refuse the repair, another player's claim is refused, and a discard removes the drone from its owner.
     [Fact]
     public void EmergencyRecoveryRefusesShortKitsAndStrangersAndDiscards()
     {
@@ -257,7 +257,7 @@ public class DtioDroneStateTests
         TestGame.Tick(20);
     }
 
-    // J16: a recall brings the owner's drone beside the owner and sets it to follow; it comes along as the owner walks off.
+    // A recall brings the owner's drone beside the owner and sets it to follow; it comes along as the owner walks off.
     [Fact]
     public void RecallBringsDroneBesideOwner()
     {
@@ -275,7 +275,7 @@ public class DtioDroneStateTests
         PickUp(drone, player);
     }
 
-    // J16 rules: a drone whose chunk unloaded is spawned again beside its owner; another client's recall package is refused.
+    // A drone whose chunk unloaded is spawned again beside its owner; another client's recall package is refused.
     [Fact]
     public void RecallRespawnsUnloadedDroneAndRefusesOthers()
     {
@@ -308,7 +308,7 @@ public class DtioDroneStateTests
         }
     }
 
-    // J17: the rename window sends the typed name; it is kept in the drone's item and shows on the picked-up item's stack and info window.
+    // The rename window sends the typed name; it is kept in the drone's item and shows on the picked-up item's stack and info window.
     [Fact]
     public void RenameWindowNamesDroneAndItsItemStack()
     {
@@ -329,7 +329,7 @@ public class DtioDroneStateTests
         Assert.Equal("Scout One", shown);
     }
 
-    // J17 rules: a name is cut to 32 characters, an unchanged name is applied again as a new revision, a rename package from a player who does not own the drone changes nothing, and an empty name with the editor's avatar and colours clears the custom name and keeps the new avatar and colours.
+    // A name is cut to 32 characters, an unchanged name is applied again as a new revision, a rename package from a player who does not own the drone changes nothing, and an empty name with the editor's avatar and colours clears the custom name and keeps the new avatar and colours.
     [Fact]
     public void RenameClearsOnEmptyCutsLongNamesAndIgnoresStrangers()
     {
@@ -389,7 +389,7 @@ public class DtioDroneStateTests
         return _canvas.GetComponentsInChildren<UnityEngine.UI.Text>(true).Single(t => t.gameObject.name == _name).text;
     }
 
-    // J18: the turret's operation-panel command shows its magazine, and the panel's ammo button hands over to the turret's ammo bag.
+    // The turret's operation-panel command shows its magazine, and the panel's ammo button hands over to the turret's ammo bag.
     [Fact]
     public void TurretCommandOpensOperationPanelThatHandsOverToAmmoBag()
     {
@@ -411,7 +411,7 @@ public class DtioDroneStateTests
         World.RemoveEntity(turret.entityId, EnumRemoveEntityReason.Despawned);
     }
 
-    // J19: on game ticks the HUD shows a row for each of the player's drones with its name, battery, ammo and status, from the presentation runtime's snapshots.
+    // On game ticks the HUD shows a row for each of the player's drones with its name, battery, ammo and status, from the presentation runtime's snapshots.
     [Fact]
     public void HudRowsShowTheDronesSnapshots()
     {
@@ -434,7 +434,7 @@ public class DtioDroneStateTests
         PickUp(drone, player);
     }
 
-    // J19 and J20: a zombie going for the player puts the drone into combat; the combat presentation turns the drone's HUD status to the threat
+    // A zombie going for the player puts the drone into combat; the combat presentation turns the drone's HUD status to the threat
     // or the attack, and the dialogue plays its machine cue from the drone's own audio source.
     [Fact]
     public void CombatPresentationTurnsHudStatusAndPlaysDroneCue()
@@ -461,7 +461,7 @@ public class DtioDroneStateTests
         PickUp(drone, player);
     }
 
-    // J20: the panel's open and close play their UI clips, and an infection warning plays the machine clip inside the player's head.
+    // The panel's open and close play their UI clips, and an infection warning plays the machine clip inside the player's head.
     [Fact]
     public void UiAndMachineCuesPlayTheirClips()
     {
@@ -511,7 +511,7 @@ public class DtioDroneStateTests
         return result;
     }
 
-    // J14 rules: Silent stops combat; a replayed operation answers again without a second change; a stale revision and another player are refused.
+    // Silent stops combat; a replayed operation answers again without a second change; a stale revision and another player are refused.
     [Fact]
     public void PolicyRequestsSilenceReplayAndRefuseStaleOrStranger()
     {
@@ -543,7 +543,7 @@ public class DtioDroneStateTests
         }
     }
 
-    // J18 rule: the operation-panel entry shows only on the radial of the player's own turret.
+    // The operation-panel entry shows only on the radial of the player's own turret.
     [Fact]
     public void TurretPanelEntryOnlyOnOwnTurret()
     {
@@ -564,7 +564,7 @@ public class DtioDroneStateTests
         }
     }
 
-    // J19 rule: the combat presentation of a client's drone goes to that client as a package.
+    // The combat presentation of a client's drone goes to that client as a package.
     [Fact]
     public void CombatPresentationOfClientsDroneIsSentToThatClient()
     {
@@ -586,7 +586,7 @@ public class DtioDroneStateTests
         }
     }
 
-    // J19: an aggressive drone sent after a zombie that the player shot at, far beyond its gun's reach, first searches for it: the HUD reads the threat
+    // An aggressive drone sent after a zombie that the player shot at, far beyond its gun's reach, first searches for it: the HUD reads the threat
     // and the threat scan sweeps its lit cone from the drone toward the zombie. In reach, the drone fires, and with the attack-range preview switched on
     // at the panel's card the attack preview draws its diamond on the target in the player's view.
     [Fact]
@@ -626,7 +626,7 @@ public class DtioDroneStateTests
         TestGame.Tick(200); // the combat dialogue's 10 s topic cooldown lapses before the next test
     }
 
-    // J19 rule: without the attack-range preview switched on at the panel, a firing drone draws no attack preview.
+    // Without the attack-range preview switched on at the panel, a firing drone draws no attack preview.
     [Fact]
     public void NoAttackPreviewUnlessSwitchedOnAtThePanel()
     {

@@ -80,11 +80,11 @@ public class DtioNetworkTests
         return result;
     }
 
-    // J8 over the network: the request reaches the server with its sender, changes the drone, and the result comes back.
+    // The tactical panel's command over the network: the request reaches the server with its sender, changes the drone, and the result comes back.
     [Fact]
     public void TacticalCommandRequestAndResultMakeTheRoundTrip()
     {
-        ClientInfo client = JoinClient("i5pilot", Home);
+        ClientInfo client = JoinClient("networkPilot", Home);
         EntityDrone drone = DeployFor(client);
         try
         {
@@ -111,8 +111,8 @@ public class DtioNetworkTests
     [Fact]
     public void ServerRefusesAnotherClientsRequestForTheDrone()
     {
-        ClientInfo owner = JoinClient("i5owner", Home + new Vector3(0f, 0f, 10f));
-        ClientInfo stranger = JoinClient("i5stranger", Home + new Vector3(0f, 0f, 14f));
+        ClientInfo owner = JoinClient("networkOwner", Home + new Vector3(0f, 0f, 10f));
+        ClientInfo stranger = JoinClient("networkStranger", Home + new Vector3(0f, 0f, 14f));
         EntityDrone drone = DeployFor(owner);
         try
         {

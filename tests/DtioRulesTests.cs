@@ -6,7 +6,7 @@ using DroneTurretInteractionOverhaul;
 using UnityEngine;
 using Xunit;
 
-// 002 DTIO drone rules (J28 to J35): deploy limit, follow and collision, interaction hold, condition alerts,
+// 002 DTIO drone rules: deploy limit, follow and collision, interaction hold, condition alerts,
 // AI perk and smart chips, module quality, player safety and stealth, each from its own trigger.
 // This file's spot of the world is x,z around 60000.
 public class DtioRulesTests : IDisposable
@@ -101,7 +101,7 @@ public class DtioRulesTests : IDisposable
         return drone;
     }
 
-    // J28: the player places three drones from the drone item, each with its own map marker; a fourth is refused with xuiMaxDeployedDronesReached.
+    // The player places three drones from the drone item, each with its own map marker; a fourth is refused with xuiMaxDeployedDronesReached.
     [Fact]
     public void DeployLimitIsThreeDronesEachWithItsOwnMarker()
     {
@@ -122,7 +122,7 @@ public class DtioRulesTests : IDisposable
         Assert.Equal(markers, drones.Select(d => d.NavObject).ToArray());
     }
 
-    // J34: a player that hits a drone does not become its revenge target, and a drone cannot take a player as its attack target; a zombie still can.
+    // A player that hits a drone does not become its revenge target, and a drone cannot take a player as its attack target; a zombie still can.
     [Fact]
     public void DroneNeverTargetsAPlayerButStillTargetsAZombie()
     {
@@ -140,7 +140,7 @@ public class DtioRulesTests : IDisposable
         Assert.Same(zombie, drone.GetAttackTarget());
     }
 
-    // J35: the XML action VPCLoseEnemyTargets makes the enemies in range drop the player and lowers the player's detection for its duration.
+    // The XML action VPCLoseEnemyTargets makes the enemies in range drop the player and lowers the player's detection for its duration.
     [Fact]
     public void StealthActionClearsEnemiesInRangeAndLowersDetectionForItsDuration()
     {
@@ -162,7 +162,7 @@ public class DtioRulesTests : IDisposable
         Assert.Equal(detectBefore, player.DetectUsScale(near), 3);
     }
 
-    // J31: the hull alert comes below 20 %, the critical one at 5 % or less, and the critical one repeats every 20 s.
+    // The hull alert comes below 20 %, the critical one at 5 % or less, and the critical one repeats every 20 s.
     [Fact]
     public void HullAlertsAtTwentyAndFivePercentAndCriticalRepeats()
     {
@@ -177,7 +177,7 @@ public class DtioRulesTests : IDisposable
         Assert.Contains(Localization.Get("dtioDroneHullCriticalWarning").Split('{')[0], Hud(drone));
     }
 
-    // J28: another player's drone carries no map marker on this client.
+    // Another player's drone carries no map marker on this client.
     [Fact]
     public void AnotherPlayersDroneHasNoMarkerHere()
     {
@@ -195,7 +195,7 @@ public class DtioRulesTests : IDisposable
         Assert.True(EntityDrone.IsValidForLocalPlayer());
     }
 
-    // J30: while its owner talks to it the drone holds still and auto-loot waits; when the owner is done it is free again.
+    // While its owner talks to it the drone holds still and auto-loot waits; when the owner is done it is free again.
     [Fact]
     public void DroneHoldsStillWhileItsOwnerUsesIt()
     {
@@ -217,7 +217,7 @@ public class DtioRulesTests : IDisposable
         Assert.False(DTIODroneAutoLootRuntime.IsInteractionPaused(drone));
     }
 
-    // J30: at 1 HP the drone shuts down and every behaviour but the damage shutdown is refused.
+    // At 1 HP the drone shuts down and every behaviour but the damage shutdown is refused.
     [Fact]
     public void DroneAtOneHitPointEntersDamageShutdown()
     {
@@ -230,7 +230,7 @@ public class DtioRulesTests : IDisposable
         Assert.Equal("damage-shutdown", reason);
     }
 
-    // J30: one motion lease per drone; a higher owner takes it over, a lower one waits until it lapses.
+    // One motion lease per drone; a higher owner takes it over, a lower one waits until it lapses.
     [Fact]
     public void MotionLeaseGoesByOwnerPriority()
     {
@@ -254,7 +254,7 @@ public class DtioRulesTests : IDisposable
         TestGame.Tick(1);
     }
 
-    // J32: reading a T1 smart chip with Robotics Inventor at its top raises the AI perk to 1, uses the chip, and grows the owner's drone bag.
+    // Reading a T1 smart chip with Robotics Inventor at its top raises the AI perk to 1, uses the chip, and grows the owner's drone bag.
     [Fact]
     public void ReadingSmartChipRaisesAiLevelAndGrowsDroneBag()
     {
@@ -273,7 +273,7 @@ public class DtioRulesTests : IDisposable
         Assert.Equal(string.Format(Localization.Get("dtioSmartChipUpgradeSuccess"), 1), GameManager.lastTooltip);
     }
 
-    // J32: a chip is refused without Robotics Inventor at its top, and a chip of the wrong tier is refused; neither is used up.
+    // A chip is refused without Robotics Inventor at its top, and a chip of the wrong tier is refused; neither is used up.
     [Theory]
     [InlineData(4, "itemDTIOSmartChipT1", "dtioSmartChipRequiresRoboticsInventor")]
     [InlineData(5, "itemDTIOSmartChipT2", "dtioSmartChipWrongTier")]
@@ -290,7 +290,7 @@ public class DtioRulesTests : IDisposable
         Assert.Equal(string.Format(Localization.Get(_key), 1), GameManager.lastTooltip);
     }
 
-    // J32: on a client, buying the AI perk's next level in the skills window uses a chip of that tier from the backpack and tells the server.
+    // On a client, buying the AI perk's next level in the skills window uses a chip of that tier from the backpack and tells the server.
     [Fact]
     public void BuyingAiPerkUsesChipAndSendsSkillLevelToServer()
     {
@@ -327,7 +327,7 @@ public class DtioRulesTests : IDisposable
         Assert.False(ai.CanPurchase(player, 3));
     }
 
-    // J32: the crafting list shows the AI level a drone recipe needs.
+    // The crafting list shows the AI level a drone recipe needs.
     [Fact]
     public void RecipeListShowsAiLevelThatUnlocksIt()
     {
@@ -364,7 +364,7 @@ public class DtioRulesTests : IDisposable
         return left;
     }
 
-    // J33: a powered drone with a tier 3 repair module speeds its owner's repairs by half (0.3 to 0.8 over tiers 1 to 6).
+    // A powered drone with a tier 3 repair module speeds its owner's repairs by half (0.3 to 0.8 over tiers 1 to 6).
     [Fact]
     public void RepairModuleTierSpeedsOwnersRepairs()
     {
@@ -401,7 +401,7 @@ public class DtioRulesTests : IDisposable
         return drone;
     }
 
-    // J29: a following drone flies straight at its owner, passable on the way, then parks solid beside the idle owner.
+    // A following drone flies straight at its owner, passable on the way, then parks solid beside the idle owner.
     [Fact]
     public void DroneFliesStraightToOwnerPassableThenParksBesideIdleOwner()
     {
@@ -422,7 +422,7 @@ public class DtioRulesTests : IDisposable
         Assert.InRange(beside.magnitude, 1f, 2f);
     }
 
-    // J29: a following drone the walking owner looks at stays passable for under a second, then stops and turns solid;
+    // A following drone the walking owner looks at stays passable for under a second, then stops and turns solid;
     // once the owner looks away and walks on 20 m, it follows again.
     [Fact]
     public void LookingAtFollowingDroneForASecondMakesItSolid()
@@ -456,7 +456,7 @@ public class DtioRulesTests : IDisposable
         Assert.True((drone.position - player.position).magnitude < 5f);
     }
 
-    // J31: the critical hull alert comes back every 20 s while the hull stays at 5 % or less; a hull back at 20 % gives none.
+    // The critical hull alert comes back every 20 s while the hull stays at 5 % or less; a hull back at 20 % gives none.
     [Fact]
     public void CriticalHullAlertRepeatsEveryTwentySecondsAndStopsOnRecovery()
     {
@@ -475,7 +475,7 @@ public class DtioRulesTests : IDisposable
         Assert.Null(Hud(drone));
     }
 
-    // J31: after an auto-loot the owner is told about the cargo once it crosses 80 %, and each time it is at 95 % or more.
+    // After an auto-loot the owner is told about the cargo once it crosses 80 %, and each time it is at 95 % or more.
     [Theory]
     [InlineData(28, null)]
     [InlineData(29, "Cargo 30/37 (81%).")]
@@ -524,7 +524,7 @@ public class DtioRulesTests : IDisposable
         }
     }
 
-    // J35: XML written for CAF ("VPCLoseEnemyTargets, <CAF assembly>") runs DTIO's action when CAF is absent; all="true" reaches past the range.
+    // XML written for CAF ("VPCLoseEnemyTargets, <CAF assembly>") runs DTIO's action when CAF is absent; all="true" reaches past the range.
     [Fact]
     public void CafNamedStealthActionRunsDtiosAndAllReachesEveryEnemy()
     {
@@ -541,7 +541,7 @@ public class DtioRulesTests : IDisposable
         Assert.Equal(detectBefore, player.DetectUsScale(far), 3);
     }
 
-    // J33: the bonus goes by the module's tier (tier 6: 0.8, crafting takes 1/1.8 of the time), and only while the drone has power.
+    // The bonus goes by the module's tier (tier 6: 0.8, crafting takes 1/1.8 of the time), and only while the drone has power.
     [Fact]
     public void RepairSupportFollowsModuleTierAndNeedsPower()
     {

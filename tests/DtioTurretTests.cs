@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using UnityEngine;
 using Xunit;
 
-// DTIO's turrets, in the world around x,z 80000: J41 the junk turret's ammo backpack, J42 zone triggers and range rings.
+// DTIO's turrets, in the world around x,z 80000: the junk turret's ammo backpack, zone triggers and range rings.
 // Each test removes the entities it made and gives the player back its place and toolbelt slot.
 public class DtioTurretTests : IDisposable
 {
@@ -187,7 +187,7 @@ public class DtioTurretTests : IDisposable
         return (center, (_line.GetPosition(0) - center).magnitude);
     }
 
-    // J41
+    // The junk turret's ammo backpack.
     [Fact]
     public void HeldTurretRadialOpensItsAmmoBagAndThePlacedTurretReloadsFromIt()
     {
@@ -369,7 +369,7 @@ public class DtioTurretTests : IDisposable
         }
     }
 
-    // J42
+    // Zone triggers and range rings.
     [Fact]
     public void ZoneTriggersRunTheirActionsAndSetTheZoneCVarsAsAnEntityEntersStaysAndLeaves()
     {

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace DroneTurretInteractionOverhaul
 {
-    // The gun's combat gates (J37): fire only through a clear corridor at a target the
+    // The gun's combat gates: fire only through a clear corridor at a target the
     // policy allows, no friendly fire, no launcher splash on the drone or its side;
     // the gun kits' tuning and on-hit effects; the gun task's diagnostics.
     public static partial class DTIODroneGunRuntime
@@ -632,7 +632,7 @@ namespace DroneTurretInteractionOverhaul
             }
         }
 
-        // Feeds the owner's HUD (J19): firing, route confirmed or still searching.
+        // Feeds the owner's HUD: firing, route confirmed or still searching.
         public static void PublishCombatPresentation(
             EntityDrone drone,
             DroneWeapons.Weapon weapon,

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace DroneTurretInteractionOverhaul
 {
-    // External weapons (J38): the adapters built for a DTIOExternalWeaponId module are
+    // External weapons: the adapters built for a DTIOExternalWeaponId module are
     // tracked here, every shot is authorized here against the same gates as the built-in
     // guns, and they are cancelled or shut down with the drone, the world and the game.
     public static partial class DTIODroneGunRuntime

@@ -7,7 +7,7 @@ namespace DroneTurretInteractionOverhaul
 {
     // The drone's weapon mod, its installed gun, its virtual ammo and its attack state.
     // The weapon mod is the one module that carries DTIODroneWeaponType (a built-in gun),
-    // DTIOExternalWeaponId (a J38 provider) or the exclusive weapon slot tag.
+    // DTIOExternalWeaponId (an external weapon provider) or the exclusive weapon slot tag.
     public static partial class DTIODroneGunRuntime
     {
         public enum DroneWeaponKind
@@ -267,7 +267,7 @@ namespace DroneTurretInteractionOverhaul
             }
         }
 
-        // The virtual ammo capacity the tactical panel measures against (J9, J13).
+        // The virtual ammo capacity the tactical panel measures against.
         public static int GetTacticalAmmoReferenceCapacity(ItemValue weaponMod)
         {
             if (!IsWeaponMod(weaponMod))

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace DroneTurretInteractionOverhaul
 {
-    // Client-side presentation of the local player's drones (J19): on GameUpdate it collects
+    // Client-side presentation of the local player's drones: on GameUpdate it collects
     // one HUD snapshot per owned drone from the roster (DTIODroneHudStateProvider.Collect,
     // which also drives the combat dialogue), lays the active speech bubbles over them, and
     // feeds the fleet visuals (threat scan, attack preview). The Unity HUD copies the

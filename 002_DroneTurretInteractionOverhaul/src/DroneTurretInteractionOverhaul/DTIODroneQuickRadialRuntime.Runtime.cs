@@ -4,7 +4,7 @@ using UnityEngine;
 namespace DroneTurretInteractionOverhaul
 {
     /// <summary>
-    /// The drone entries of the radial menus (J6). The radial of a drone that the local
+    /// The drone entries of the radial menus. The radial of a drone that the local
     /// player owns is built by DTIO: tactical panel, dialog, storage, rename, auto-loot and
     /// take. The game's main menu radial gets a tactical panel entry, and its quick actions
     /// radial gets a tactical panel entry and a recall of the player's drones. The drone
@@ -70,7 +70,7 @@ namespace DroneTurretInteractionOverhaul
             }
 
             registered = true;
-            // Recall (J16) is driven from these radials; its package is registered here.
+            // Recall is driven from these radials; its package is registered here.
             DTIODroneRecallRuntime.Register();
             ModEvents.WorldShuttingDown.RegisterHandler(OnWorldShuttingDown);
             ModEvents.GameShutdown.RegisterHandler(OnGameShutdown);

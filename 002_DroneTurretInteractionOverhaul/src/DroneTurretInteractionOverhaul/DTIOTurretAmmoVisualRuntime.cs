@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace DroneTurretInteractionOverhaul
 {
-    // Shows players the ammo of deployed junk turrets (J41): a small gauge that faces the
+    // Shows players the ammo of deployed junk turrets: a small gauge that faces the
     // camera above each junk turret near the local player, filled by the magazine
     // (ammo / capacity), with a second bar for the reload from the ammo backpack. The values
     // come from DTIOTurretAmmoSyncRuntime.ResolveVisualSnapshot: the server's snapshot on a

@@ -2,7 +2,7 @@ using System;
 
 namespace DroneTurretInteractionOverhaul
 {
-    // The state machine of one entity inside one turret or drone zone (J42): a pair
+    // The state machine of one entity inside one turret or drone zone: a pair
     // (zone entry, source, target) goes Enter -> Stay ... -> Exit, and the number of
     // sources covering a target (its layers) is tracked per zone.
     internal static class DTIOTurretZoneLogic

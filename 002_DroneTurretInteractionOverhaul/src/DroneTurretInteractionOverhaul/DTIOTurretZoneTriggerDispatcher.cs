@@ -6,7 +6,7 @@ using static DroneTurretInteractionOverhaul.DTIOMedicalMovementTriggerDispatcher
 namespace DroneTurretInteractionOverhaul
 {
     // Keeps the onDTIOTurretZone{Enter,Stay,Exit,LayerChanged} triggered effects that the
-    // ParseXml hook strips from items and item modifiers before vanilla sees them (J42);
+    // ParseXml hook strips from items and item modifiers before vanilla sees them;
     // DTIOTurretZoneTriggerRuntime reads them for each turret or drone in the world.
     internal static class DTIOTurretZoneTriggerDispatcher
     {
