@@ -54,7 +54,7 @@ namespace DroneTurretInteractionOverhaul
             // below one second so noncontiguous interior discoveries cannot expire a six-second lease.
             return new DTIOAirspaceBudget(DefaultTopologyRadius, DefaultCellsPerFrame,
                 DefaultMillisecondsPerFrame, DefaultMaxVisitedCells, DefaultMaxBoundaryFaces,
-                DefaultMaxPortals, DefaultMaxBuildFrames, DefaultMaxRouteExpansions, 4f);
+                DefaultMaxPortals, DefaultMaxBuildFrames, DefaultMaxRouteExpansions, DefaultMaxRouteMilliseconds);
         }
     }
 

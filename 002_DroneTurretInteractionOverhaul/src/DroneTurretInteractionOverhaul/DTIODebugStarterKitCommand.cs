@@ -102,25 +102,25 @@ namespace DroneTurretInteractionOverhaul
             new KitItem("meleeWpnKnucklesT3SteelKnuckles", 1, 6, "T6 weapons"),
             new KitItem("meleeWpnBatonT2StunBaton", 1, 6, "T6 weapons"),
             new KitItem("meleeToolRepairT3Nailgun", 1, 6, "T6 weapons"),
-            new KitItem("ammo762mmBulletBall", 2000, 0, "ammunition"),
-            new KitItem("ammo9mmBulletBall", 2000, 0, "ammunition"),
-            new KitItem("ammo44MagnumBulletBall", 2000, 0, "ammunition"),
-            new KitItem("ammoShotgunShell", 2000, 0, "ammunition"),
-            new KitItem("ammoShotgunSlug", 2000, 0, "ammunition"),
-            new KitItem("ammoShotgunBreachingSlug", 2000, 0, "ammunition"),
-            new KitItem("ammoRocketHE", 2000, 0, "ammunition"),
-            new KitItem("ammoJunkTurretRegular", 2000, 0, "ammunition"),
-            new KitItem("ammoGasCan", 2000, 0, "ammunition")
+            new KitItem("ammo762mmBulletBall", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammo9mmBulletBall", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammo44MagnumBulletBall", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammoShotgunShell", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammoShotgunSlug", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammoShotgunBreachingSlug", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammoRocketHE", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammoJunkTurretRegular", AmmunitionCount, 0, "ammunition"),
+            new KitItem("ammoGasCan", AmmunitionCount, 0, "ammunition")
         };
 
         private static readonly KitItem[] CafItems = new[] {
-            new KitItem("resourceCAFChaosForgeStone", 100, 0, "CAF materials"),
-            new KitItem("resourceCAFLockingHammer", 100, 0, "CAF materials"),
-            new KitItem("resourceCAFTemperingCatalyst", 100, 0, "CAF materials"),
-            new KitItem("resourceCAFVoidForgeCore", 100, 0, "CAF materials"),
-            new KitItem("resourceCAFExtractionPrism", 100, 0, "CAF materials"),
-            new KitItem("resourceCAFEngravingCrystal", 100, 0, "CAF materials"),
-            new KitItem("resourceCAFAffixDust", 100, 0, "CAF materials"),
+            new KitItem("resourceCAFChaosForgeStone", CafMaterialCount, 0, "CAF materials"),
+            new KitItem("resourceCAFLockingHammer", CafMaterialCount, 0, "CAF materials"),
+            new KitItem("resourceCAFTemperingCatalyst", CafMaterialCount, 0, "CAF materials"),
+            new KitItem("resourceCAFVoidForgeCore", CafMaterialCount, 0, "CAF materials"),
+            new KitItem("resourceCAFExtractionPrism", CafMaterialCount, 0, "CAF materials"),
+            new KitItem("resourceCAFEngravingCrystal", CafMaterialCount, 0, "CAF materials"),
+            new KitItem("resourceCAFAffixDust", CafMaterialCount, 0, "CAF materials"),
             new KitItem("cafAffixStation", 1, 0, "CAF workbench")
         };
 

@@ -817,7 +817,7 @@ namespace DroneTurretInteractionOverhaul {
                 Diag(ChainForDrone(drone), "abort stage=targets drone=" + drone.entityId
                     + " owner=" + owner.entityId + " reason=no-targets metadataPresent=" + HasTargetMetadata(drone));
                 ClearLootJob(drone, owner, "no-targets");
-                drone.FollowDistance = 5f;
+                drone.FollowDistance = TightFollowDistance;
                 return;
             }
 
@@ -837,7 +837,7 @@ namespace DroneTurretInteractionOverhaul {
                         ClearLootJob(drone, owner, "conservative-outside-poi");
                         existingJob = null;
                     }
-                    drone.FollowDistance = 5f;
+                    drone.FollowDistance = TightFollowDistance;
                     Diag(ChainForDrone(drone), "mode-limited drone=" + drone.entityId
                         + " mode=Conservative reason=owner-outside-poi fixedContainers=False entityLoot=True");
                 } else if (existingJob != null && !existingJob.Candidate.IsEntityLoot
@@ -849,7 +849,7 @@ namespace DroneTurretInteractionOverhaul {
                 if (existingJob != null && !existingJob.Candidate.IsEntityLoot) {
                     ClearLootJob(drone, owner, "spoils-fixed-container");
                     existingJob = null;
-                    drone.FollowDistance = 5f;
+                    drone.FollowDistance = TightFollowDistance;
                     Diag(ChainForDrone(drone), "mode-limited drone=" + drone.entityId
                         + " mode=Spoils reason=entity-loot-only fixedContainers=False entityLoot=True");
                 }
@@ -867,7 +867,7 @@ namespace DroneTurretInteractionOverhaul {
                 return;
             }
 
-            drone.FollowDistance = 5f;
+            drone.FollowDistance = TightFollowDistance;
             if (!allowNewScan) {
                 Diag(ChainForDrone(drone), "skip stage=scan drone=" + drone.entityId + " reason=scan-timer");
                 return;
@@ -2519,7 +2519,7 @@ namespace DroneTurretInteractionOverhaul {
                     true,
                     "auto-loot-bag-full");
             }
-            drone.FollowDistance = 5f;
+            drone.FollowDistance = TightFollowDistance;
             return true;
         }
 

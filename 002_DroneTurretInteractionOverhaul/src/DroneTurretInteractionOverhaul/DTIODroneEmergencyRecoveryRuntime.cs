@@ -236,7 +236,7 @@ namespace DroneTurretInteractionOverhaul
                 : null;
             DTIOOperationPanelAuthorityStamp zeroStamp =
                 new DTIOOperationPanelAuthorityStamp(
-                    1,
+                    DTIOOperationPanelAuthorityStamp.CurrentSchemaVersion,
                     true,
                     0L,
                     0L,
@@ -404,7 +404,7 @@ namespace DroneTurretInteractionOverhaul
                     DTIOOperationPanelResultCode.Accepted,
                     "dtioTacticalEmergencyRepairApplied",
                     new DTIOOperationPanelAuthorityStamp(
-                        1,
+                        DTIOOperationPanelAuthorityStamp.CurrentSchemaVersion,
                         true,
                         authorityRevision,
                         0L,
@@ -630,7 +630,7 @@ namespace DroneTurretInteractionOverhaul
         private static DTIOOperationPanelAuthorityStamp DefaultStamp()
         {
             return new DTIOOperationPanelAuthorityStamp(
-                1,
+                DTIOOperationPanelAuthorityStamp.CurrentSchemaVersion,
                 true,
                 0L,
                 0L,

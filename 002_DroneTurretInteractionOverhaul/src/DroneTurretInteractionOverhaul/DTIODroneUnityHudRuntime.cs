@@ -653,7 +653,7 @@ namespace DroneTurretInteractionOverhaul
                     root.transform,
                     "battery_fill",
                     new Vector2(17.32271f, -51.81984f),
-                    new Vector2(6.18492f, BatteryFillMaxHeight),
+                    new Vector2(DTIOHudTheme.BatteryBarWidth, BatteryFillMaxHeight),
                     new Vector2(0.5f, 0f));
                 batteryBarFill.texture = Texture2D.whiteTexture;
                 batteryFillRect = batteryBarFill.rectTransform;
@@ -902,20 +902,20 @@ namespace DroneTurretInteractionOverhaul
                     return;
                 }
 
-                rowCanvasGroup.alpha = Mathf.MoveTowards(rowCanvasGroup.alpha, 1f, deltaTime / 0.2f);
+                rowCanvasGroup.alpha = Mathf.MoveTowards(rowCanvasGroup.alpha, 1f, deltaTime / DTIOHudTheme.RowFadeSeconds);
                 if (statusColorInitialized)
                 {
                     statusLabel.color = Color.Lerp(
                         statusLabel.color,
                         targetStatusColor,
-                        DTIOHudTheme.DampFactor(deltaTime, 0.22f));
+                        DTIOHudTheme.DampFactor(deltaTime, DTIOHudTheme.StatusColorSeconds));
                 }
 
                 if (ammoPulseActive)
                 {
                     ammoPulseElapsed += Mathf.Max(0f, deltaTime);
-                    float progress = Mathf.Clamp01(ammoPulseElapsed / 0.2f);
-                    float scale = Mathf.Lerp(1.08f, 1f, DTIOHudTheme.EaseOutCubic(progress));
+                    float progress = Mathf.Clamp01(ammoPulseElapsed / DTIOHudTheme.AmmoPulseSeconds);
+                    float scale = Mathf.Lerp(DTIOHudTheme.AmmoPulseScale, 1f, DTIOHudTheme.EaseOutCubic(progress));
                     ammoGroupRect.localScale = new Vector3(scale, scale, 1f);
                     if (progress >= 1f)
                     {
@@ -929,7 +929,7 @@ namespace DroneTurretInteractionOverhaul
                     bubbleCanvasGroup.alpha = Mathf.MoveTowards(
                         bubbleCanvasGroup.alpha,
                         1f,
-                        deltaTime / 0.18f);
+                        deltaTime / DTIOHudTheme.BubbleFadeSeconds);
                 }
             }
 
@@ -1065,7 +1065,7 @@ namespace DroneTurretInteractionOverhaul
                 float fillHeight = status.HasCharge
                     ? Mathf.Clamp(BatteryFillMaxHeight * status.Percent, 1f, BatteryFillMaxHeight)
                     : 0f;
-                batteryFillRect.sizeDelta = new Vector2(6.18492f, fillHeight);
+                batteryFillRect.sizeDelta = new Vector2(DTIOHudTheme.BatteryBarWidth, fillHeight);
                 batteryBarFill.color = fillColor;
                 batteryBarFill.gameObject.SetActive(fillHeight > 0f);
             }

@@ -14,12 +14,12 @@ namespace DroneTurretInteractionOverhaul {
 
             OwnerRadarNodeArena droneArena = new OwnerRadarNodeArena();
             OwnerRadarNodeArena targetArena = new OwnerRadarNodeArena();
-            OwnerRadarFrontier droneOpen = new OwnerRadarFrontier(droneArena, targetPoint, 1.15f);
-            OwnerRadarFrontier targetOpen = new OwnerRadarFrontier(targetArena, origin, 1.15f);
+            OwnerRadarFrontier droneOpen = new OwnerRadarFrontier(droneArena, targetPoint, OwnerRadarHeuristicWeight);
+            OwnerRadarFrontier targetOpen = new OwnerRadarFrontier(targetArena, origin, OwnerRadarHeuristicWeight);
             OwnerRadarSpatialIndex droneKnown = new OwnerRadarSpatialIndex(droneArena, OwnerRadarBidirectionalSpacing);
             OwnerRadarSpatialIndex targetKnown = new OwnerRadarSpatialIndex(targetArena, OwnerRadarBidirectionalSpacing);
-            OwnerRadarMeetingIndex droneMeetings = new OwnerRadarMeetingIndex(droneArena, 4.5f);
-            OwnerRadarMeetingIndex targetMeetings = new OwnerRadarMeetingIndex(targetArena, 4.5f);
+            OwnerRadarMeetingIndex droneMeetings = new OwnerRadarMeetingIndex(droneArena, OwnerRadarMeetingDistance);
+            OwnerRadarMeetingIndex targetMeetings = new OwnerRadarMeetingIndex(targetArena, OwnerRadarMeetingDistance);
             OwnerRadarMeetingPairQueue meetingPairs = new OwnerRadarMeetingPairQueue(droneArena, targetArena);
             List<Vector3> directions = new List<Vector3>();
             List<Vector3> legacyDirections = new List<Vector3>();
@@ -27,7 +27,7 @@ namespace DroneTurretInteractionOverhaul {
             List<OwnerRadarRefinementCandidate> refinementBuffer = new List<OwnerRadarRefinementCandidate>();
             List<int> meetingMatchBuffer = new List<int>();
             List<OwnerRadarMeetingCellCandidate> meetingCellBuffer = new List<OwnerRadarMeetingCellCandidate>(27);
-            List<OwnerRadarMeetingPairCandidate> meetingPairBuffer = new List<OwnerRadarMeetingPairCandidate>(4);
+            List<OwnerRadarMeetingPairCandidate> meetingPairBuffer = new List<OwnerRadarMeetingPairCandidate>(OwnerRadarLazyPairWidth);
 
             int droneRootId = droneArena.AddRoot(origin, Vector3.zero, Vector3.zero);
             metrics.OwnerArenaNodes++;
@@ -59,10 +59,10 @@ namespace DroneTurretInteractionOverhaul {
 
             metrics.OwnerOpenPeak = System.Math.Max(metrics.OwnerOpenPeak, droneOpen.Count + targetOpen.Count);
             QueueOwnerRadarMeetingPairs(droneArena, droneRootId, true, targetArena, targetMeetings, meetingPairs,
-                meetingMatchBuffer, meetingCellBuffer, meetingPairBuffer, 4, false, ref metrics);
+                meetingMatchBuffer, meetingCellBuffer, meetingPairBuffer, OwnerRadarLazyPairWidth, false, ref metrics);
             if (ownerAnchoredDrone && droneArena.IsActive(ownerAnchorId)) {
                 QueueOwnerRadarMeetingPairs(droneArena, ownerAnchorId, true, targetArena, targetMeetings, meetingPairs,
-                    meetingMatchBuffer, meetingCellBuffer, meetingPairBuffer, 4, false, ref metrics);
+                    meetingMatchBuffer, meetingCellBuffer, meetingPairBuffer, OwnerRadarLazyPairWidth, false, ref metrics);
             }
 
             int expandedDroneNodes = 0;
@@ -169,9 +169,9 @@ namespace DroneTurretInteractionOverhaul {
                         }
                         float hitDistance = sample.ClearDistance;
                         float spacing = sample.Blocked
-                                ? Mathf.Min(2.25f, hitDistance * 0.75f)
-                                : Mathf.Min(4.5f, hitDistance * 0.75f);
-                        if (spacing < 0.7f) {
+                                ? Mathf.Min(OwnerRadarStep, hitDistance * 0.75f)
+                                : Mathf.Min(OwnerRadarClearAdvance, hitDistance * 0.75f);
+                        if (spacing < OwnerRadarMinimumAdvance) {
                             continue;
                         }
 
@@ -215,7 +215,7 @@ namespace DroneTurretInteractionOverhaul {
                         metrics.OwnerOpenPeak = System.Math.Max(metrics.OwnerOpenPeak, droneOpen.Count + targetOpen.Count);
                         DTIODroneWeakEntryRadarVisualRuntime.AddFrontierEdge(currentBest.Point, candidate);
                         QueueOwnerRadarMeetingPairs(activeArena, childId, expandDrone, counterArena, counterMeetings,
-                            meetingPairs, meetingMatchBuffer, meetingCellBuffer, meetingPairBuffer, 4, false, ref metrics);
+                            meetingPairs, meetingMatchBuffer, meetingCellBuffer, meetingPairBuffer, OwnerRadarLazyPairWidth, false, ref metrics);
                     }
 
                     if (metrics.OwnerVoxelBudgetExhausted) {
@@ -321,7 +321,7 @@ namespace DroneTurretInteractionOverhaul {
             bool addedAny = false;
             for (int i = 0; i < directions.Count; i++) {
                 Vector3 direction = directions[i];
-                Vector3 start = targetPoint + direction * Mathf.Max(0.45f, seedDistance);
+                Vector3 start = targetPoint + direction * Mathf.Max(TargetRadarSeedInset, seedDistance);
                 metrics.OwnerSpatialPrechecks++;
                 if (!targetKnown.WouldBeNovel(start, direction, Vector3.zero, 0f,
                         OwnerRadarBidirectionalSpacing, OwnerRadarApproachNoveltyDot)) {
@@ -492,16 +492,16 @@ namespace DroneTurretInteractionOverhaul {
             }
             metrics.OwnerSampleVoxelCalls++;
             RadarHit hit;
-            bool blocked = TryCastFirstVoxel(world, origin, direction, 10f, out hit);
-            Vector3 segmentEnd = blocked ? hit.Point : origin + direction * 10f;
+            bool blocked = TryCastFirstVoxel(world, origin, direction, RadarRange, out hit);
+            Vector3 segmentEnd = blocked ? hit.Point : origin + direction * RadarRange;
             if (refinement) {
                 DTIODroneWeakEntryRadarVisualRuntime.AddRefinementRay(origin, segmentEnd, blocked);
             } else {
                 DTIODroneWeakEntryRadarVisualRuntime.AddCoarseRay(origin, segmentEnd, blocked);
             }
             float clearDistance = blocked
-                    ? Mathf.Max(0f, hit.Distance - 0.45f)
-                    : 10f;
+                    ? Mathf.Max(0f, hit.Distance - OwnerRadarSurfaceClearance)
+                    : RadarRange;
             samples.Add(new OwnerRadarRaySample(direction, blocked, hit, clearDistance, refinement));
             return true;
         }
@@ -523,8 +523,8 @@ namespace DroneTurretInteractionOverhaul {
                 score += 4f;
             } else if (left.Blocked && right.Blocked) {
                 float depthDelta = Mathf.Abs(left.ClearDistance - right.ClearDistance);
-                if (depthDelta >= 1.25f) {
-                    score += 1f + Mathf.Min(3f, depthDelta / 1.25f);
+                if (depthDelta >= OwnerRadarAdaptiveRangeJump) {
+                    score += 1f + Mathf.Min(3f, depthDelta / OwnerRadarAdaptiveRangeJump);
                 }
                 if (left.Hit.EntityHit != right.Hit.EntityHit) {
                     score += 2f;

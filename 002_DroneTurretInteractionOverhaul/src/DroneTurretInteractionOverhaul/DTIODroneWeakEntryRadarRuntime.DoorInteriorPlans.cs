@@ -94,7 +94,7 @@ namespace DroneTurretInteractionOverhaul
                         "weak-entry-door-interior-scan-wait");
                     return true;
                 }
-                plan.NextDoorInteriorScanAt = Time.time + 1.25f;
+                plan.NextDoorInteriorScanAt = Time.time + ScanCooldownSeconds;
                 var metrics = default(RadarScanMetrics);
                 var scanStartedAt = Time.realtimeSinceStartup;
                 var transitionRoute = RelayRoute.Create(
@@ -392,7 +392,7 @@ namespace DroneTurretInteractionOverhaul
             nextGlobalScanAt = Time.time + GlobalScanSpacingSeconds;
             NextOwnerScanAt[owner.entityId] =
                 Time.time + OwnerScanSpacingSeconds;
-            NextScanAt[drone.entityId] = Time.time + 1.25f;
+            NextScanAt[drone.entityId] = Time.time + ScanCooldownSeconds;
             return true;
         }
 

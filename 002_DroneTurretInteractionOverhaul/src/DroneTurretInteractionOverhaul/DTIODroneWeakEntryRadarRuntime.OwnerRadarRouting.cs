@@ -22,7 +22,7 @@ namespace DroneTurretInteractionOverhaul
             }
             OwnerRadarArenaNode node = nodeArena.Get(nodeId);
             oppositeMeetings.CollectCandidates(
-                node.Point, 4.5f, candidates, cells, ref metrics);
+                node.Point, OwnerRadarMeetingDistance, candidates, cells, ref metrics);
             if (maximumPairs >= candidates.Count)
             {
                 for (int i = 0; i < candidates.Count; i++)
@@ -269,8 +269,8 @@ namespace DroneTurretInteractionOverhaul
             OwnerRadarArenaNode parent = arena.Get(parentId);
             Vector3 origin = arena.Get(parent.RootId).Point;
             if (!DTIODroneCombatActivityBoxRuntime.Contains(owner, point)
-                || (point - origin).sqrMagnitude < 0.8f * 0.8f
-                || arena.ContainsNear(parentId, point, 0.8f)
+                || (point - origin).sqrMagnitude < RelayAncestorExclusion * RelayAncestorExclusion
+                || arena.ContainsNear(parentId, point, RelayAncestorExclusion)
                 || !IsOwnerRadarMovementSegmentClear(
                     world, parent.Point, point, ref metrics))
                 return false;
@@ -331,7 +331,7 @@ namespace DroneTurretInteractionOverhaul
                 RadarHit directionalHit;
                 bool directionalHitValid = TryCastFirstVoxel(
                     world, node.Point, goalDirection,
-                    Mathf.Min(10f, toGoal.magnitude), out directionalHit);
+                    Mathf.Min(RadarRange, toGoal.magnitude), out directionalHit);
                 if (directionalHitValid && directionalHit.EntityHit) continue;
                 Vector3 surfaceNormal = directionalHitValid
                     ? ResolveSurfaceNormal(directionalHit.SurfaceNormal, goalDirection)
@@ -344,15 +344,15 @@ namespace DroneTurretInteractionOverhaul
                     metrics.OwnerBridgeRays++;
                     RadarHit hit;
                     bool valid = TryCastFirstVoxel(
-                        world, node.Point, direction, 10f, out hit);
+                        world, node.Point, direction, RadarRange, out hit);
                     DTIODroneWeakEntryRadarVisualRuntime.AddChildRay(
-                        node.Point, valid ? hit.Point : node.Point + direction * 10f,
+                        node.Point, valid ? hit.Point : node.Point + direction * RadarRange,
                         valid);
                     if (valid && hit.EntityHit) continue;
-                    float distance = valid ? Mathf.Max(0, hit.Distance - 0.45f) : 10f;
-                    float step = Mathf.Min(2.25f, distance * 0.75f);
-                    if (!valid) step = Mathf.Min(2.25f, toGoal.magnitude);
-                    if (step < 0.7f) continue;
+                    float distance = valid ? Mathf.Max(0, hit.Distance - OwnerRadarSurfaceClearance) : RadarRange;
+                    float step = Mathf.Min(OwnerRadarStep, distance * 0.75f);
+                    if (!valid) step = Mathf.Min(OwnerRadarStep, toGoal.magnitude);
+                    if (step < OwnerRadarMinimumAdvance) continue;
                     Vector3 point = node.Point + direction * step;
                     RelayRoute childRoute;
                     if (!TryAppendOwnerRadarPoint(owner, world, origin,
@@ -411,7 +411,7 @@ namespace DroneTurretInteractionOverhaul
                 RadarHit directionalHit;
                 bool directionalHitValid = TryCastFirstVoxel(
                     world, node.Point, goalDirection,
-                    Mathf.Min(10f, distance), out directionalHit);
+                    Mathf.Min(RadarRange, distance), out directionalHit);
                 if (directionalHitValid && directionalHit.EntityHit) continue;
                 Vector3 surfaceNormal = directionalHitValid
                     ? ResolveSurfaceNormal(directionalHit.SurfaceNormal, goalDirection)
@@ -424,15 +424,15 @@ namespace DroneTurretInteractionOverhaul
                     metrics.OwnerTargetRays++;
                     RadarHit hit;
                     bool valid = TryCastFirstVoxel(
-                        world, node.Point, direction, 10f, out hit);
+                        world, node.Point, direction, RadarRange, out hit);
                     DTIODroneWeakEntryRadarVisualRuntime.AddChildRay(
-                        node.Point, valid ? hit.Point : node.Point + direction * 10f,
+                        node.Point, valid ? hit.Point : node.Point + direction * RadarRange,
                         valid);
                     if (valid && hit.EntityHit) continue;
-                    float rayDistance = valid ? Mathf.Max(0, hit.Distance - 0.45f) : 10f;
-                    float step = Mathf.Min(2.25f, rayDistance * 0.75f);
-                    if (!valid) step = Mathf.Min(2.25f, distance);
-                    if (step < 0.7f) continue;
+                    float rayDistance = valid ? Mathf.Max(0, hit.Distance - OwnerRadarSurfaceClearance) : RadarRange;
+                    float step = Mathf.Min(OwnerRadarStep, rayDistance * 0.75f);
+                    if (!valid) step = Mathf.Min(OwnerRadarStep, distance);
+                    if (step < OwnerRadarMinimumAdvance) continue;
                     Vector3 point = node.Point + direction * step;
                     RelayRoute childRoute;
                     if (!TryAppendOwnerRadarPoint(owner, world, origin,
@@ -494,7 +494,7 @@ namespace DroneTurretInteractionOverhaul
         }
         private static bool IsOwnerRadarPointKnown(List<Vector3> visited, Vector3 point)
         {
-            return IsOwnerRadarPointKnown(visited, point, 0.8f);
+            return IsOwnerRadarPointKnown(visited, point, RelayAncestorExclusion);
         }
         private static bool IsOwnerRadarPointKnown(
             List<Vector3> visited, Vector3 point, float exclusionDistance)

@@ -156,7 +156,7 @@ namespace DroneTurretInteractionOverhaul
 
                 rootDirection = toTarget / rootDistance;
 
-                float maximumRayDistance = Mathf.Min(10f, rootDistance);
+                float maximumRayDistance = Mathf.Min(RadarRange, rootDistance);
                 bool useRootBeam =
                     steeringOrigin == origin &&
                     steeringRoute.Count == initialDepth;
@@ -239,13 +239,13 @@ namespace DroneTurretInteractionOverhaul
                 
                 float advanceDistance = Mathf.Max(
                     1.5f,
-                    weapon.Range * 0.8f);
+                    weapon.Range * DirectSteeringRangeFraction);
                 
                 float forwardAdvance = Mathf.Min(
                     9.55f,
                     rootDistance - advanceDistance);
                 
-                if (forwardAdvance < 0.7f)
+                if (forwardAdvance < MinimumRelayAdvance)
                 {
                     metrics.TerminationReason = "steering-clear-no-advance";
                     return false;
@@ -303,9 +303,9 @@ namespace DroneTurretInteractionOverhaul
             Vector3 branchRootPoint = steeringOrigin;
             RelayRoute branchRootRoute = steeringRoute;
             float remainingRootDistance =
-                steeringHit.Distance - 0.45f;
+                steeringHit.Distance - RelaySurfaceClearance;
 
-            if (remainingRootDistance >= 0.7f)
+            if (remainingRootDistance >= MinimumRelayAdvance)
             {
                 Vector3 advancedOrigin =
                     steeringOrigin + rootDirection * remainingRootDistance;
@@ -488,7 +488,7 @@ namespace DroneTurretInteractionOverhaul
                 visibilityToTarget / visibilityDistance;
 
             float visibilityMaximumDistance =
-                Mathf.Min(10f, visibilityDistance);
+                Mathf.Min(RadarRange, visibilityDistance);
             
             bool hasVisibilityHit = TryCastFirstVoxel(
                 world,
@@ -507,7 +507,7 @@ namespace DroneTurretInteractionOverhaul
                 hasVisibilityHit);
 
             if ((!hasVisibilityHit || visibilityHit.EntityHit) &&
-                visibilityDistance <= 10f)
+                visibilityDistance <= RadarRange)
             {
                 int previousClearCandidates =
                     metrics.ClearViewCandidates;
@@ -551,9 +551,9 @@ namespace DroneTurretInteractionOverhaul
                     ref best);
 
                 float visibilityAdvance =
-                    visibilityHit.Distance - 0.45f;
+                    visibilityHit.Distance - RelaySurfaceClearance;
 
-                if (visibilityAdvance >= 0.7f)
+                if (visibilityAdvance >= MinimumRelayAdvance)
                 {
                     Vector3 advancedPoint =
                         branch.Point +
@@ -624,7 +624,7 @@ namespace DroneTurretInteractionOverhaul
                 ? Vector3.RotateTowards(
                     tangent,
                     branch.SurfaceNormal.normalized,
-                    30f * Mathf.Deg2Rad,
+                    TangentFanDegrees * Mathf.Deg2Rad,
                     0f)
                 : tangent;
             TryOfferTangentAdvance(
@@ -645,7 +645,7 @@ namespace DroneTurretInteractionOverhaul
                 ? Vector3.RotateTowards(
                     tangent,
                     -branch.SurfaceNormal.normalized,
-                    30f * Mathf.Deg2Rad,
+                    TangentFanDegrees * Mathf.Deg2Rad,
                     0f)
                 : tangent;
             TryOfferTangentAdvance(
@@ -783,12 +783,12 @@ namespace DroneTurretInteractionOverhaul
                 world,
                 branch.Point,
                 direction,
-                10f,
+                RadarRange,
                 out RadarHit hit);
 
             Vector3 displayEnd = hasHit
                 ? hit.Point
-                : branch.Point + direction * 10f;
+                : branch.Point + direction * RadarRange;
             
             DTIODroneWeakEntryRadarVisualRuntime.AddTangentRay(
                 branch.Point,
@@ -813,12 +813,12 @@ namespace DroneTurretInteractionOverhaul
             }
 
             float travelLimit = hasHit
-                ? Mathf.Max(0f, hit.Distance - 0.45f)
-                : 10f;
+                ? Mathf.Max(0f, hit.Distance - RelaySurfaceClearance)
+                : RadarRange;
             float nextDistance = Mathf.Min(
-                2.25f,
-                travelLimit * 0.75f);
-            if (nextDistance < 0.7f)
+                TangentWallStep,
+                travelLimit * TangentStepFraction);
+            if (nextDistance < MinimumRelayAdvance)
                 return;
 
             Vector3 nextPoint = branch.Point + direction * nextDistance;
@@ -865,8 +865,8 @@ namespace DroneTurretInteractionOverhaul
         {
             result = route;
             if (!DTIODroneCombatActivityBoxRuntime.Contains(owner, point) ||
-                (point - origin).sqrMagnitude < 0.8f * 0.8f ||
-                route.ContainsNear(point, 0.8f) ||
+                (point - origin).sqrMagnitude < RelayAncestorExclusion * RelayAncestorExclusion ||
+                route.ContainsNear(point, RelayAncestorExclusion) ||
                 !IsMovementSegmentClear(world, parentPoint, point))
             {
                 return false;
@@ -1036,11 +1036,11 @@ namespace DroneTurretInteractionOverhaul
                 return;
 
             float distance = Vector3.Distance(origin, branch.Point);
-            if (distance < 2f || distance > ObservationMaximumDistance)
+            if (distance < ObservationMinimumDistance || distance > ObservationMaximumDistance)
                 return;
 
             if (explorationSession != null &&
-                explorationSession.ContainsNear(branch.Point, 1.25f))
+                explorationSession.ContainsNear(branch.Point, ExplorationNoveltyDistance))
             {
                 metrics.ExplorationNoveltyRejects++;
                 return;
@@ -1085,12 +1085,12 @@ namespace DroneTurretInteractionOverhaul
                 world,
                 escapeOrigin,
                 escapeDirection,
-                10f,
+                RadarRange,
                 out RadarHit escapeHit);
 
             Vector3 displayEnd = hit
                 ? escapeHit.Point
-                : escapeOrigin + escapeDirection * 10f;
+                : escapeOrigin + escapeDirection * RadarRange;
             
             DTIODroneWeakEntryRadarVisualRuntime.AddEscapeRay(
                 escapeOrigin,
@@ -1098,10 +1098,10 @@ namespace DroneTurretInteractionOverhaul
                 hit);
 
             float distance = hit
-                ? Mathf.Max(0f, escapeHit.Distance - 0.45f)
-                : 10f;
-            float escapeAdvance = Mathf.Min(3f, distance * 0.75f);
-            if (escapeAdvance < 0.7f)
+                ? Mathf.Max(0f, escapeHit.Distance - RelaySurfaceClearance)
+                : RadarRange;
+            float escapeAdvance = Mathf.Min(TangentRearEscapeStep, distance * TangentStepFraction);
+            if (escapeAdvance < MinimumRelayAdvance)
                 return false;
 
             Vector3 escapePoint = escapeOrigin + escapeDirection * escapeAdvance;
@@ -1178,12 +1178,12 @@ namespace DroneTurretInteractionOverhaul
                 world,
                 origin,
                 direction,
-                10f,
+                RadarRange,
                 out RadarHit voxelHit);
 
             Vector3 rootEndpoint = hit
                 ? voxelHit.Point
-                : origin + direction * 10f;
+                : origin + direction * RadarRange;
 
             DTIODroneWeakEntryRadarVisualRuntime.AddParentRay(
                 origin,
@@ -1191,8 +1191,8 @@ namespace DroneTurretInteractionOverhaul
                 hit);
 
             float emissionDistance = hit
-                ? Mathf.Max(0f, voxelHit.Distance - 0.45f)
-                : 10f;
+                ? Mathf.Max(0f, voxelHit.Distance - RelaySurfaceClearance)
+                : RadarRange;
 
             // Spend half the successful root beam before scheduling child
             // cells.
@@ -1202,7 +1202,7 @@ namespace DroneTurretInteractionOverhaul
             RadarNode seed = default(RadarNode);
             Vector3 steerOrigin = origin;
             
-            if (advanceDistance >= 0.7f)
+            if (advanceDistance >= MinimumRelayAdvance)
             {
                 Vector3 advancedOrigin =
                     origin + direction * advanceDistance;

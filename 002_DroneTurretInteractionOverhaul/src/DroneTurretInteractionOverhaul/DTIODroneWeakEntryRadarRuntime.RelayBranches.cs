@@ -130,7 +130,7 @@ namespace DroneTurretInteractionOverhaul
             }
             coneRight.Normalize();
 
-            DTIODroneWeakEntryRadarVisualRuntime.AddConeAxis(branch.Node.Point, branch.Node.Point + coneAxis * 10f);
+            DTIODroneWeakEntryRadarVisualRuntime.AddConeAxis(branch.Node.Point, branch.Node.Point + coneAxis * RadarRange);
 
             int rayIndex = 0;
             ScanRelayConeRay(
@@ -226,7 +226,7 @@ namespace DroneTurretInteractionOverhaul
                 world,
                 traversalProvider,
                 direction,
-                10f,
+                RadarRange,
                 coneAxis,
                 RadarRayKind.Relay,
                 ref branch,
@@ -304,20 +304,20 @@ namespace DroneTurretInteractionOverhaul
             }
 
             RadarHit hit;
-            bool blocked = TryCastFirstVoxel(world, branch.Node.Point, normal, 1f, out hit);
+            bool blocked = TryCastFirstVoxel(world, branch.Node.Point, normal, NormalCorrectionDistance, out hit);
             DTIODroneWeakEntryRadarVisualRuntime.AddEscapeRay(
                 branch.Node.Point,
-                blocked ? hit.Point : branch.Node.Point + normal * 1f,
+                blocked ? hit.Point : branch.Node.Point + normal * NormalCorrectionDistance,
                 blocked);
             if (blocked)
             {
                 return false;
             }
 
-            Vector3 point = branch.Node.Point + normal * 1f;
+            Vector3 point = branch.Node.Point + normal * NormalCorrectionDistance;
             RelayRoute route;
             if (!DTIODroneCombatActivityBoxRuntime.Contains(owner, point)
-                || branch.Node.Route.ContainsNear(point, 0.8f)
+                || branch.Node.Route.ContainsNear(point, RelayAncestorExclusion)
                 || !branch.Node.Route.TryAppend(branch.Node.Point, point, out route))
             {
                 return false;
@@ -361,7 +361,7 @@ namespace DroneTurretInteractionOverhaul
                     TotalRayBudget - metrics.TotalRays));
             for (int i = 0; i < remaining; i++)
             {
-                float angle = i * Mathf.PI * 2f / 8f;
+                float angle = i * Mathf.PI * 2f / EscapeFanRayCount;
                 Vector3 direction = (
                         axis
                         + right * Mathf.Cos(angle) * ParentConeScale
@@ -405,9 +405,9 @@ namespace DroneTurretInteractionOverhaul
             RadarHit hit,
             ref RadarNode best)
         {
-            float step = blocked ? Mathf.Max(0f, hit.Distance - 0.45f) : range;
+            float step = blocked ? Mathf.Max(0f, hit.Distance - RelaySurfaceClearance) : range;
             float advance = step * 0.5f;
-            if (advance < 0.7f)
+            if (advance < MinimumRelayAdvance)
             {
                 return;
             }
@@ -420,7 +420,7 @@ namespace DroneTurretInteractionOverhaul
             Vector3 point = parent.Point + direction * advance;
             RelayRoute route;
             if (!DTIODroneCombatActivityBoxRuntime.Contains(owner, point)
-                || parent.Route.ContainsNear(point, 0.8f)
+                || parent.Route.ContainsNear(point, RelayAncestorExclusion)
                 || !parent.Route.TryAppend(parent.Point, point, out route))
             {
                 return;
@@ -499,7 +499,7 @@ namespace DroneTurretInteractionOverhaul
                 return Vector3.RotateTowards(
                         tangent,
                         surfaceNormal,
-                        Mathf.Deg2Rad * 45f,
+                        Mathf.Deg2Rad * RelayConeOutwardBiasDegrees,
                         0f)
                     .normalized;
             }

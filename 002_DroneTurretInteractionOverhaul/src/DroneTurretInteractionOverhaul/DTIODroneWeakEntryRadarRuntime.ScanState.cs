@@ -27,7 +27,7 @@ namespace DroneTurretInteractionOverhaul
             {
                 TargetEntityId = targetEntityId;
                 RootBlockPosition = rootBlockPosition;
-                ExpiresAt = Time.time + 12f;
+                ExpiresAt = Time.time + ExplorationLifetimeSeconds;
                 AttemptedPoints = new List<Vector3>(8);
                 HopCount = 0;
             }
@@ -39,7 +39,7 @@ namespace DroneTurretInteractionOverhaul
             }
             internal void MarkAttempt(Vector3 point)
             {
-                if (!ContainsNear(point, 1.25f)) AttemptedPoints.Add(point);
+                if (!ContainsNear(point, ExplorationNoveltyDistance)) AttemptedPoints.Add(point);
                 HopCount++;
             }
         }

@@ -62,7 +62,7 @@ namespace DroneTurretInteractionOverhaul
 
                 OwnerRadarArenaNode node = arena.Get(nodeId);
                 float distanceToGoal = Vector3.Distance(node.Point, goal);
-                float priority = node.Cost + (this.heuristicWeight * distanceToGoal) + (0.75f * arena.GetExpansionTier(nodeId));
+                float priority = node.Cost + (this.heuristicWeight * distanceToGoal) + (OwnerRadarDirectionTierPenalty * arena.GetExpansionTier(nodeId));
                 float lowerBound = node.Cost + distanceToGoal;
                 int sequence = nextSequence++;
                 activeSequenceByNode[nodeId] = sequence;

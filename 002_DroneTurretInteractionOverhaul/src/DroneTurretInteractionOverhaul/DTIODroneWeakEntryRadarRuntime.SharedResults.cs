@@ -30,7 +30,7 @@ namespace DroneTurretInteractionOverhaul
             waiting.Sort(); if (waiting.Count == 0 || Time.time < nextGlobalScanAt) return false;
             if (!ScanRoundRobinCursor.TryGetValue(ownerId, out int cursor)) cursor = -1;
             int chosen = waiting[(cursor + 1 + waiting.Count) % waiting.Count]; if (chosen != drone.entityId) return false;
-            ScanRoundRobinCursor[ownerId] = waiting.IndexOf(chosen); nextGlobalScanAt = Time.time + GlobalScanSpacingSeconds; NextOwnerScanAt[ownerId] = Time.time + OwnerScanSpacingSeconds; NextScanAt[drone.entityId] = Time.time + 1.25f;
+            ScanRoundRobinCursor[ownerId] = waiting.IndexOf(chosen); nextGlobalScanAt = Time.time + GlobalScanSpacingSeconds; NextOwnerScanAt[ownerId] = Time.time + OwnerScanSpacingSeconds; NextScanAt[drone.entityId] = Time.time + ScanCooldownSeconds;
             ScanRequestAt.Remove(drone.entityId); ScanRequestOwner.Remove(drone.entityId); ScanRequestTarget.Remove(drone.entityId);
             LogThrottled("scan-round-robin-granted", ownerId + ":" + drone.entityId, "owner=" + ownerId + " drone=" + drone.entityId + " queue=" + waiting.Count + " orderIndex=" + ScanRoundRobinCursor[ownerId] + " spacing=owner-round-robin", .5f);
             return true;
@@ -158,12 +158,12 @@ namespace DroneTurretInteractionOverhaul
             if (!SharedTacticalResults.TryGetValue(key, out SharedTacticalSet set) || set == null) { set = new SharedTacticalSet(); SharedTacticalResults[key] = set; }
             set.PruneExpired(Time.time); var existing = set.Get(plan.CandidateKind); if (existing != null && existing.IsEquivalent(drone.entityId, plan) && existing.ExpiresAt - Time.time > 2f) return;
             int revision = ++nextSharedRevision; if (revision <= 0) revision = nextSharedRevision = 1;
-            var result = new SharedTacticalResult(revision, drone.entityId, plan, Time.time + 8f); set.Set(plan.CandidateKind, result);
+            var result = new SharedTacticalResult(revision, drone.entityId, plan, Time.time + SharedResultLifetime); set.Set(plan.CandidateKind, result);
             if (plan.CandidateKind == WeakEntryCandidateKind.OpenableDoor || plan.CandidateKind == WeakEntryCandidateKind.ClearView)
             {
                 if (!PublicCorridors.TryGetValue(owner.entityId, out var cache) || cache == null) { cache = new List<PublicCorridorCache>(); PublicCorridors[owner.entityId] = cache; }
                 for (int i = cache.Count - 1; i >= 0; i--) if (cache[i] == null || Time.time >= cache[i].ExpiresAt) cache.RemoveAt(i);
-                cache.Add(new PublicCorridorCache(revision, drone.entityId, result, Time.time + 8f)); while (cache.Count > 8) cache.RemoveAt(0);
+                cache.Add(new PublicCorridorCache(revision, drone.entityId, result, Time.time + SharedResultLifetime)); while (cache.Count > 8) cache.RemoveAt(0);
                 Log("public-corridor-published", "drone=" + drone.entityId + " owner=" + owner.entityId + " target=" + target.entityId + " revision=" + revision + " candidateType=" + plan.CandidateKind + " routePoints=" + plan.Route.Count + " ttl=" + 8f.ToCultureInvariantString("0.###"));
             }
             Log("shared-result-published", "drone=" + drone.entityId + " owner=" + owner.entityId + " target=" + target.entityId + " revision=" + revision + " candidateType=" + plan.CandidateKind + " source=" + (source ?? "unknown") + " routePoints=" + plan.Route.Count + " ttl=" + 8f.ToCultureInvariantString("0.###") + " damageAuthorityChanged=False");

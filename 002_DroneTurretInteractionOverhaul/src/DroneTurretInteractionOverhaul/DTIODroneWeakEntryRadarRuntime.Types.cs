@@ -499,7 +499,7 @@ namespace DroneTurretInteractionOverhaul
                 PassageDirection = candidate.PassageDirection;
                 Route = candidate.Route;
                 PresentationOriginWorld = presentationOriginWorld;
-                ExpiresAt = Time.time + 12.0f;
+                ExpiresAt = Time.time + PlanLifetime;
                 BlockRawData = candidate.BlockValue.rawData;
                 BlockDamage = candidate.BlockValue.damage;
                 RemainingHealth = candidate.RemainingHealth;

@@ -342,7 +342,7 @@ namespace DroneTurretInteractionOverhaul
             }
 
             int sampleCount = Mathf.Max(1, Mathf.CeilToInt(distance / HardBoundarySampleSpacing));
-            float blockClearanceSq = 0.055f * 0.055f;
+            float blockClearanceSq = HardBoundaryProbeRadius * HardBoundaryProbeRadius;
             for (int sampleIndex = 0; sampleIndex <= sampleCount; sampleIndex++)
             {
                 Vector3 point = Vector3.Lerp(startProbe, endProbe, sampleIndex / (float)sampleCount);
@@ -519,7 +519,7 @@ namespace DroneTurretInteractionOverhaul
             Vector3 targetProbe = targetFeet + Vector3.up * PlayerProbeHeight;
             string lastRejection = "no-player-contact-cell";
             Vector3i targetCell = World.worldToBlockPos(targetFeet);
-            int radius = Mathf.CeilToInt(2.25f);
+            int radius = Mathf.CeilToInt(DTIOGeometryPolicyKernel.PlayerContactHorizontalRadius);
             for (int dy = -radius; dy <= radius; dy++)
             {
                 for (int dz = -radius; dz <= radius; dz++)

@@ -455,10 +455,10 @@ namespace DroneTurretInteractionOverhaul
             consumedInventoryItemName = string.Empty;
             consumedInventoryItemCount = 0;
             if (payload == null || !payload.IsValid || player == null || player.inventory == null || player.bag == null || drone == null
-                || (player.position - drone.position).sqrMagnitude > 12f * 12f)
+                || (player.position - drone.position).sqrMagnitude > AmmoServiceRange * AmmoServiceRange)
             {
                 reasonKey = (payload != null && payload.IsValid && player != null && drone != null
-                    && (player.position - drone.position).sqrMagnitude > 12f * 12f)
+                    && (player.position - drone.position).sqrMagnitude > AmmoServiceRange * AmmoServiceRange)
                     ? "dtioTacticalAmmoOutOfRange"
                     : "dtioTacticalCommandInvalidTarget";
                 return reasonKey == "dtioTacticalAmmoOutOfRange"
@@ -667,7 +667,7 @@ namespace DroneTurretInteractionOverhaul
             returnedInventoryItemCount = 0;
             exactDelta = default;
             if (payload == null || !payload.IsValid || player == null || player.inventory == null || player.bag == null || drone == null
-                || (player.position - drone.position).sqrMagnitude > 12f * 12f)
+                || (player.position - drone.position).sqrMagnitude > AmmoServiceRange * AmmoServiceRange)
             {
                 reasonKey = "dtioTacticalAmmoOutOfRange";
                 return DTIOOperationPanelResultCode.InvalidTarget;
@@ -1267,7 +1267,7 @@ namespace DroneTurretInteractionOverhaul
             ExactInventoryDelta exactDelta)
         {
             var stamp = new DTIOOperationPanelAuthorityStamp(
-                1,
+                DTIOOperationPanelAuthorityStamp.CurrentSchemaVersion,
                 true,
                 revision,
                 0L,

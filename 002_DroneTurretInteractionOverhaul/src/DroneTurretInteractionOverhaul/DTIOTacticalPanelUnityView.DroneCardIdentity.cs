@@ -45,7 +45,7 @@ namespace DroneTurretInteractionOverhaul
 
             private void SelectAvatar(int avatarId)
             {
-                identityDraftAvatarId = Mathf.Clamp(avatarId, 0, 5);
+                identityDraftAvatarId = Mathf.Clamp(avatarId, 0, DTIODroneRenameRuntime.MaxAvatarId);
                 RefreshIdentityEditorVisuals();
                 ApplyIdentityAppearance(identityDraftAvatarId, identityDraftAvatarColorRgb, identityDraftNameColorRgb);
             }

@@ -69,7 +69,7 @@ namespace DroneTurretInteractionOverhaul
                 if (entryAnimating)
                 {
                     entryElapsed += deltaTime;
-                    float entryProgress = Mathf.Clamp01(entryElapsed / 0.24f);
+                    float entryProgress = Mathf.Clamp01(entryElapsed / DTIOTacticalPanelTheme.EntryDuration);
                     float entryEased = DTIOHudTheme.EaseOutCubic(entryProgress);
                     RectTransform rect = root.GetComponent<RectTransform>();
                     entryGroup.alpha = entryEased;
@@ -94,10 +94,10 @@ namespace DroneTurretInteractionOverhaul
                 SetProjectionAlpha(weaponProjection, projectionAlpha);
                 SetProjectionAlpha(supportProjection, projectionAlpha);
                 float target = drawerTarget ? 1.0f : 0.0f;
-                drawerProgress = Mathf.MoveTowards(drawerProgress, target, deltaTime / 0.21f);
+                drawerProgress = Mathf.MoveTowards(drawerProgress, target, deltaTime / DTIOTacticalPanelTheme.DrawerDuration);
                 float eased = DTIOHudTheme.EaseOutCubic(drawerProgress);
                 float policyTarget = policyInfoTarget && !drawerTarget ? 1.0f : 0.0f;
-                policyInfoProgress = Mathf.MoveTowards(policyInfoProgress, policyTarget, deltaTime / 0.21f);
+                policyInfoProgress = Mathf.MoveTowards(policyInfoProgress, policyTarget, deltaTime / DTIOTacticalPanelTheme.DrawerDuration);
                 float policyEased = DTIOHudTheme.EaseOutCubic(policyInfoProgress);
                 policyInfoGroup.alpha = policyEased;
                 policyInfoRect.anchoredPosition = new Vector2(22, Mathf.Lerp(-423.0f, -431.0f, policyEased));
@@ -118,7 +118,7 @@ namespace DroneTurretInteractionOverhaul
                 drawerGroup.interactable = drawerGroup.blocksRaycasts;
 
                 float renameTargetProgress = renameTarget ? 1.0f : 0.0f;
-                renameProgress = Mathf.MoveTowards(renameProgress, renameTargetProgress, deltaTime / 0.18f);
+                renameProgress = Mathf.MoveTowards(renameProgress, renameTargetProgress, deltaTime / DTIOTacticalPanelTheme.RenameDuration);
                 float renameEased = DTIOHudTheme.EaseOutCubic(renameProgress);
                 renameEditorGroup.alpha = renameEased;
                 renameEditorRect.anchoredPosition = new Vector2(18, Mathf.Lerp(-48.0f, -54.0f, renameEased));
@@ -127,7 +127,7 @@ namespace DroneTurretInteractionOverhaul
                 if (!renameTarget && renameProgress <= 0.0f && renameEditorRoot.activeSelf) renameEditorRoot.SetActive(false);
 
                 float transferTarget = transferPlanTarget && drawerTarget ? 1.0f : 0.0f;
-                transferPlanProgress = Mathf.MoveTowards(transferPlanProgress, transferTarget, deltaTime / 0.21f);
+                transferPlanProgress = Mathf.MoveTowards(transferPlanProgress, transferTarget, deltaTime / DTIOTacticalPanelTheme.DrawerDuration);
                 float transferEased = DTIOHudTheme.EaseOutCubic(transferPlanProgress);
                 transferPlanGroup.alpha = transferEased;
                 transferPlanRect.anchoredPosition = new Vector2(10, Mathf.Lerp(-304.0f, -292.0f, transferEased));

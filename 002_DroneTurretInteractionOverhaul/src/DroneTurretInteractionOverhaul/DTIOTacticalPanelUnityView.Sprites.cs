@@ -43,7 +43,7 @@ namespace DroneTurretInteractionOverhaul
             backpackIconSprite = CreateUiSprite("dtio_c2_web_icon_backpack.png", Vector4.zero);
             searchIconSprite = CreateUiSprite("dtio_c2_web_icon_search.png", Vector4.zero);
             avatarEditIconSprite = CreateOptionalUiSprite("dtio_icon_avatar_edit.png", Vector4.zero);
-            for (int avatarId = 1; avatarId <= 5; avatarId++)
+            for (int avatarId = 1; avatarId <= DTIODroneRenameRuntime.MaxAvatarId; avatarId++)
             {
                 avatarChoiceSprites[avatarId] = CreateOptionalUiSprite(DTIODroneRenameRuntime.GetAvatarFileName(avatarId), Vector4.zero);
             }

@@ -15,8 +15,8 @@ namespace DroneTurretInteractionOverhaul
             private readonly Text emptyBattery;
             private readonly Text feedback;
             private readonly Button installButton;
-            private readonly Button[] coreButtons = new Button[3];
-            private readonly Text[] coreLabels = new Text[3];
+            private readonly Button[] coreButtons = new Button[DTIODroneVirtualStoreRuntime.PowerCoreSlotCount];
+            private readonly Text[] coreLabels = new Text[DTIODroneVirtualStoreRuntime.PowerCoreSlotCount];
             private readonly Button[] batteryButtons = new Button[4];
             private readonly Text[] batteryLabels = new Text[4];
             private readonly int[] sourceKinds = new int[4];
@@ -220,9 +220,9 @@ namespace DroneTurretInteractionOverhaul
                 branchRect = branch.GetComponent<RectTransform>();
                 GameObject sourceNode = CreatePanel("DataLinkSourceNode", branch.transform, -3f, -10f, 8f, 8f, DTIOTacticalPanelTheme.Cyan);
                 CreatePanel("DataLinkSourceCore", sourceNode.transform, 3f, -3f, 2f, 2f, DTIOTacticalPanelTheme.Text);
-                GameObject gatewayStem = CreatePanel("DataLinkGatewayStem", root.transform, 1344f, -28f, 2f, 34f, new Color(DTIOTacticalPanelTheme.Cyan.r, DTIOTacticalPanelTheme.Cyan.g, DTIOTacticalPanelTheme.Cyan.b, 0.34f));
+                GameObject gatewayStem = CreatePanel("DataLinkGatewayStem", root.transform, FleetWidth, -28f, 2f, 34f, new Color(DTIOTacticalPanelTheme.Cyan.r, DTIOTacticalPanelTheme.Cyan.g, DTIOTacticalPanelTheme.Cyan.b, 0.34f));
                 gatewayStemRect = gatewayStem.GetComponent<RectTransform>();
-                CreatePanel("DataLinkTerminal", root.transform, 1344f, -61f, 24f, 2f, new Color(DTIOTacticalPanelTheme.Cyan.r, DTIOTacticalPanelTheme.Cyan.g, DTIOTacticalPanelTheme.Cyan.b, 0.54f));
+                CreatePanel("DataLinkTerminal", root.transform, FleetWidth, -61f, 24f, 2f, new Color(DTIOTacticalPanelTheme.Cyan.r, DTIOTacticalPanelTheme.Cyan.g, DTIOTacticalPanelTheme.Cyan.b, 0.54f));
                 GameObject pulse = CreatePanel("DataLinkPulse", track.transform, 0f, -1f, 24f, 4f, DTIOTacticalPanelTheme.Cyan);
                 pulseRect = pulse.GetComponent<RectTransform>();
                 pulseImage = pulse.GetComponent<Image>();
@@ -246,7 +246,7 @@ namespace DroneTurretInteractionOverhaul
             internal void Render(IList<DTIOTacticalDroneCardViewModel> models)
             {
                 int focus = -1;
-                for (int index = 0; models != null && index < models.Count && index < 3; index++)
+                for (int index = 0; models != null && index < models.Count && index < CardCount; index++)
                 {
                     if (models[index] != null && models[index].Visible && models[index].Focused) { focus = index; break; }
                 }
@@ -262,7 +262,7 @@ namespace DroneTurretInteractionOverhaul
                 trackRect.anchoredPosition = new Vector2(start, -28f);
                 trackRect.sizeDelta = new Vector2(trackWidth, 2f);
                 branchRect.anchoredPosition = new Vector2(start, -28f);
-                gatewayStemRect.anchoredPosition = new Vector2(1344f, -28f);
+                gatewayStemRect.anchoredPosition = new Vector2(FleetWidth, -28f);
                 if (focusedIndex != focus)
                 {
                     focusedIndex = focus;

@@ -403,7 +403,7 @@ namespace DroneTurretInteractionOverhaul
                     out nextChargeAllowedAt)
                 || Time.time >= nextChargeAllowedAt;
             bool needsBase = drainedBattery.HasBattery
-                && drainedBattery.LowestPercent <= 0.90f + 0.001f
+                && drainedBattery.LowestPercent <= RechargeThresholdFraction + 0.001f
                 && chargeCooldownComplete;
 
             if (needsBase

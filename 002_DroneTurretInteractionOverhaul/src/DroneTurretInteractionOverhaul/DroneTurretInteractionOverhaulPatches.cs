@@ -23,7 +23,7 @@ namespace DroneTurretInteractionOverhaul
             var validCheckDelegate = _xuiRadialWindow.validCheckDelegate;
             var specialAction = _xuiRadialWindow.hasSpecialActionPriorToRadialVisibility;
             var index = _epl.inventory.holdingItemItemValue.SelectedAmmoTypeIndex;
-            _xuiRadialWindow.CreateRadialEntry(9109, "ui_game_symbol_backpack", "UIAtlas", string.Empty, Localization.Get("dtioTurretAmmoBackpackName", false, null), false);
+            _xuiRadialWindow.CreateRadialEntry(DTIOTurretAmmoBackpackRuntime.HeldRadialCommand, "ui_game_symbol_backpack", "UIAtlas", string.Empty, Localization.Get("dtioTurretAmmoBackpackName", false, null), false);
             _xuiRadialWindow.SetCommonData(controllerIcon, commandHandler, context, index, specialAction, validCheckDelegate);
         }
     }
@@ -33,7 +33,7 @@ namespace DroneTurretInteractionOverhaul
     {
         static bool Prefix(XUiC_Radial _sender, int _commandIndex)
         {
-            if (_commandIndex != 9109 || _sender == null)
+            if (_commandIndex != DTIOTurretAmmoBackpackRuntime.HeldRadialCommand || _sender == null)
             {
                 return true;
             }
