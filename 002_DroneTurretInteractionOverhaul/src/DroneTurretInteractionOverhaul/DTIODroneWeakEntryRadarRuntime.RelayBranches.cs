@@ -908,7 +908,7 @@ namespace DroneTurretInteractionOverhaul
         {
             return drone != null
                 && target != null
-                && (drone.position - target.getChestPosition()).sqrMagnitude <= 100f;
+                && (drone.position - target.getChestPosition()).sqrMagnitude <= TriggerDistance * TriggerDistance;
         }
 
     }
